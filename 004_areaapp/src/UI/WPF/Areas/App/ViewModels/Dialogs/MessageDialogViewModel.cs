@@ -1,0 +1,14 @@
+using ElbeLix.EvalKit.Presentation.Areas.App.Localization;
+using LanriRen.WindowsDesktop.App.Localization;
+using LanriRen.WindowsDesktop.App.Navigation;
+using LanriRen.WindowsDesktop.App.ViewModels.Dialogs;
+using CommunityToolkit.Mvvm.Input;
+
+namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels.Dialogs;
+
+public class MessageDialogViewModel : DialogViewModel
+{
+    public string? Message { get; set; }
+
+    public MessageDialogViewModel(IDialogNavigator<MessageDialogViewModel> navigator) : base(navigator) { }
+}

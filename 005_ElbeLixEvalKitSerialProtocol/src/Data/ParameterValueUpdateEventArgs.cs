@@ -1,0 +1,5 @@
+namespace ElbeLix.EvalKit.Serial.Data;
+
+public class ParameterValueUpdateEventArgs : EventArgs
+{
+}

@@ -1,0 +1,5 @@
+namespace ElbeLix.EvalKit.Serial.Data.Parameters;
+
+public class DividerParameter : BaseParameter<bool>
+{
+}

@@ -1,0 +1,6 @@
+namespace ElbeLix.EvalKit.Serial;
+
+internal interface IHasCancellationDelay
+{
+	public TimeSpan CancellationDelay => TimeSpan.FromSeconds(2);
+}

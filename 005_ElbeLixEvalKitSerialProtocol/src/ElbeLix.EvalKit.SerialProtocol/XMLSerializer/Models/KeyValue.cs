@@ -1,0 +1,22 @@
+using ElbeLix.EvalKit.Presentation.Common.Models;
+
+using System.Collections.Generic;
+
+namespace ElbeLix.EvalKit.Serial.XMLSerializer;
+
+/// <summary>
+/// Represents a key-value pair where the Key is a number and the Value is a list
+/// of translation models.
+/// </summary>
+public class KeyValue
+{
+    /// <summary>
+    /// Gets or sets the key, represented as a double.
+    /// </summary>
+    public double Key { get; set; }
+
+    /// <summary>
+    /// Gets or sets a list of translation models.
+    /// </summary>
+	public List<TranslationModel> Value { get; set; } = new List<TranslationModel>();
+}

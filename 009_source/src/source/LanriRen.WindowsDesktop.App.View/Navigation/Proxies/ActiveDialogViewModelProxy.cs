@@ -1,0 +1,7 @@
+using LanriRen.WindowsDesktop.App.Navigation;
+
+namespace LanriRen.WindowsDesktop.App.View.Navigation.Proxies;
+
+internal sealed class ActiveDialogViewModelProxy : ActiveViewModelProxyBase<ActiveDialogViewModelProxy, IDialogNavigationService>
+{
+}
