@@ -1,4 +1,5 @@
-namespace ElbeLix.EvalKit.Common.Utils.Enums.ParameterNameLists
+namespace ElbeLix.EvalKit.Common.Utils.Enums;
+public static partial class ParameterNameLists
 {
     /// <summary>
     /// Class holding the ids (names used in sensulog config xmls) of the emitter parameters.

@@ -30,6 +30,7 @@ public readonly struct JoinMainThreadAwaitable
 {
     private readonly JoinableTaskFactory.MainThreadAwaitable _inner;
     internal JoinMainThreadAwaitable(JoinableTaskFactory.MainThreadAwaitable inner) => _inner = inner;
+    public JoinableTaskFactory.MainThreadAwaiter GetAwaiter() => _inner.GetAwaiter();
 }
 
 internal class ViewSynchronizer : IViewSynchronizer

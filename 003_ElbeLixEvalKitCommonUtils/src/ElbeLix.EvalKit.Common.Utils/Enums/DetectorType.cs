@@ -1,0 +1,12 @@
+namespace ElbeLix.EvalKit.Common.Utils.Enums
+{
+    /// <summary>
+    /// Technology of a detector board (catalog Technology, calculation values files).
+    /// </summary>
+    public enum DetectorType
+    {
+        Pyro,
+        Thermopile,
+        UDP
+    }
+}
