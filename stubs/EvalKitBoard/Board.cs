@@ -1,0 +1,221 @@
+// Stand-in for the EvalKit hardware: the core board and the interface boards in slots 1..4 (emitter,
+// pyro or thermopile detector), answering the framed register protocol on a pseudo-terminal that is
+// linked to /dev/ttyUSB<N>. Plain register memory with the flasher's special registers on top.
+namespace EvalKitBoard
+{
+    public enum SlotType { Empty, Emitter, Pyro, Thermopile }
+
+    public enum SlotState { App, Boot }
+
+    public class Board : IDisposable
+    {
+        // Registers, as offsets inside a board's address space (board base = 0x1000 * slot, core = 0).
+        public const int DeviceId = 0x00, SerialNumber = 0x1C, ErrorFlag = 0x20, FlashMode = 0x28, DeviceReset = 0x29,
+            Enable = 0x2B, FirmwareVersion = 0xB0, AppStartAddress = 0xB8, AppEndAddress = 0xBC, PageSizeRegister = 0xC8,
+            BlockSizeRegister = 0xCC, RamWriteBlock = 0xE4, FlashWritePage24 = 0xF4, FlashErasePage = 0xF8, FlashChecksum = 0xFC;
+
+        // Boot data of every interface board: word addresses (flash byte address = 2 * word address).
+        public const uint AppStart = 0x7000, AppEnd = 0x2B000, PageSize = 0x400, BlockSize = 0x80;
+        public const uint CoreId = 0x00100100;
+
+        // Error codes, answered as 02 00 20 02 lo hi cks 03 and kept in register 0x0020.
+        public const ushort NoBoard = 1, NotInBootloader = 2, BadFrame = 3, BadRequest = 4;
+
+        /// <summary>Register memory, indexed by the 15-bit address (board base in the high nibble).</summary>
+        public readonly byte[] Memory = new byte[0x8000];
+
+        readonly SlotType[] types = new SlotType[5];
+        readonly SlotState[] states = new SlotState[5];
+        readonly byte[][] flash = new byte[5][];
+        readonly List<byte>[] ram = new List<byte>[5];
+        readonly object sendLock = new object();
+        Pty pty;
+        Thread thread;
+        volatile bool running;
+
+        public string PortName { get; private set; }
+        public string PtyName => pty?.Name;
+
+        /// <summary>Types of slots 1..4; default: emitter, pyro, thermopile, empty.</summary>
+        public Board(params SlotType[] slotTypes)
+        {
+            if (slotTypes == null || slotTypes.Length == 0)
+                slotTypes = new[] { SlotType.Emitter, SlotType.Pyro, SlotType.Thermopile, SlotType.Empty };
+            BitConverter.GetBytes(CoreId).CopyTo(Memory, DeviceId);
+            for (int slot = 1; slot <= 4; slot++)
+            {
+                types[slot] = slot <= slotTypes.Length ? slotTypes[slot - 1] : SlotType.Empty;
+                if (types[slot] == SlotType.Empty) continue;
+                int b = 0x1000 * slot;
+                flash[slot] = Enumerable.Repeat((byte)0xFF, (int)(2 * AppEnd)).ToArray();
+                ram[slot] = new List<byte>();
+                System.Text.Encoding.ASCII.GetBytes("1.0.0").CopyTo(Memory, b + FirmwareVersion);
+                BitConverter.GetBytes(AppStart).CopyTo(Memory, b + AppStartAddress);
+                BitConverter.GetBytes(AppEnd).CopyTo(Memory, b + AppEndAddress);
+                BitConverter.GetBytes((ushort)PageSize).CopyTo(Memory, b + PageSizeRegister);
+                BitConverter.GetBytes((ushort)BlockSize).CopyTo(Memory, b + BlockSizeRegister);
+                SetState(slot, SlotState.App);
+            }
+        }
+
+        public SlotType Type(int slot) => types[slot];
+        public SlotState State(int slot) => states[slot];
+        /// <summary>Flash memory of a slot, indexed by byte address (as in the hex file).</summary>
+        public byte[] Flash(int slot) => flash[slot];
+        public uint SerialNumberOf(int slot) => BitConverter.ToUInt32(Memory, 0x1000 * slot + SerialNumber);
+
+        /// <summary>Opens the pty, links /dev/ttyUSB&lt;link&gt; to it and answers requests until disposed.</summary>
+        public void Start(int link)
+        {
+            pty = new Pty();
+            PortName = "/dev/ttyUSB" + link;
+            if (new FileInfo(PortName).LinkTarget != null) File.Delete(PortName);
+            File.CreateSymbolicLink(PortName, pty.Name);
+            running = true;
+            thread = new Thread(Serve) { IsBackground = true, Name = "EvalKitBoard " + PortName };
+            thread.Start();
+        }
+
+        /// <summary>Sends one whole frame in one write (replies, or frames a board sends by itself).</summary>
+        public void Send(byte[] frame)
+        {
+            lock (sendLock) pty.Write(frame);
+        }
+
+        /// <summary>02 hi lo len data cks 03, cks = two's complement of the sum of hi..data.</summary>
+        public static byte[] Frame(int address, int length, byte[] data)
+        {
+            var frame = new List<byte> { 0x02, (byte)(address >> 8), (byte)address, (byte)length };
+            frame.AddRange(data);
+            frame.Add((byte)-frame.Skip(1).Sum(x => x));
+            frame.Add(0x03);
+            return frame.ToArray();
+        }
+
+        void Serve()
+        {
+            var buffer = new byte[4096];
+            var frame = new List<byte>();
+            while (running)
+            {
+                int n = pty.Read(buffer, 100);
+                for (int i = 0; i < n; i++)
+                {
+                    if (frame.Count == 0 && buffer[i] != 0x02) continue;
+                    frame.Add(buffer[i]);
+                    if (frame.Count >= 4 && frame.Count == 6 + ((frame[1] & 0x80) != 0 ? 0 : frame[3]))
+                    {
+                        Answer(frame.ToArray());
+                        frame.Clear();
+                    }
+                }
+            }
+        }
+
+        void Answer(byte[] request)
+        {
+            int address = ((request[1] & 0x7F) << 8) | request[2];
+            int length = request[3];
+            ushort error;
+            byte[] reply = null;
+            if (request[^1] != 0x03 || (byte)request.Skip(1).Take(request.Length - 2).Sum(x => x) != 0)
+                error = BadFrame;
+            else if ((request[1] & 0x80) != 0)
+                error = Read(address, length, out reply);
+            else
+                error = Write(address, request.Skip(4).Take(length).ToArray());
+            if (error != 0)
+            {
+                BitConverter.GetBytes(error).CopyTo(Memory, ErrorFlag);
+                Send(Frame(ErrorFlag, 2, BitConverter.GetBytes(error)));
+            }
+            else
+                Send(Frame(address | ((request[1] & 0x80) << 8), length, reply ?? Array.Empty<byte>()));
+        }
+
+        /// <summary>A read: 0 and the data, or an error code. Falls through to the register memory.</summary>
+        protected virtual ushort Read(int address, int length, out byte[] data)
+        {
+            data = null;
+            int slot = address >> 12, register = address & 0xFFF;
+            if (slot > 4 || (slot > 0 && types[slot] == SlotType.Empty)) return NoBoard;
+            if (address + length > Memory.Length) return BadRequest;
+            if (slot > 0 && register == FlashChecksum)
+            {
+                uint sum = 0;
+                for (uint i = 2 * AppStart; i < 2 * AppEnd; i++) sum += flash[slot][i];
+                BitConverter.GetBytes(sum).CopyTo(Memory, address);
+            }
+            data = Memory.Skip(address).Take(length).ToArray();
+            return 0;
+        }
+
+        /// <summary>A write: 0 or an error code. Falls through to the register memory.</summary>
+        protected virtual ushort Write(int address, byte[] data)
+        {
+            int slot = address >> 12, register = address & 0xFFF;
+            if (slot > 4 || (slot > 0 && types[slot] == SlotType.Empty)) return NoBoard;
+            if (address + data.Length > Memory.Length) return BadRequest;
+            if (slot == 0 && register == DeviceReset)
+            {
+                Memory[Enable] = 0;
+                return 0;
+            }
+            if (slot > 0 && register == FlashMode && data.Length == 1)
+            {
+                // 1: the application enters the bootloader (boot flag set), the bootloader starts the application.
+                // Any other value is the boot flag (ClearBootflag writes 0).
+                if (data[0] == 1)
+                    SetState(slot, states[slot] == SlotState.App ? SlotState.Boot : SlotState.App);
+                else
+                    Memory[address] = data[0];
+                return 0;
+            }
+            if (slot > 0 && (register == RamWriteBlock || register == FlashWritePage24 || register == FlashErasePage))
+            {
+                if (states[slot] != SlotState.Boot) return NotInBootloader;
+                if (register == RamWriteBlock)
+                {
+                    ram[slot].AddRange(data);
+                    return 0;
+                }
+                if (data.Length != 4) return BadRequest;
+                uint word = BitConverter.ToUInt32(data);
+                if (register == FlashErasePage) word -= word % PageSize;
+                int count = register == FlashErasePage ? (int)(2 * PageSize) : ram[slot].Count;
+                if (word < AppStart || 2 * word + count > 2 * AppEnd) return BadRequest;
+                if (register == FlashErasePage)
+                    Array.Fill(flash[slot], (byte)0xFF, (int)(2 * word), count);
+                else
+                {
+                    ram[slot].CopyTo(flash[slot], (int)(2 * word));
+                    ram[slot].Clear();
+                }
+                return 0;
+            }
+            data.CopyTo(Memory, address);
+            return 0;
+        }
+
+        void SetState(int slot, SlotState state)
+        {
+            int b = 0x1000 * slot;
+            states[slot] = state;
+            // Device id, little endian: rev 00, type 01/02/03, 0x20, 0x80 in the bootloader.
+            Memory[b + DeviceId] = 0x00;
+            Memory[b + DeviceId + 1] = (byte)types[slot];
+            Memory[b + DeviceId + 2] = 0x20;
+            Memory[b + DeviceId + 3] = (byte)(state == SlotState.Boot ? 0x80 : 0x00);
+            if (state == SlotState.Boot) Memory[b + FlashMode] = 1;
+        }
+
+        public void Dispose()
+        {
+            running = false;
+            thread?.Join();
+            if (PortName != null && new FileInfo(PortName).LinkTarget == pty.Name) File.Delete(PortName);
+            pty?.Dispose();
+            pty = null;
+        }
+    }
+}
