@@ -1,6 +1,6 @@
 // Stand-in for the EvalKit hardware: the core board and the interface boards in slots 1..4 (emitter,
 // pyro or thermopile detector), answering the framed register protocol on a pseudo-terminal that is
-// linked to /dev/ttyUSB<N>. Plain register memory with the flasher's special registers on top.
+// linked to /dev/ttyUSB<N>. Plain register memory with the flasher's special registers and the auto mode on top.
 namespace EvalKitBoard
 {
     public enum SlotType { Empty, Emitter, Pyro, Thermopile }
@@ -13,6 +13,15 @@ namespace EvalKitBoard
         public const int DeviceId = 0x00, SerialNumber = 0x1C, ErrorFlag = 0x20, FlashMode = 0x28, DeviceReset = 0x29,
             Enable = 0x2B, FirmwareVersion = 0xB0, AppStartAddress = 0xB8, AppEndAddress = 0xBC, PageSizeRegister = 0xC8,
             BlockSizeRegister = 0xCC, RamWriteBlock = 0xE4, FlashWritePage24 = 0xF4, FlashErasePage = 0xF8, FlashChecksum = 0xFC;
+
+        // Application registers, at the addresses of the parameter XML files of the EvalKit app (005).
+        public const int SoftwareVersion = 0x04, SuppliedVoltage = 0x24, HardwareVersion = 0x2C, Power = 0x44, MaxPower = 0x48,
+            Frequency = 0x4C, U = 0x50, I = 0x54, P = 0x58, R = 0x5C, Gains = 0x60, ChannelCount = 0xB0, Measurement = 0xDC;
+
+        // Auto mode, core registers: 0x002B on/off, bit n-1 of 0x0030 switches slot n (1..4) on, which streams the block at
+        // its start address (0x0030 + 2n, 2 bytes LE, bit 15 set) of its length (0x0039 + n) every pollRate-th (0x003D + n)
+        // period of 0x00F0 (µs, 4 bytes LE).
+        public const int AutoMode = 0x2B, AutoModeSlots = 0x30, AutoModePeriod = 0xF0;
 
         // Boot data of every interface board: word addresses (flash byte address = 2 * word address).
         public const uint AppStart = 0x7000, AppEnd = 0x2B000, PageSize = 0x400, BlockSize = 0x80;
@@ -30,7 +39,7 @@ namespace EvalKitBoard
         readonly List<byte>[] ram = new List<byte>[5];
         readonly object sendLock = new object();
         Pty pty;
-        Thread thread;
+        Thread thread, streamThread;
         volatile bool running;
 
         public string PortName { get; private set; }
@@ -42,14 +51,27 @@ namespace EvalKitBoard
             if (slotTypes == null || slotTypes.Length == 0)
                 slotTypes = new[] { SlotType.Emitter, SlotType.Pyro, SlotType.Thermopile, SlotType.Empty };
             BitConverter.GetBytes(CoreId).CopyTo(Memory, DeviceId);
-            for (int slot = 1; slot <= 4; slot++)
+            BitConverter.GetBytes(10000).CopyTo(Memory, AutoModePeriod);
+            for (int slot = 0; slot <= 4; slot++)
             {
+                System.Text.Encoding.ASCII.GetBytes("1.0.0").CopyTo(Memory, 0x1000 * slot + SoftwareVersion);
+                Memory[0x1000 * slot + HardwareVersion] = (byte)'1';
+                if (slot == 0) continue;
                 types[slot] = slot <= slotTypes.Length ? slotTypes[slot - 1] : SlotType.Empty;
                 if (types[slot] == SlotType.Empty) continue;
                 int b = 0x1000 * slot;
                 flash[slot] = Enumerable.Repeat((byte)0xFF, (int)(2 * AppEnd)).ToArray();
                 ram[slot] = new List<byte>();
-                System.Text.Encoding.ASCII.GetBytes("1.0.0").CopyTo(Memory, b + FirmwareVersion);
+                if (types[slot] == SlotType.Emitter)
+                {
+                    BitConverter.GetBytes(12f).CopyTo(Memory, b + SuppliedVoltage);
+                    BitConverter.GetBytes(0.3f).CopyTo(Memory, b + Power);
+                    BitConverter.GetBytes(500f).CopyTo(Memory, b + MaxPower);
+                    BitConverter.GetBytes((ushort)10).CopyTo(Memory, b + Frequency);
+                    new[] { 5f, 0.06f, 0.3f, 83.3f }.SelectMany(BitConverter.GetBytes).ToArray().CopyTo(Memory, b + U);
+                }
+                else
+                    Array.Fill(Memory, (byte)128, b + Gains, 8);
                 BitConverter.GetBytes(AppStart).CopyTo(Memory, b + AppStartAddress);
                 BitConverter.GetBytes(AppEnd).CopyTo(Memory, b + AppEndAddress);
                 BitConverter.GetBytes((ushort)PageSize).CopyTo(Memory, b + PageSizeRegister);
@@ -74,10 +96,12 @@ namespace EvalKitBoard
             running = true;
             thread = new Thread(Serve) { IsBackground = true, Name = "EvalKitBoard " + PortName };
             thread.Start();
+            streamThread = new Thread(Stream) { IsBackground = true, Name = "EvalKitBoard auto mode " + PortName };
+            streamThread.Start();
         }
 
         /// <summary>Sends one whole frame in one write (replies, or frames a board sends by itself).</summary>
-        public void Send(byte[] frame)
+        public virtual void Send(byte[] frame)
         {
             lock (sendLock) pty.Write(frame);
         }
@@ -112,25 +136,54 @@ namespace EvalKitBoard
             }
         }
 
+        /// <summary>While auto mode is on, sends the frames of the switched-on slots each period; switched off, those of one more period.</summary>
+        void Stream()
+        {
+            bool on = false;
+            for (long period = 1; running; period++)
+            {
+                Thread.Sleep(Math.Max(1, BitConverter.ToInt32(Memory, AutoModePeriod) / 1000));
+                lock (sendLock)
+                {
+                    bool last = on && Memory[AutoMode] == 0;
+                    on = Memory[AutoMode] != 0;
+                    if (!on && !last) continue;
+                    for (int slot = 1; slot <= 4; slot++)
+                        for (int k = 0; k < 5 && types[slot] >= SlotType.Pyro; k++)
+                            BitConverter.GetBytes((ushort)(2048 + 1000 * Math.Sin(Math.PI * (period / 10.0 + k / 2.0)))).CopyTo(Memory, 0x1000 * slot + Measurement + 2 * k);
+                    for (int n = 1; n <= 4; n++)
+                    {
+                        int start = BitConverter.ToUInt16(Memory, AutoModeSlots + 2 * n) & 0x7FFF, length = Memory[AutoModeSlots + 9 + n];
+                        if ((Memory[AutoModeSlots] >> (n - 1) & 1) == 0 || length == 0 || (period % Math.Max(1, (int)Memory[AutoModeSlots + 13 + n]) != 0 && !last)) continue;
+                        Send(Frame(start | 0x8000, length, Memory.Skip(start).Take(length).ToArray()));
+                    }
+                }
+            }
+        }
+
         void Answer(byte[] request)
         {
-            int address = ((request[1] & 0x7F) << 8) | request[2];
-            int length = request[3];
-            ushort error;
-            byte[] reply = null;
-            if (request[^1] != 0x03 || (byte)request.Skip(1).Take(request.Length - 2).Sum(x => x) != 0)
-                error = BadFrame;
-            else if ((request[1] & 0x80) != 0)
-                error = Read(address, length, out reply);
-            else
-                error = Write(address, request.Skip(4).Take(length).ToArray());
-            if (error != 0)
+            // Under the send lock: a reply comes between two auto mode frames, and a stream sees a register change only after its reply.
+            lock (sendLock)
             {
-                BitConverter.GetBytes(error).CopyTo(Memory, ErrorFlag);
-                Send(Frame(ErrorFlag, 2, BitConverter.GetBytes(error)));
+                int address = ((request[1] & 0x7F) << 8) | request[2];
+                int length = request[3];
+                ushort error;
+                byte[] reply = null;
+                if (request[^1] != 0x03 || (byte)request.Skip(1).Take(request.Length - 2).Sum(x => x) != 0)
+                    error = BadFrame;
+                else if ((request[1] & 0x80) != 0)
+                    error = Read(address, length, out reply);
+                else
+                    error = Write(address, request.Skip(4).Take(length).ToArray());
+                if (error != 0)
+                {
+                    BitConverter.GetBytes(error).CopyTo(Memory, ErrorFlag);
+                    Send(Frame(ErrorFlag, 2, BitConverter.GetBytes(error)));
+                }
+                else
+                    Send(Frame(address | ((request[1] & 0x80) << 8), length, reply ?? Array.Empty<byte>()));
             }
-            else
-                Send(Frame(address | ((request[1] & 0x80) << 8), length, reply ?? Array.Empty<byte>()));
         }
 
         /// <summary>A read: 0 and the data, or an error code. Falls through to the register memory.</summary>
@@ -206,6 +259,12 @@ namespace EvalKitBoard
             Memory[b + DeviceId + 1] = (byte)types[slot];
             Memory[b + DeviceId + 2] = 0x20;
             Memory[b + DeviceId + 3] = (byte)(state == SlotState.Boot ? 0x80 : 0x00);
+            // 0x00B0 is the bootloader's firmware version, and the channel count of a detector's application.
+            Array.Clear(Memory, b + FirmwareVersion, 8);
+            if (state == SlotState.App && types[slot] != SlotType.Emitter)
+                Memory[b + ChannelCount] = (byte)(types[slot] == SlotType.Pyro ? 2 : 4);
+            else
+                System.Text.Encoding.ASCII.GetBytes("1.0.0").CopyTo(Memory, b + FirmwareVersion);
             if (state == SlotState.Boot) Memory[b + FlashMode] = 1;
         }
 
@@ -213,6 +272,7 @@ namespace EvalKitBoard
         {
             running = false;
             thread?.Join();
+            streamThread?.Join();
             if (PortName != null && new FileInfo(PortName).LinkTarget == pty.Name) File.Delete(PortName);
             pty?.Dispose();
             pty = null;

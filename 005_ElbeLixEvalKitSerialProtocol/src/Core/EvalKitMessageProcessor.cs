@@ -2,7 +2,6 @@ using ElbeLix.EvalKit.Serial.Data;
 using ElbeLix.EvalKit.Serial.Data.ReadWrite;
 using static ElbeLix.EvalKit.Common.Utils.Utilities.Checksum;
 using LanriRen.Serial.Exceptions;
-using LanriRen.Serial.Internals;
 using LanriRen.Serial.Messaging;
 using LanriRen.Serial.Messaging.Implementation;
 using LanriRen.Serial.Sockets;
@@ -62,7 +61,7 @@ namespace ElbeLix.EvalKit.Serial.Core {
 
                 int counter = 0;
                 do {
-                    counter++;
+                    counter++; await Task.Delay(1).ConfigureAwait(false); // waits without taking the CPU from the receiving loop
                 } while(!(_autoModeAnswers.ContainsKey(frameStart)) && !cancellationToken.IsCancellationRequested);
 
                 if(cancellationToken.IsCancellationRequested) {
@@ -76,7 +75,7 @@ namespace ElbeLix.EvalKit.Serial.Core {
                     }
 
                     _framesToWaitFor.Remove(frameStartString, out _);
-                    var data = _autoModeAnswers[frameStart].Skip(4).Take(_autoModeAnswers[frameStart].Length - 4).ToArray().AsMemory();
+                    var data = _autoModeAnswers[frameStart].Skip(4).Take(_autoModeAnswers[frameStart].Length - 6).ToArray().AsMemory();
                     _autoModeAnswers.Remove(frameInformation.FrameData);
 
                     return (default, data);
@@ -138,7 +137,7 @@ namespace ElbeLix.EvalKit.Serial.Core {
         }
 
         public async Task HandleReceivedByteAsync() {
-            byte[] memoryBuffer = ArrayPool.Rent(16);
+            byte[] memoryBuffer = new byte[1]; // one byte per read: every byte that came, and only those, reaches the queue
             try {
                 await _socket.ReadAsync(memoryBuffer, new CancellationTokenSource(100).Token).ConfigureAwait(false);
 
@@ -148,7 +147,6 @@ namespace ElbeLix.EvalKit.Serial.Core {
                 }
             }
             finally {
-                ArrayPool.Return(memoryBuffer);
             }
         }
 

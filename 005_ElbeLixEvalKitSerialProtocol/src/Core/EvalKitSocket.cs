@@ -1,4 +1,3 @@
-using ElbeLix.EvalKit.Serial.Sockets;
 using ElbeLix.EvalKit.Serial.Sockets.Implementation.SerialPort;
 using ElbeLix.EvalKit.Serial.Logging;
 using Microsoft.Extensions.Logging;

@@ -103,9 +103,9 @@ public class ParameterGroup : INotifyPropertyChanged
                     return "/ElbeLix.EvalKit.Presentation.Areas.App;component/Images/oszilloskop.svg";
                 case ParameterGroupType.Detector:
                     return "/ElbeLix.EvalKit.Presentation.Areas.App;component/Images/detector.svg";
-                case ParameterGroupType.SoundGenerator:
+                case ParameterGroupType.Emitter:
                     return "/ElbeLix.EvalKit.Presentation.Areas.App;component/Images/emitter.svg";
-                case ParameterGroupType.PassiveInfrared:
+                case ParameterGroupType.PTC:
                     return "/ElbeLix.EvalKit.Presentation.Areas.App;component/Images/ptc.svg";
                 case ParameterGroupType.None:
                 default:

@@ -1,4 +1,6 @@
 using ElbeLix.EvalKit.Serial.Core;
+using LanriRen.Serial;
+using LanriRen.Serial.Devices;
 
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -19,7 +21,7 @@ public static class ServiceCollectionExtensions
 	/// <returns>The updated service collection.</returns>
 	public static IServiceCollection AddEvalKitDevices(this IServiceCollection services)
 	{
-		services.TryAddSingleton<IEvalKitDeviceManager, EvalKitDeviceManager>();
+		services.TryAddSingleton<IEvalKitDeviceManager>(sp => (IEvalKitDeviceManager)sp.GetRequiredService<ISerialDeviceManager>());
 
 		return services.AddSerialDevices(
 			b =>

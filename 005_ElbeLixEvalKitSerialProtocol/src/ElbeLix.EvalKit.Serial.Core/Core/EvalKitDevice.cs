@@ -10,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using LanriRen.Extensions;
 using LanriRen.Serial.Devices;
 using LanriRen.Serial.Devices.Implementation;
 using LanriRen.Serial.Exceptions;
@@ -35,7 +34,6 @@ namespace ElbeLix.EvalKit.Serial.Core
         private List<IBaseParameter> _parameters;
         private List<ParameterGroup> _parameterGroups = new List<ParameterGroup>();
 
-        public DeviceType? deviceType { get; set; }
         public string DisplayName { get; set; }
 
         public List<IBaseParameter> Parameters
@@ -160,8 +158,7 @@ namespace ElbeLix.EvalKit.Serial.Core
         /// <returns>The combined path.</returns>
         private string GetDirectoryAndFileName(string fileName)
         {
-            FileInfo executableFile = new FileInfo(Environment.ProcessPath == null ? Environment.CurrentDirectory : Environment.ProcessPath);
-            return Path.Combine(new DirectoryInfo(executableFile.DirectoryName ?? "").FullName, fileName);
+            return Path.Combine(AppContext.BaseDirectory, fileName);
         }
 
         /// <summary>
@@ -447,20 +444,20 @@ namespace ElbeLix.EvalKit.Serial.Core
             foreach (var parameterGroup in ParameterGroups)
             {
                 parameterGroup.IsActive = false;
-                if (parameterGroup.ParameterGroupType == ParameterGroupType.EmitterGroup)
+                if (parameterGroup.ParameterGroupType == ParameterGroupType.Emitter)
                 {
                     AddAdditionalParameterDependencies(parameterGroup?.Parameters ?? new List<IBaseParameter>());
                 }
             }
-            if (emitterGroups.Any(x => x.ParameterGroupType == ParameterGroupType.EmitterGroup))
+            if (emitterGroups.Any(x => x.ParameterGroupType == ParameterGroupType.Emitter))
             {
                 //select emitter/led group by default
-                emitterGroups.First(x => x.ParameterGroupType == ParameterGroupType.EmitterGroup).IsActive = true;
+                emitterGroups.First(x => x.ParameterGroupType == ParameterGroupType.Emitter).IsActive = true;
             }
-            if (emitterGroups.Any(x => x.ParameterGroupType == ParameterGroupType.DetectorGroup))
+            if (emitterGroups.Any(x => x.ParameterGroupType == ParameterGroupType.Detector))
             {
                 //select other parameter group (eg. detector)
-                emitterGroups.First(x => x.ParameterGroupType == ParameterGroupType.DetectorGroup).IsActive = true;
+                emitterGroups.First(x => x.ParameterGroupType == ParameterGroupType.Detector).IsActive = true;
             }
         }
 
@@ -483,7 +480,7 @@ namespace ElbeLix.EvalKit.Serial.Core
                 }
                 else if (response.Length == 4 && response[1] == 0x20 && response[2] == 0x02)
                 {
-                    await AddDetectorAsync(address, DetectorType.Pyrodetector, isInBootloader);
+                    await AddDetectorAsync(address, DetectorType.Pyro, isInBootloader);
                     connectedDevice = "Pyro";
                 }
                 else if (response.Length == 4 && response[1] == 0x20 && response[2] == 0x03)
@@ -538,7 +535,7 @@ namespace ElbeLix.EvalKit.Serial.Core
                 Address = address,
                 Id = "emitter",
                 Translation = () => _localizationService.GetString(() => Names.Emitter),
-                ParameterGroupType = ParameterGroupType.EmitterGroup,
+                ParameterGroupType = ParameterGroupType.Emitter,
                 Parameters = GetEmitterParameters(address),
                 IsInBootloader = isInBootloader
             };
@@ -556,7 +553,7 @@ namespace ElbeLix.EvalKit.Serial.Core
                 Address = address,
                 Id = "detector",
                 Translation = () => _localizationService.GetString(() => Names.Detector),
-                ParameterGroupType = ParameterGroupType.DetectorGroup,
+                ParameterGroupType = ParameterGroupType.Detector,
                 Parameters = detectorParameters.Where(x => !x.Id.StartsWith("channel") || x.Id == DetectorParameterIds.ChannelCount).ToList(),
                 ParameterSubGroups = new List<ParameterGroup>(),
                 IsInBootloader = isInBootloader
@@ -579,7 +576,7 @@ namespace ElbeLix.EvalKit.Serial.Core
                         Address = address,
                         Id = "channel1",
                         Translation = () => _localizationService.GetString(() => Names.Channel1),
-                        ParameterGroupType = ParameterGroupType.ChannelGroup,
+                        ParameterGroupType = ParameterGroupType.Channel,
                         Parameters = GetCHParameters(address, channel1Parameters)
                     };
                     channel1.Parameters.ForEach(x => x.ParentParameterGroup = channel1);
@@ -596,7 +593,7 @@ namespace ElbeLix.EvalKit.Serial.Core
                         Address = address,
                         Id = "channel2",
                         Translation = () => _localizationService.GetString(() => Names.Channel2),
-                        ParameterGroupType = ParameterGroupType.ChannelGroup,
+                        ParameterGroupType = ParameterGroupType.Channel,
                         Parameters = GetCHParameters(address, channel2Parameters)
                     };
                     channel2.Parameters.ForEach(x => x.ParentParameterGroup = channel2);
@@ -612,7 +609,7 @@ namespace ElbeLix.EvalKit.Serial.Core
                         Address = address,
                         Id = "channel3",
                         Translation = () => _localizationService.GetString(() => Names.Channel3),
-                        ParameterGroupType = ParameterGroupType.ChannelGroup,
+                        ParameterGroupType = ParameterGroupType.Channel,
                         Parameters = GetCHParameters(address, channel3Parameters)
                     };
                     channel3.Parameters.ForEach(x => x.ParentParameterGroup = channel3);
@@ -628,7 +625,7 @@ namespace ElbeLix.EvalKit.Serial.Core
                         Address = address,
                         Id = "channel4",
                         Translation = () => _localizationService.GetString(() => Names.Channel4),
-                        ParameterGroupType = ParameterGroupType.ChannelGroup,
+                        ParameterGroupType = ParameterGroupType.Channel,
                         Parameters = GetCHParameters(address, channel4Parameters)
                     };
                     channel4.Parameters.ForEach(x => x.ParentParameterGroup = channel4);
@@ -645,7 +642,7 @@ namespace ElbeLix.EvalKit.Serial.Core
                         Address = address,
                         Id = "ptc",
                         Translation = () => _localizationService.GetString(() => Names.PTC),
-                        ParameterGroupType = ParameterGroupType.PTCGroup,
+                        ParameterGroupType = ParameterGroupType.PTC,
                         Parameters = GetPTCParameters(address)
                     };
                     PTC.Parameters.ForEach(x => x.ParentParameterGroup = PTC);

@@ -19,7 +19,7 @@ public static class AdressCombiner
 	/// otherwise, the element-wise sum of the two addresses is returned, with the shorter
 	/// array effectively padded with zeros.
 	/// </returns>
-	public static byte[] Combine(byte[] boardAddress, byte[] parameterAddress, bool ignoreBoardAddress)
+	public static byte[] Combine(byte[] boardAddress, byte[] parameterAddress, bool ignoreBoardAddress = false)
 	{
 		if (ignoreBoardAddress)
 		{

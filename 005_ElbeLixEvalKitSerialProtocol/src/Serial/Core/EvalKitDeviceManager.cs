@@ -57,7 +57,7 @@ namespace ElbeLix.EvalKit.Serial.Core
         }
 
 
-        public SerialDevice CreateDummyDevice(SerialDevice.Args args, List<EmitterCatalog> emitterCatalogs, List<DetectorCatalog> detectorCatalogs, bool addInterfaces)
+        public SerialDevice CreateDummyDevice(SerialDevice.Args args, List<EmitterCatalog> emitterCatalogs, List<DetectorCatalog> detectorCatalogs, bool addInterfaces = false)
         {
             var dummyDevice = new EvalKitDummyDevice(args, _localizationService, addInterfaces);
 

@@ -14,7 +14,6 @@ namespace ElbeLix.EvalKit.Serial.Core
 {
     internal class EvalKitDummyDevice : EvalKitDevice
     {
-        public DeviceType DeviceType { get; set; }
         public EvalKitDummyDevice(Args args, ILocalizationService localizationService, bool addInterfaces) : base(args, localizationService)
         {
             if (addInterfaces)
