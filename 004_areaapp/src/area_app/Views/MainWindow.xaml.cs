@@ -2,7 +2,6 @@ using MahApps.Metro.Controls;
 using System.Windows;
 using LanriRen.WindowsDesktop.App;
 using LanriRen.WindowsDesktop.App.Services;
-using LanriRen.WindowsDesktop.App.Services.Dialogs;
 
 namespace ElbeLix.EvalKit.Presentation.Areas.App.Views
 {
