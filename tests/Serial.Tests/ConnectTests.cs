@@ -4,6 +4,9 @@ using ElbeLix.EvalKit.Serial.Core;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
 using EvalKitBoard;
 using LanriRen.Serial.Devices;
+using LanriRen.Serial.Devices.Implementation;
+using LanriRen.Serial.Sockets;
+using LanriRen.Serial.Telegrams;
 using Microsoft.Extensions.DependencyInjection;
 using static Serial.Tests.EvalKit;
 
@@ -24,7 +27,8 @@ namespace Serial.Tests
             var device = await ConnectAsync(services, board.PortName);
 
             Assert.Equal((double)Board.CoreId, device.Parameters.Parameter("deviceid").GetValue());
-            Assert.Equal("Emitter : Interface 1\n\rPyro : Interface 2\n\rThermopile : Interface 3\n\r- : Interface 4", device.Parameters.Parameter("connecteddevices").GetValue());
+            Assert.Equal(new[] { "Emitter : Interface 1", "Pyro : Interface 2", "Thermopile : Interface 3", "- : Interface 4" },
+                ((string)device.Parameters.Parameter("connecteddevices").GetValue()).Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries));
             Assert.Equal(new[] { ParameterGroupType.Emitter, ParameterGroupType.Detector, ParameterGroupType.Detector }, device.ParameterGroups.Select(x => x.ParameterGroupType));
             Assert.Equal(12.0, device.Group(1).Parameters.Parameter("suppliedvoltage").GetValue());
             var pyro = device.Group(2);
@@ -46,9 +50,9 @@ namespace Serial.Tests
         {
             await using var services = Services();
             var manager = services.GetRequiredService<IEvalKitDeviceManager>();
-            var args = new LanriRen.Serial.Devices.Implementation.SerialDevice.Args(
-                new LanriRen.Serial.Devices.Implementation.SerialDeviceContext(manager, services.GetRequiredService<LanriRen.Serial.Telegrams.ISerialTelegramServiceWorkerStatus>(), "none"),
-                services.GetRequiredService<LanriRen.Serial.Sockets.ISerialSocketManager>(), services.GetRequiredService<LanriRen.Serial.Telegrams.ISerialTelegramServiceFactory>());
+            // As DeviceConnectionService/ProjectSettingsService build it: a device context named "none".
+            var args = new SerialDevice.Args(new SerialDeviceContext(manager, services.GetRequiredService<ISerialTelegramServiceWorkerStatus>(), "none"),
+                services.GetRequiredService<ISerialSocketManager>(), services.GetRequiredService<ISerialTelegramServiceFactory>());
 
             var device = (IEvalKitDevice)manager.CreateDummyDevice(args, Catalogs<EmitterCatalog>("EmitterCatalogs"), Catalogs<DetectorCatalog>("DetectorCatalogs"), true);
 

@@ -1,6 +1,5 @@
 using ElbeLix.EvalKit.Serial.Core;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
-using ElbeLix.EvalKit.Serial.Telegrams;
 using EvalKitBoard;
 using Microsoft.Extensions.DependencyInjection;
 using static Serial.Tests.EvalKit;
