@@ -55,7 +55,7 @@ namespace EvalKitBoard
             for (int slot = 0; slot <= 4; slot++)
             {
                 System.Text.Encoding.ASCII.GetBytes("1.0.0").CopyTo(Memory, 0x1000 * slot + SoftwareVersion);
-                Memory[0x1000 * slot + HardwareVersion] = (byte)'1';
+                System.Text.Encoding.ASCII.GetBytes("1.0").CopyTo(Memory, 0x1000 * slot + HardwareVersion);
                 if (slot == 0) continue;
                 types[slot] = slot <= slotTypes.Length ? slotTypes[slot - 1] : SlotType.Empty;
                 if (types[slot] == SlotType.Empty) continue;
@@ -136,28 +136,36 @@ namespace EvalKitBoard
             }
         }
 
-        /// <summary>While auto mode is on, sends the frames of the switched-on slots each period; switched off, those of one more period.</summary>
+        /// <summary>While auto mode is on, sends the frames of the switched-on slots each period; switched off, those of one more period.
+        /// The frames go out no faster than the 9600 baud line lets them (10 bits a byte). The detector channels see the emitter's
+        /// light chopped at its frequency: a square wave of raw ADC counts around 2048 + 16 (offset - 128), ± 2 gain, clipped to 0..4095.</summary>
         void Stream()
         {
             bool on = false;
+            var time = System.Diagnostics.Stopwatch.StartNew();
             for (long period = 1; running; period++)
             {
                 Thread.Sleep(Math.Max(1, BitConverter.ToInt32(Memory, AutoModePeriod) / 1000));
+                int sent = 0;
                 lock (sendLock)
                 {
                     bool last = on && Memory[AutoMode] == 0;
                     on = Memory[AutoMode] != 0;
                     if (!on && !last) continue;
+                    int chopper = Enumerable.Range(1, 4).Where(s => types[s] == SlotType.Emitter).Select(s => (int)BitConverter.ToUInt16(Memory, 0x1000 * s + Frequency)).FirstOrDefault(10);
+                    int light = Math.Sin(2 * Math.PI * chopper * time.Elapsed.TotalSeconds) >= 0 ? 1 : -1;
                     for (int slot = 1; slot <= 4; slot++)
-                        for (int k = 0; k < 5 && types[slot] >= SlotType.Pyro; k++)
-                            BitConverter.GetBytes((ushort)(2048 + 1000 * Math.Sin(Math.PI * (period / 10.0 + k / 2.0)))).CopyTo(Memory, 0x1000 * slot + Measurement + 2 * k);
+                        for (int k = 0, b = 0x1000 * slot; k < 5 && types[slot] >= SlotType.Pyro; k++)
+                            BitConverter.GetBytes((ushort)Math.Clamp(2048 + 16 * (Memory[b + Gains + 2 * k + 1] - 128) + light * 2 * Memory[b + Gains + 2 * k], 0, 4095)).CopyTo(Memory, b + Measurement + 2 * k);
                     for (int n = 1; n <= 4; n++)
                     {
                         int start = BitConverter.ToUInt16(Memory, AutoModeSlots + 2 * n) & 0x7FFF, length = Memory[AutoModeSlots + 9 + n];
                         if ((Memory[AutoModeSlots] >> (n - 1) & 1) == 0 || length == 0 || (period % Math.Max(1, (int)Memory[AutoModeSlots + 13 + n]) != 0 && !last)) continue;
                         Send(Frame(start | 0x8000, length, Memory.Skip(start).Take(length).ToArray()));
+                        sent += 6 + length;
                     }
                 }
+                Thread.Sleep(sent * 10000 / 9600);
             }
         }
 

@@ -12,7 +12,7 @@ namespace ElbeLix.EvalKit.Common.Utils.Utilities
         /// <returns></returns>
         public static string GetFullPathFromRelative(string relativePath)
         {
-            DirectoryInfo? currentDir = new FileInfo(Environment.ProcessPath ?? Environment.CurrentDirectory).Directory;
+            DirectoryInfo? currentDir = new DirectoryInfo(AppContext.BaseDirectory);
             if (currentDir == null)
             {
                 return relativePath;

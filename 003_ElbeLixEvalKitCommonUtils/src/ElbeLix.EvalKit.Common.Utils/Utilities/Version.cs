@@ -24,7 +24,7 @@ namespace ElbeLix.EvalKit.Common.Utils.Utilities
 
 
             FileInfo fileInfo = new FileInfo(Environment.ProcessPath ?? Environment.CurrentDirectory);
-            FileInfo hashFile = new FileInfo(fileInfo.DirectoryName + "\\VersionHash.txt");
+            FileInfo hashFile = new FileInfo(Path.Combine(AppContext.BaseDirectory, "VersionHash.txt"));
             if (!hashFile.Exists)
             {
                 _revisionNumber = "0";

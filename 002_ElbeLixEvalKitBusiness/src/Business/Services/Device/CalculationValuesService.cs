@@ -24,7 +24,7 @@ public class CalculationValuesService : ServiceBase, ICalculationValuesService
         }
         XmlSerializer serializer = new XmlSerializer(typeof(CalculationValues));
         var selectedDirectoryInfo =
-            "CalculationValues";
+            Path.Combine(AppContext.BaseDirectory, "CalculationValues");
 
         DirectoryInfo directory = new DirectoryInfo(selectedDirectoryInfo);
 

@@ -48,7 +48,7 @@ public class CatalogFileService : ServiceBase, ICatalogFileService
         var fileInfo =
             new FileInfo(Environment.ProcessPath == null ? Environment.CurrentDirectory : Environment.ProcessPath);
 
-        DirectoryInfo directory = new DirectoryInfo(fileInfo.DirectoryName + "\\" + directoryPath);
+        DirectoryInfo directory = new DirectoryInfo(Path.Combine(AppContext.BaseDirectory, directoryPath));
 
         if (!directory.Exists)
         {

@@ -272,7 +272,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
 
                 foreach (var pairedChannelGroup in parameterGroups)
                 {
-                    var channelGroups = pairedChannelGroup.ParameterSubGroups?.Where(x => x.ParameterGroupType == ParameterGroupType.ChannelData);
+                    var channelGroups = pairedChannelGroup.ParameterSubGroups?.Where(x => x.ParameterGroupType == ParameterGroupType.Channel);
                     if (channelGroups != null)
                     {
                         foreach (var channelGroup in channelGroups)

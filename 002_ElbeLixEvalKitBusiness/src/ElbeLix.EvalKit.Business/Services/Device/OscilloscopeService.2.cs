@@ -1,16 +1,10 @@
 using ElbeLix.EvalKit.Business.Services.Device.Interfaces;
 using ElbeLix.EvalKit.Business.Services.Device.Models;
 using ElbeLix.EvalKit.Business.Services.Device;
-using ElbeLix.EvalKit.Business.Services.ProjectSettings.Interfaces;
 using ElbeLix.EvalKit.Business.Services.ProjectSettings.Models;
-using ElbeLix.EvalKit.Common.Utils.Constants;
 using ElbeLix.EvalKit.Common.Utils.Enums;
-using ElbeLix.EvalKit.Common.Utils.Interfaces;
-using ElbeLix.EvalKit.Common.Utils.Resources;
 using ElbeLix.EvalKit.Serial.Data;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
-using ElbeLix.EvalKit.Serial.Services.Interfaces;
-using ElbeLix.EvalKit.Serial.Services;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -19,6 +13,7 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows;
 using System.Linq.Expressions;
 

@@ -12,7 +12,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
 {
     public partial class OscilloscopeService : ServiceBase, IOscilloscopeService
     {
-        public async Task ConfigureCommandAsync(ParameterGroupType parameterGroupType, string enableParameterId, bool enable, byte enableValue)
+        public async Task EnableInterfaceAsync(bool enable, byte enableValue, ParameterGroupType parameterGroupType, string enableParameterId)
         {
             if (ServiceContext.ConnectedDevice == null)
                 return;
@@ -20,13 +20,13 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             var parameterGroup = _deviceService.GetAllParameterGroups()
                 .FirstOrDefault(x => x.ParameterGroupType == parameterGroupType && x.IsActive);
 
-            if (parameterGroup == null && parameterGroupType != ParameterGroupType.DeviceConfigControl)
+            if (parameterGroup == null && parameterGroupType != ParameterGroupType.Core)
                 return;
 
             IBaseParameter? enableParameter = parameterGroup?.Parameters
                 .FirstOrDefault(x => x.Id == enableParameterId);
 
-            if (parameterGroupType == ParameterGroupType.DeviceConfigControl)
+            if (parameterGroupType == ParameterGroupType.Core)
                 enableParameter = ServiceContext.ConnectedDevice.Parameters.FirstOrDefault(x => x.Id == enableParameterId);            
 
             if (enableParameter == null)
@@ -36,7 +36,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                 await ServiceContext.ConnectedDevice.Telegram.ExecuteAsync(new WriteDataTelegram(enableParameter.CombinedAddress, new byte[] { enable ? enableValue : (byte)0 }, 1));
         }
 
-        public async Task FetchOscilloscopeTracesAsync()
+        public async Task ReceiveDataAsync()
         {
             if (ServiceContext.ConnectedDevice is null || ServiceContext.ConnectedDevice.Socket is null)
                 return;
@@ -46,9 +46,9 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             List<List<byte>> response = messageProcessor.ReadEventData(new CancellationTokenSource(5000).Token, 4 + chars + 2); // 4 bytes command string + string + 1 byte state + 1 byte checksum
 
             List<ParameterGroup> groups = ServiceContext.ConnectedDevice.GetAllParameterGroups();
-            ParameterGroup? uParameterGroup = groups.FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Uemitter && x.IsActive);
+            ParameterGroup? uParameterGroup = groups.FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Emitter && x.IsActive);
 
-            ParameterGroup? emitterValueParameterGroup = ServiceContext.ConnectedDevice.GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.EmitterValue && x.IsActive);
+            ParameterGroup? emitterValueParameterGroup = ServiceContext.ConnectedDevice.GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Detector && x.IsActive);
             IBaseParameter? emitterCurrentParameter = uParameterGroup?.Parameters.FirstOrDefault(x => x.Id == ParameterNameLists.EmitterParameterIds.I);
             NumericParameter? emitterCurrentValueParameter = (NumericParameter?)emitterCurrentParameter;
             IBaseParameter? emitterVoltageParameter = uParameterGroup?.Parameters.FirstOrDefault(x => x.Id == ParameterNameLists.EmitterParameterIds.U);
@@ -68,14 +68,14 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                 switch (type)
                 {
                     case AutoModeMessageType.Measurement:
-                        double irmsMax = GetMaxValueFromPeriod(AutoModeMessageType.IrmsMax);
-                        double irmsMin = GetMaxValueFromPeriod(AutoModeMessageType.IrmsMin);
+                        double irmsMax = GetMaxValueFromPeriod(AutoModeMessageType.U);
+                        double irmsMin = GetMaxValueFromPeriod(AutoModeMessageType.I);
                         AddDetectorData(data, uRefAdc, osciData, emitterVoltageValueParameter?.Value ?? 0, emitterCurrentValueParameter?.Value ?? 0, irmsMax, irmsMin);
                         break;
-                    case AutoModeMessageType.UpwmTemperature:
+                    case AutoModeMessageType.U:
                         SetParameterValue(data, 4, 4, emitterVoltageValueParameter, true);
                         break;
-                    case AutoModeMessageType.IpwmTemperature:
+                    case AutoModeMessageType.I:
                         SetParameterValue(data, 4, 4, emitterCurrentValueParameter, true);
                         break;
                     case AutoModeMessageType.Error:

@@ -4,8 +4,6 @@ using ElbeLix.EvalKit.Common.Utils.Enums;
 using ElbeLix.EvalKit.Serial.Core;
 using ElbeLix.EvalKit.Serial.Data;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
-using ElbeLix.EvalKit.Serial.Requests.FileService;
-using ElbeLix.EvalKit.Serial.Requests.OscilloscopeService;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -162,8 +160,8 @@ namespace ElbeLix.EvalKit.Business.Services.Device
 
         public List<ChannelModel> AvailableChannels()
         {
-            var parameterGroups = _deviceService.GetAllParameterGroups()?.FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.OnOff)?.ParameterSubGroups?.Where(x =>
-                x.ParameterGroupType == ParameterGroupType.Switch || x.ParameterGroupType == ParameterGroupType.Range).ToList();
+            var parameterGroups = _deviceService.GetAllParameterGroups()?.FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Detector)?.ParameterSubGroups?.Where(x =>
+                x.ParameterGroupType == ParameterGroupType.Channel || x.ParameterGroupType == ParameterGroupType.PTC).ToList();
             if (parameterGroups == null)
             {
                 return new List<ChannelModel>();

@@ -16,14 +16,6 @@ using ElbeLix.EvalKit.Serial.Data;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
 using LanriRen.Serial.Devices;
 using LanriRen.Serial.Devices.Implementation;
-using LanriRen.Serial.Devices.Implementation.BinarySerial.DataGetters;
-using LanriRen.Serial.Devices.Implementation.BinarySerial.DataHandlers;
-using LanriRen.Serial.Devices.Implementation.BinarySerial.DataSetters;
-using LanriRen.Serial.Devices.Implementation.BinarySerial.ResponseHandlers;
-using LanriRen.Serial.Devices.Implementation.BinarySerial.TelegramFactories;
-using LanriRen.Serial.Devices.Implementation.Parameters;
-using LanriRen.Serial.Devices.Implementation.Requests;
-using LanriRen.Serial.Devices.Implementation.TelegramTimeouts;
 using LanriRen.Serial.Sockets;
 using LanriRen.Serial.Telegrams;
 using LanriRen.WindowsDesktop.App.Localization;
@@ -462,7 +454,7 @@ namespace ElbeLix.EvalKit.Business.Services.ProjectSettings
                         {
                             var detectorParameters = ServiceContext.ConnectedDevice.GetDetectorParameters(new byte[0]);
 
-                            foreach (var pg in projectParameterGroups.Where(x => x.ParentGuid == projectParameterGroup.Guid && (x.Type == ParameterGroupType.Channel || x.Type == ParameterGroupType.Ptc)))
+                            foreach (var pg in projectParameterGroups.Where(x => x.ParentGuid == projectParameterGroup.Guid && (x.Type == ParameterGroupType.Channel || x.Type == ParameterGroupType.PTC)))
                             {
                                 var subParameterGroup = new ParameterGroup();
 
@@ -497,7 +489,7 @@ namespace ElbeLix.EvalKit.Business.Services.ProjectSettings
                                         subParameterGroup.Parameters.ForEach(e => e.ParentParameterGroup = subParameterGroup);
                                     }
                                 }
-                                else if(pg.Type == ParameterGroupType.Ptc)
+                                else if(pg.Type == ParameterGroupType.PTC)
                                 {
                                     var ptcParameters = ServiceContext.ConnectedDevice.GetPTCParameters(new byte[0]);
                                     subParameterGroup.Parameters = ptcParameters;

@@ -9,6 +9,7 @@ using ElbeLix.EvalKit.Serial.Data;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
 using System.Text.Json;
 using System.Diagnostics;
+using System.IO;
 
 using LanriRen.WindowsDesktop.App;
 using LanriRen.WindowsDesktop.App.Localization;
@@ -196,7 +197,7 @@ namespace ElbeLix.EvalKit.Business.Services.Update
         {
             ServiceContext.FirmwareVersions.Clear();
 
-            foreach (FileInfo fInfo in new DirectoryInfo(PathTools.GetFullPathFromRelative("Updates\\")).GetFiles().Where(x => x.Extension == ".cpf"))
+            foreach (FileInfo fInfo in new DirectoryInfo(PathTools.GetFullPathFromRelative("Updates")).GetFiles().Where(x => x.Extension == ".cpf"))
             {
                 using ZipFile file = new ZipFile(fInfo.FullName);
                 foreach (ZipEntry entry in file)
@@ -230,7 +231,7 @@ namespace ElbeLix.EvalKit.Business.Services.Update
         public bool HasNewerInstallerVersion()
         {
             Version currentVersion = ElbeLix.EvalKit.Common.Utils.Utilities.Version.GetCurrentVersion();
-            foreach (FileInfo fInfo in new DirectoryInfo(PathTools.GetFullPathFromRelative("Updates\\")).GetFiles().Where(x => x.Extension == ".exe"))
+            foreach (FileInfo fInfo in new DirectoryInfo(PathTools.GetFullPathFromRelative("Updates")).GetFiles().Where(x => x.Extension == ".exe"))
             {
                 if (fInfo.Name.ToUpper().Any(x => x == 'V'))
                 {
@@ -255,7 +256,7 @@ namespace ElbeLix.EvalKit.Business.Services.Update
         public KeyValuePair<string, Version>? GetNewestInstallerVersion()
         {
             Version currentVersion = ElbeLix.EvalKit.Common.Utils.Utilities.Version.GetCurrentVersion();
-            string path = PathTools.GetFullPathFromRelative("Updates\\");
+            string path = PathTools.GetFullPathFromRelative("Updates");
             KeyValuePair<string, Version>? result = null;
             foreach (FileInfo fInfo in new DirectoryInfo(path).GetFiles().Where(x => x.Extension == ".exe"))
             {
@@ -320,7 +321,7 @@ namespace ElbeLix.EvalKit.Business.Services.Update
             try
             {
                 if (!newestVersion.HasValue) return;
-                Process.Start(new ProcessStartInfo(Path.Combine(PathTools.GetFullPathFromRelative("Updates\\"), newestVersion.Value.Key)));
+                Process.Start(new ProcessStartInfo(Path.Combine(PathTools.GetFullPathFromRelative("Updates"), newestVersion.Value.Key)));
 
                 await _appService.TryCloseAsync();
             }

@@ -16,17 +16,17 @@ namespace ElbeLix.EvalKit.Business
             services.AddSingleton<ServiceContext>();
             services.AddSingleton<IServiceContext>(s => s.GetRequiredService<ServiceContext>());
             services.AddTransient<ServiceBase.Args>();
-            services.AddTransient<IOscilloscopeService, OscilloscopeService>();
-            services.AddTransient<IDeviceService, DeviceService>();
-            services.AddTransient<IDevicePollService, DevicePollService>();
+            services.AddSingleton<IOscilloscopeService, OscilloscopeService>();
+            services.AddSingleton<IDeviceService, DeviceService>();
+            services.AddSingleton<IDevicePollService, DevicePollService>();
             services.AddTransient<ICatalogFileService, CatalogFileService>();
             services.AddTransient<ICalculationValuesService, CalculationValuesService>();
-            services.AddTransient<IProjectSettingsService, ProjectSettingsService>();
-            services.AddTransient<IDeviceConnectionService, DeviceConnectionService>();
+            services.AddSingleton<IProjectSettingsService, ProjectSettingsService>();
+            services.AddSingleton<IDeviceConnectionService, DeviceConnectionService>();
             services.AddTransient<ICsvService, CsvService>();
             services.AddTransient<IUserSettingsService, UserSettingsService>();
             services.AddTransient<IFirmwareUpdateService, FirmwareUpdateService>();
-            services.AddTransient<IUpdateService, UpdateService>();
+            services.AddSingleton<IUpdateService, UpdateService>();
         }
     }
 }

@@ -1,15 +1,12 @@
 using ElbeLix.EvalKit.Business.Services.Device.Interfaces;
-using ElbeLix.EvalKit.Common.Utils.Messages;
-using ElbeLix.EvalKit.Serial.Data.Containers;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
-using ElbeLix.EvalKit.Serial.Devices;
 using ElbeLix.EvalKit.Serial.Telegrams;
-using ElbeLix.EvalKit.Serial.Telegrams.Parameters;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using LanriRen.Serial;
 using LanriRen.Serial.Telegrams;
 using System.Windows;
@@ -103,9 +100,9 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                     _voltageParameters.Add(parameter);
                 }
 
-                if (ServiceContext.ConnectedDevice?.GetAllParameterGroups().Any(x => x.ParameterGroupType == ParameterGroupType.Group && x.IsActive) ?? false)
+                if (ServiceContext.ConnectedDevice?.GetAllParameterGroups().Any(x => x.ParameterGroupType == ParameterGroupType.Emitter && x.IsActive) ?? false)
                 {
-                    foreach (var parameterGroup in ServiceContext.ConnectedDevice.GetAllParameterGroups().Where(x => x.ParameterGroupType == ParameterGroupType.Group))
+                    foreach (var parameterGroup in ServiceContext.ConnectedDevice.GetAllParameterGroups().Where(x => x.ParameterGroupType == ParameterGroupType.Emitter))
                     {
                         var voltageTypeParameter = parameterGroup.Parameters.FirstOrDefault(x => x.Id == CommonParameterIds.SuppliedVoltage);
 

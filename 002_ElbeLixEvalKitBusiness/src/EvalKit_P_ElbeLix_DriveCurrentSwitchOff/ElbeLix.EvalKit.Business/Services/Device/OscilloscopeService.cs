@@ -165,7 +165,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             double urefADC = 3.3;
             if (deviceId != null)
             {
-                var type = Utilities.DetectorTypeTools.GetByDeviceID(deviceId.GetBytesFromValue());
+                var type = DetectorTypeTools.GetByDeviceID(deviceId.GetBytesFromValue());
                 if (type != null)
                 {
                     var calcValues = _calculationValuesService.LoadCalculationValues((DetectorType)type);
@@ -211,7 +211,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
         }
         public async Task StopOsciDataAsync()
         {
-            if (_osciTimer.Enabled || _useAutomaticMode)
+            if (_osciTimer.Enabled || ServiceContext.OsciIsRunning)
             {
                 if (_useAutomaticMode)
                 {
@@ -293,7 +293,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                 iterator++;
                 var parameterGroups = _deviceService.GetAllParameterGroups();
 
-                var address = parameterGroups.FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Osci)?.Address;
+                var address = parameterGroups.FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Oscilloscope)?.Address;
                 if (address == null)
                 {
                     return;

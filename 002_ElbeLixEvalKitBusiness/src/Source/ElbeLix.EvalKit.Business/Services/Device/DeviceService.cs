@@ -83,7 +83,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                     {
                         var errorValue = ((NumericParameter)coreBoardError).Value;
                         if (errorValue != null && errorValue != 0)
-                            errors.Add(new ErrorModel { Parameter = coreBoardError, ErrorDescription = errorValue.ToString(), ErrorType = ParameterGroupType.CoreBoard });
+                            errors.Add(new ErrorModel { Parameter = coreBoardError, ErrorDescription = errorValue.ToString(), ErrorType = ParameterGroupType.Core });
                     }
 
                     foreach (var group in connectedDevice.ParameterGroups.Where(x => x.IsActive))
@@ -201,7 +201,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
 
         public string GetEmitterVoltage()
         {
-            var emitterParameterGroup = GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ElbeLix.EvalKit.Common.Utils.Enums.ParameterGroupType.Emitters && x.IsActive);
+            var emitterParameterGroup = GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ElbeLix.EvalKit.Common.Utils.Enums.ParameterGroupType.Emitter && x.IsActive);
             var param = emitterParameterGroup?.Parameters.FirstOrDefault(x => x.Id == CommonParameterIds.SuppliedVoltage);
 
             return ((NumericParameter)param)?.StringValue;

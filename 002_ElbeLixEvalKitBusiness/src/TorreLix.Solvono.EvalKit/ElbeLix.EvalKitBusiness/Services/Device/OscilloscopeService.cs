@@ -1,14 +1,9 @@
-using ElbeLix.EvalKit.Business.Events;
-using ElbeLix.EvalKit.Business.Extensions;
-using ElbeLix.EvalKit.Business.Helpers;
 using ElbeLix.EvalKit.Business.Services.Device.Interfaces;
 using ElbeLix.EvalKit.Business.Services.Device.Models;
 using ElbeLix.EvalKit.Business.Services.ProjectSettings.Models;
 using ElbeLix.EvalKit.Common.Utils.Enums;
 using ElbeLix.EvalKit.Serial.Data;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
-using ElbeLix.EvalKit.Serial.Messages;
-using ElbeLix.EvalKit.Serial.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.VisualStudio.Threading;
 using System;
@@ -19,7 +14,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using LanriRen.WindowsDesktop.App.Localization;
-using LanriRen.WindowsDesktop.App.Serial.Services;
 using static ElbeLix.EvalKit.Common.Utils.Enums.ParameterNameLists;
 
 namespace ElbeLix.EvalKit.Business.Services.Device
@@ -469,7 +463,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             var hw = ServiceContext.ConnectedDevice;
             if (hw != null)
             {
-                var analysisGroup = hw.GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Analysis && x.IsActive);
+                var analysisGroup = hw.GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Detector && x.IsActive);
                 var channels = analysisGroup?.ParameterSubGroups?.Where(x => x.ParameterGroupType == ParameterGroupType.Channel).ToList();
                 var detectorGroup = hw.GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Detector && x.IsActive);
                 if (detectorGroup != null && channels != null)
@@ -500,7 +494,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                                 Thread.Sleep(30);
                                 _ = Task.Run(() =>
                                 {
-                                    NextAutoRangeStep(10, channel.Id, gainParameter, offsetParameter, chopperFrequencyParameter, AutoRangeChange.Up, autoRangeId);
+                                    NextAutoRangeStep(10, channel.Id, gainParameter, offsetParameter, chopperFrequencyParameter, AutoRangeChange.Unchanged, autoRangeId);
                                 });
                             }
                         }
@@ -530,12 +524,12 @@ namespace ElbeLix.EvalKit.Business.Services.Device
 
             if (rawValues.Any(x => x > 3890.25))
             {
-                return ClippingType.Up;
+                return ClippingType.Upper;
             }
 
             if (rawValues.Any(x => x < 204.75))
             {
-                return ClippingType.Down;
+                return ClippingType.Lower;
             }
 
             return ClippingType.None;

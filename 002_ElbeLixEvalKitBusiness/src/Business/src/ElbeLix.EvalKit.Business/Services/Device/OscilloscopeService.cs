@@ -2,7 +2,6 @@ using ElbeLix.EvalKit.Common.Utils.Enums;
 using ElbeLix.EvalKit.Serial.Telegrams;
 using LanriRen.Serial.Devices;
 using ElbeLix.EvalKit.Serial.Core;
-using ElbeLix.EvalKit.Serial.Data.Converters;
 using System.Xml.Serialization;
 using System.Xml.Schema;
 using System;
@@ -10,7 +9,6 @@ using System.ComponentModel.DataAnnotations;
 using ElbeLix.EvalKit.Business.Services.Device.Interfaces;
 using ElbeLix.EvalKit.Serial.Data;
 using ElbeLix.EvalKit.Business.Services.Device.Models;
-using ElbeLix.EvalKit.Business.Services.Eval.Interfaces;
 using System.Collections.Generic;
 using System.Linq;
 using ICSharpCode.SharpZipLib.Zip;
@@ -18,17 +16,15 @@ using ElbeLix.EvalKit.Serial.Utils;
 using LanriRen.Serial;
 using System.Threading.Tasks;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
-using ElbeLix.EvalKit.Serial.Core.EventArgs;
 using ElbeLix.EvalKit.Serial;
 using ElbeLix.EvalKit.Business.Services;
 using ElbeLix.EvalKit.Common.Utils;
-using ElbeLix.EvalKit.Serial.Data.Eval;
 
 namespace ElbeLix.EvalKit.Business.Services.Device;
 
 public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business.Services.Device.Interfaces.IOscilloscopeService
 {
-    public async Task InitializeOscilloscopeAsync()
+    public async Task EnableAutoModeAsync()
     {
         if (ServiceContext.ConnectedDevice is not null)
         {
@@ -59,8 +55,8 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                     }
                     else
                     {
-                        autoModeStartAdress = AdressCombiner.Combine(detectorAddress, autoModeStartAdress, includeLength: false);
-                        autoModeStartAdress = AdressCombiner.Combine(new byte[] { 128, 0 }, autoModeStartAdress, includeLength: false);
+                        autoModeStartAdress = AdressCombiner.Combine(detectorAddress, autoModeStartAdress);
+                        autoModeStartAdress = AdressCombiner.Combine(new byte[] { 128, 0 }, autoModeStartAdress);
                         autoModeStartAdress = autoModeStartAdress.Reverse().ToArray();
                         await telegram.ExecuteAsync(new WriteDataTelegram(autoModeStartAddress, autoModeStartAdress, 2));
                     }
@@ -76,7 +72,7 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                     startFrame.AddRange(autoModeStartAdress.Reverse());
                     startFrame.AddRange(autoModeLength);
                     startFrames.Add(startFrame.ToArray());
-                    _autoModeMessages[BitConverter.ToString(startFrame.ToArray())] = AutoModeMessageType.Amplitude1;
+                    _autoModeMessages[BitConverter.ToString(startFrame.ToArray())] = AutoModeMessageType.Measurement;
                     channel1IsActive = true;
                     autoModeLength = null;
                     autoModeStartAdress = null;
@@ -91,7 +87,7 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                     {
                         var pollRate2Parameter = ServiceContext.ConnectedDevice.Parameters.Where(x => x.Id == ParameterNameLists.CoreParameterIds.PollRate2).FirstOrDefault();
 
-                        autoModeStartAdress = AdressCombiner.Combine(new byte[] { 128, 0 }, u1.CombinedAddress, includeLength: false);
+                        autoModeStartAdress = AdressCombiner.Combine(new byte[] { 128, 0 }, u1.CombinedAddress);
                         await telegram.ExecuteAsync(new WriteDataTelegram(autoModeStartAddress2.CombinedAddress, autoModeStartAdress.Reverse().ToArray(), autoModeStartAddress2.Length));
                         await telegram.ExecuteAsync(new WriteDataTelegram(autoModeLengthAddess2.CombinedAddress, new byte[] { (byte)u1.Length }, autoModeLengthAddess2.Length));
                         if (pollRate2Parameter is not null && pollRate2Parameter.CombinedAddress != null)
@@ -103,7 +99,7 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                         startFrame.AddRange(autoModeStartAdress);
                         startFrame.Add((byte)u1.Length);
                         startFrames.Add(startFrame.ToArray());
-                        _autoModeMessages[BitConverter.ToString(startFrame.ToArray())] = AutoModeMessageType.Amplitude2;
+                        _autoModeMessages[BitConverter.ToString(startFrame.ToArray())] = AutoModeMessageType.U;
 
                         channel2IsActive = true;
                         pollRate2Parameter = null;
@@ -127,7 +123,7 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                     {
                         var pollRate3Parameter = ServiceContext.ConnectedDevice.Parameters.Where(x => x.Id == ParameterNameLists.CoreParameterIds.PollRate3).FirstOrDefault();
 
-                        autoModeStartAdress = AdressCombiner.Combine(new byte[] { 128, 0 }, i1.CombinedAddress, includeLength: false);
+                        autoModeStartAdress = AdressCombiner.Combine(new byte[] { 128, 0 }, i1.CombinedAddress);
                         await telegram.ExecuteAsync(new WriteDataTelegram(autoModeStartAddress3.CombinedAddress, autoModeStartAdress.Reverse().ToArray(), autoModeStartAddress3.Length));
                         await telegram.ExecuteAsync(new WriteDataTelegram(autoModeLengthAddress3.CombinedAddress, new byte[] { (byte)i1.Length }, autoModeLengthAddress3.Length));
                         if (pollRate3Parameter is not null && pollRate3Parameter.CombinedAddress != null)
@@ -139,7 +135,7 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                         startFrame.AddRange(autoModeStartAdress);
                         startFrame.Add((byte)i1.Length);
                         startFrames.Add(startFrame.ToArray());
-                        _autoModeMessages[BitConverter.ToString(startFrame.ToArray())] = AutoModeMessageType.Amplitude3;
+                        _autoModeMessages[BitConverter.ToString(startFrame.ToArray())] = AutoModeMessageType.I;
                         channel3IsActive = true;
                         pollRate3Parameter = null;
                         autoModeStartAdress = null;
@@ -162,7 +158,7 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                     {
                         var pollRate4Parameter = ServiceContext.ConnectedDevice.Parameters.Where(x => x.Id == ParameterNameLists.CoreParameterIds.PollRate4).FirstOrDefault();
 
-                        autoModeStartAdress = AdressCombiner.Combine(new byte[] { 128, 0 }, adui.CombinedAddress, includeLength: false);
+                        autoModeStartAdress = AdressCombiner.Combine(new byte[] { 128, 0 }, adui.CombinedAddress);
                         await telegram.ExecuteAsync(new WriteDataTelegram(autoModeStartAddress4.CombinedAddress, autoModeStartAdress.Reverse().ToArray(), autoModeStartAddress4.Length));
                         await telegram.ExecuteAsync(new WriteDataTelegram(autoModeLengthAddress4.CombinedAddress, new byte[adui.Length], autoModeLengthAddress4.Length));
                         if (pollRate4Parameter is not null && pollRate4Parameter.CombinedAddress != null)

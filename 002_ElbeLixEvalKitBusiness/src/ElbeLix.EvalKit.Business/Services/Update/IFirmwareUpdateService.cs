@@ -1,0 +1,11 @@
+namespace ElbeLix.EvalKit.Business.Services.Update
+{
+    public interface IFirmwareUpdateService
+    {
+        Task SetDeviceIntoDFUModeAsync();
+        Task SetDeviceIntoApplicationModeAsync();
+        Task GetDevicesInDFUModeAsync();
+        Task UpdateCoreFirmwareAsync(string file);
+        Task UpdateInterfaceFirmwareAsync(string file, string comPort, int interfaceNumber, string checksum);
+    }
+}
