@@ -137,7 +137,8 @@ namespace EvalKitBoard
         }
 
         /// <summary>While auto mode is on, sends the frames of the switched-on slots each period; switched off, those of one more period.
-        /// The frames go out no faster than the 9600 baud line lets them (10 bits a byte). The detector channels see the emitter's
+        /// The frames go out at 500 bytes/s, below what a 9600 baud line carries (960), as a host reading byte by byte (~1.1 ms a
+        /// byte here) follows with its requests between them. The detector channels see the emitter's
         /// light chopped at its frequency: a square wave of raw ADC counts around 2048 + 16 (offset - 128), ± 2 gain, clipped to 0..4095.</summary>
         void Stream()
         {
@@ -165,7 +166,7 @@ namespace EvalKitBoard
                         sent += 6 + length;
                     }
                 }
-                Thread.Sleep(sent * 10000 / 9600);
+                Thread.Sleep(sent * 2);
             }
         }
 

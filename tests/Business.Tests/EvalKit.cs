@@ -63,6 +63,9 @@ namespace Business.Tests
 
         public async ValueTask DisposeAsync()
         {
+            // As the app disconnects: the oscilloscope first.
+            if (Get<IOscilloscopeService>().OsciIsRunning)
+                await Get<IOscilloscopeService>().StopOsciDataAsync();
             if (Get<IDeviceConnectionService>().ConnectedDeviceIsCommunicative)
                 await Get<IDeviceConnectionService>().DisconnectDeviceAsync();
             await Services.DisposeAsync();

@@ -289,7 +289,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
         {
             var hw = ServiceContext.ConnectedDevice;
             var detectorGroup = hw?.GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Detector && x.IsActive);
-            var chopperFrequency = detectorGroup?.Parameters.FirstOrDefault(x => x.Id == EmitterParameterIds.ChopperFrequency);
+            var chopperFrequency = hw?.GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Emitter && x.IsActive)?.Parameters.FirstOrDefault(x => x.Id == EmitterParameterIds.ChopperFrequency);
             NumericParameter chopperFrequencyParameter = (NumericParameter)chopperFrequency;
             if (chopperFrequencyParameter == null || ServiceContext.OsciData == null || !ServiceContext.OsciData.Any())
             {
@@ -468,7 +468,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                 var detectorGroup = hw.GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Detector && x.IsActive);
                 if (detectorGroup != null && channels != null)
                 {
-                    var chopperFrequency = detectorGroup.Parameters.FirstOrDefault(x => x.Id == EmitterParameterIds.ChopperFrequency);
+                    var chopperFrequency = hw.GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Emitter && x.IsActive)?.Parameters.FirstOrDefault(x => x.Id == EmitterParameterIds.ChopperFrequency);
                     NumericParameter chopperFrequencyParameter = (NumericParameter)chopperFrequency;
 
                     _ = Task.Run(() =>

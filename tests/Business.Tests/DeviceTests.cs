@@ -1,0 +1,57 @@
+using ElbeLix.EvalKit.Business.Services.Device.Interfaces;
+using ElbeLix.EvalKit.Business.Services.Device.Models;
+using ElbeLix.EvalKit.Common.Utils.Enums;
+using ElbeLix.EvalKit.Serial.Data.Parameters;
+
+namespace Business.Tests
+{
+    public class DeviceTests
+    {
+        [Fact]
+        public async Task Changed_parameter_is_written_to_the_board_and_the_computed_gain_offset_and_P_R_follow()
+        {
+            await using var kit = new EvalKit(93);
+            var device = await kit.ConnectAsync();
+            var channel1 = device.Group(2).ParameterSubGroups[0].Parameters;
+            var computedOffset = channel1.Parameter("computedOffset").GetValue();
+
+            ((NumericParameter)channel1.Parameter("channel1gain")).Value = 100;
+            await kit.SettleAsync();
+
+            Assert.Equal(100, kit.Board.Memory[0x2060]);
+            // CalculationValues/Pyro.xml: (1 + R6 / R5) * R2 / (R1 + (256 - gain) / 256 * 10 + 0.075)
+            Assert.Equal(2 * 100 / (1 + 156 / 256.0 * 10 + 0.075), (double)channel1.Parameter("computedGain").GetValue(), 9);
+            Assert.NotEqual(computedOffset, channel1.Parameter("computedOffset").GetValue());
+
+            var emitter = device.Group(1).Parameters;
+            double i = (double)emitter.Parameter("i").GetValue();
+            Assert.Equal(5 / i, (double)emitter.Parameter("r").GetValue(), 9);
+            ((NumericParameter)emitter.Parameter("u")).Value = 10;
+            Assert.Equal(10 * i, (double)emitter.Parameter("p").GetValue(), 9);
+            Assert.Equal(10 / i, (double)emitter.Parameter("r").GetValue(), 9);
+        }
+
+        [Fact]
+        public async Task Polling_reads_the_supplied_voltage_and_the_errors_and_an_error_highlights_its_group()
+        {
+            await using var kit = new EvalKit(94);
+            var device = await kit.ConnectAsync();
+            var deviceService = kit.Get<IDeviceService>();
+            int errorsChanged = 0;
+            ParameterHighlightEventArgs highlighted = null;
+            deviceService.ErrorsChanged += (s, e) => errorsChanged++;
+            deviceService.ParameterHighlighted += (s, e) => highlighted = e;
+            Assert.Empty(deviceService.Errors);
+
+            BitConverter.GetBytes(9.5f).CopyTo(kit.Board.Memory, 0x1024);
+            BitConverter.GetBytes((ushort)4).CopyTo(kit.Board.Memory, 0x2020);
+            await EvalKit.UntilAsync(() => deviceService.Errors.Count == 1 && (double?)device.Group(1).Parameters.Parameter("suppliedvoltage").GetValue() == 9.5);
+
+            Assert.True(errorsChanged > 0);
+            Assert.Equal(ParameterGroupType.Detector, deviceService.Errors[0].ErrorType);
+            Assert.Equal("4", deviceService.Errors[0].ErrorDescription);
+            deviceService.HighlightErrorParameter(ParameterGroupType.Detector);
+            Assert.Same(device.Group(2).Parameters.Parameter("errors"), highlighted.Parameter);
+        }
+    }
+}
