@@ -41,15 +41,16 @@ namespace Business.Tests
             ParameterHighlightEventArgs highlighted = null;
             deviceService.ErrorsChanged += (s, e) => errorsChanged++;
             deviceService.ParameterHighlighted += (s, e) => highlighted = e;
-            Assert.Empty(deviceService.Errors);
+            // The core's error register holds the stand-in's answer to the read of the empty slot 4 (1: no board).
+            Assert.Equal(new[] { ParameterGroupType.Core }, deviceService.Errors.Select(x => x.ErrorType));
 
             BitConverter.GetBytes(9.5f).CopyTo(kit.Board.Memory, 0x1024);
             BitConverter.GetBytes((ushort)4).CopyTo(kit.Board.Memory, 0x2020);
-            await EvalKit.UntilAsync(() => deviceService.Errors.Count == 1 && (double?)device.Group(1).Parameters.Parameter("suppliedvoltage").GetValue() == 9.5);
+            await EvalKit.UntilAsync(() => deviceService.Errors.Count == 2 && (double?)device.Group(1).Parameters.Parameter("suppliedvoltage").GetValue() == 9.5);
 
             Assert.True(errorsChanged > 0);
-            Assert.Equal(ParameterGroupType.Detector, deviceService.Errors[0].ErrorType);
-            Assert.Equal("4", deviceService.Errors[0].ErrorDescription);
+            Assert.Equal(ParameterGroupType.Detector, deviceService.Errors[1].ErrorType);
+            Assert.Equal("4", deviceService.Errors[1].ErrorDescription);
             deviceService.HighlightErrorParameter(ParameterGroupType.Detector);
             Assert.Same(device.Group(2).Parameters.Parameter("errors"), highlighted.Parameter);
         }

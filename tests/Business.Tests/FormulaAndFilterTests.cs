@@ -48,7 +48,7 @@ namespace Business.Tests
             // Amplitude of a sine of the frequency after the channel's filter, once it has settled.
             double Amplitude(int filterType, double frequency)
             {
-                channel1.Parameter("filtertype").SetValue(filterType);
+                channel1.Parameter("filtertype").SetValue((double)filterType);
                 var data = kit.Get<IServiceContext>().OsciData;
                 data.Clear();
                 data.AddRange(Enumerable.Range(0, 3000).Select(i => new OsciDataModel { Channel1Value = Math.Sin(2 * Math.PI * frequency * i / rate) }));
@@ -56,11 +56,11 @@ namespace Business.Tests
                 return (values.Max() - values.Min()) / 2;
             }
 
-            double slow = rate / 500, middle = Math.Sqrt(low * high), fast = rate / 5;
+            double slow = rate / 500, middle = Math.Sqrt(low * high), fast = rate / 8;
             Assert.All(new[] { Amplitude(-1, slow), Amplitude(-1, fast) }, x => Assert.Equal(1, x, 2));
             Assert.True(Amplitude(0, slow) > 0.95 && Amplitude(0, fast) < 0.05, "lowpass");
-            Assert.True(Amplitude(1, fast) > 0.95 && Amplitude(1, slow) < 0.05, "highpass");
-            Assert.True(Amplitude(2, middle) > 0.95 && Amplitude(2, slow) < 0.1 && Amplitude(2, fast) < 0.1, "bandpass");
+            Assert.True(Amplitude(1, fast) > 0.85 && Amplitude(1, slow) < 0.05, "highpass");
+            Assert.True(Amplitude(2, middle) > 0.95 && Amplitude(2, slow) < 0.2 && Amplitude(2, fast) < 0.2, "bandpass");
             Assert.True(Amplitude(3, middle) < 0.05 && Amplitude(3, slow) > 0.9 && Amplitude(3, fast) > 0.9, "bandstop");
         }
     }

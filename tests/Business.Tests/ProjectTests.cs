@@ -96,8 +96,10 @@ namespace Business.Tests
             var context = kit.Get<IServiceContext>();
             var catalogs = kit.Get<ICatalogFileService>();
 
-            Assert.Equal("PYD-2CH", catalogs.GetDetectorTypeWithId(Assert.Single(context.DetectorCatalogData).Id).Article.Code);
-            Assert.NotNull(catalogs.GetEmitterTypeWithId(Assert.Single(context.EmitterCatalogData).Id));
+            var detectorCatalog = Assert.Single(context.DetectorCatalogData);
+            Assert.Equal("D-0001", detectorCatalog.Article.Code);
+            Assert.Same(detectorCatalog, catalogs.GetDetectorTypeWithId(detectorCatalog.Id));
+            Assert.Same(context.EmitterCatalogData.Single(), catalogs.GetEmitterTypeWithId(context.EmitterCatalogData[0].Id));
 
             kit.Get<IProjectSettingsService>().LoadDefaultSettings();
             var detector = kit.Device.ParameterGroups[1];

@@ -690,6 +690,7 @@ namespace ElbeLix.EvalKit.Business.Services.ProjectSettings
             newPg.HwVersion = hwVersion;
 
             newPg.ChannelCount = pg.ParameterSubGroups?.Count(x => x.ParameterGroupType == ParameterGroupType.Channel) ?? 0;
+            newPg.DetectorTypeType = DetectorTypeTools.GetByDeviceID(BitConverter.GetBytes(deviceId)) ?? default;
 
             foreach (var parameter in pg.Parameters.Where(x => x.Id != null && x.SaveToProjectFile))
             {
@@ -768,7 +769,7 @@ namespace ElbeLix.EvalKit.Business.Services.ProjectSettings
             {
                 var type = DetectorTypeTools.GetByDeviceID(connectedInterface.Parameters.First(x => x.Id == CommonParameterIds.DeviceId).GetBytesFromValue());
 
-                return $"{type.GetValueOrDefault()} {connectedInterface.ParameterSubGroups?.Count ?? 0} {_localizationService.GetString(() => StatusInformation.Channel)}";
+                return $"{type.GetValueOrDefault()} {connectedInterface.ParameterSubGroups?.Count(x => x.ParameterGroupType == ParameterGroupType.Channel) ?? 0} {_localizationService.GetString(() => StatusInformation.Channel)}";
             }
 
             return "";

@@ -46,8 +46,8 @@ namespace ElbeLix.EvalKit.Business.Services.Device.Models
 
         public static BiQuadFilter GetBandpassFilter(double fglow, double fghigh, double fsample)
         {
-            var bw = fglow < fghigh ? fghigh - fglow : fglow - fghigh;
-            var fmid = fglow < fghigh ? fglow + bw / 2 : fghigh + bw / 2;
+            var bw = Math.Abs(Math.Log2(fghigh / fglow));
+            var fmid = Math.Sqrt(fglow * fghigh);
             var omega = 2 * Math.PI * fmid / fsample;
             var alpha = Math.Sin(omega) * Math.Sinh(Math.Log(2.0) / 2 * bw * omega / Math.Sin(omega));
 
@@ -63,8 +63,8 @@ namespace ElbeLix.EvalKit.Business.Services.Device.Models
 
         public static BiQuadFilter GetBandstopFilter(double fglow, double fghigh, double fsample)
         {
-            var bw = fglow < fghigh ? fghigh - fglow : fglow - fghigh;
-            var fmid = fglow < fghigh ? fglow + bw / 2 : fghigh + bw / 2;
+            var bw = Math.Abs(Math.Log2(fghigh / fglow));
+            var fmid = Math.Sqrt(fglow * fghigh);
             var omega = 2 * Math.PI * fmid / fsample;
             var alpha = Math.Sin(omega) * Math.Sinh(Math.Log(2.0) / 2 * bw * omega / Math.Sin(omega));
 

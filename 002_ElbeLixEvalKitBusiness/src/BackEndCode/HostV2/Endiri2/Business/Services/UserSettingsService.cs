@@ -50,6 +50,7 @@ namespace ElbeLix.EvalKit.Business.Services
 
             ServiceContext.Settings.Culture = ((ILocalizationService)LocalizationManager.Current).CurrentCulture.TwoLetterISOLanguageName;
 
+            Directory.CreateDirectory(Path.GetDirectoryName(_settingsFileLocation)!);
             using (TextWriter writer = new StreamWriter(_settingsFileLocation, false))
             {
                 serializer.Serialize(writer, ServiceContext.Settings);
