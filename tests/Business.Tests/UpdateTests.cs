@@ -42,7 +42,7 @@ namespace Business.Tests
             updates.CheckForDeviceUpdates();
             var software = (slot == 0 ? device.Parameters : device.Group(slot).Parameters).Parameter("softwareversion");
             Assert.True(software.DisplayWarningMessageAsButton);
-            Assert.Single(device.ParameterGroups.Select(x => x.Parameters).Append(device.Parameters).Where(x => x.Parameter("softwareversion").DisplayWarningMessageAsButton));
+            Assert.Single(device.ParameterGroups.Select(x => x.Parameters).Append(device.Parameters), x => x.Parameter("softwareversion").DisplayWarningMessageAsButton);
             software.ClickWarningMessage();
             Assert.Same(software, requested.SwParameter);
             return (requested, results);

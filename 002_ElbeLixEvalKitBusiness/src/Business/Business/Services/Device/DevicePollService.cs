@@ -270,7 +270,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                 consecutiveReadFails++;
             }
 
-            if (consecutiveReadFails > readFailsUntilConnectionLost)
+            if (consecutiveReadFails == readFailsUntilConnectionLost + 1)
             {
                 ServiceContext.TriggerConnectionLost(this);
             }
