@@ -32,6 +32,7 @@ public class BaseParameter<T> : IBaseParameter
     public ParameterGroup? ParentParameterGroup { get; set; }
     public bool DisplayWarningMessageAsButton { get; set; }
     public Action? ClickWarningMessage { get; set; }
+    public bool HasFocus { get; set; }
 
     public bool Visible
     {

@@ -38,6 +38,7 @@ public interface IBaseParameter : INotifyPropertyChanged
     bool DisplayWarningMessageAsButton { get; set; }
     Action? ClickWarningMessage { get; set; }
     bool IsHighlighted { get; set; }
+    bool HasFocus { get; set; }
 
     /// <summary>
     /// Occurs when the value has changed.

@@ -15,6 +15,7 @@ public interface IEvalKitDevice : ISerialDevice
     event EventHandler EmitterTypeChanged;
 
     new string DisplayName { get; set; }
+    Func<string> Translation { get; set; }
     List<IBaseParameter> Parameters { get; set; }
     List<ParameterGroup> ParameterGroups { get; set; }
     bool IsCommunicative { get; }

@@ -52,7 +52,7 @@ public abstract class DialogViewModel : ObservableObject, IDialogViewModel
     public virtual Task<bool> CancelAsync(CancellationToken cancellationToken) => _service.CancelAsync(cancellationToken);
 
     /// <inheritdoc/>
-    public virtual Task<bool> CloseAsync(CancellationToken cancellationToken) => _service.CloseAsync(cancellationToken);
+    public virtual Task<bool> CloseAsync(CancellationToken cancellationToken = default) => _service.CloseAsync(cancellationToken);
 
     /// <inheritdoc/>
     public virtual void Reset() => _service.Reset();

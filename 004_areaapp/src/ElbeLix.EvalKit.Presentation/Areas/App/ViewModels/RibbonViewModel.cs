@@ -14,10 +14,8 @@ using ElbeLix.EvalKit.Business.Services.Update;
 using ElbeLix.EvalKit.Common.Utils.Enums;
 using ElbeLix.EvalKit.Presentation.Areas.App.ViewModels.Dialogs;
 using Microsoft.VisualStudio.Threading;
-using LanriRen.Serial.DataInterchange.Base;
 using LanriRen.Serial.Devices;
 using LanriRen.Serial.Telegrams;
-using LanriRen.Serial.Telegrams.Base;
 using LanriRen.WindowsDesktop.App;
 using LanriRen.WindowsDesktop.App.ErrorHandling;
 using LanriRen.WindowsDesktop.App.Localization;
@@ -232,7 +230,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
                               },
                               CancellationToken.None);
 
-                        if (result != null && result.Result == ConfirmationDialogResult.Accept)
+                        if (result != null && result.Result == ConfirmationDialogResult.Yes)
                         {
                             await _updateService.RunInstallerAsync(newestVersion);
                         }
@@ -280,7 +278,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
                             },
                             cancellationToken);
 
-                        if (result?.Result == ConfirmationDialogResult.Accept)
+                        if (result?.Result == ConfirmationDialogResult.Yes)
                         {
                             await OnSaveOsciDataAsync();
                         }
@@ -356,7 +354,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
                     },
                     cancellationToken);
 
-                if (confirmationResult?.Result == ConfirmationDialogResult.Accept)
+                if (confirmationResult?.Result == ConfirmationDialogResult.Yes)
                 {
                     SuccessReturnModel savingResult = _projectSettingsService.SaveSettings();
                     if (savingResult.Success == false)
@@ -407,7 +405,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
                     },
                     cancellationToken);
 
-                if (result?.Result == ConfirmationDialogResult.Accept)
+                if (result?.Result == ConfirmationDialogResult.Yes)
                 {
                     SuccessReturnModel savingResult = _projectSettingsService.SaveSettings();
                     if (savingResult.Success == false)
@@ -511,7 +509,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
                     },
                     cancellationToken);
 
-                if (result?.Result == ConfirmationDialogResult.Accept)
+                if (result?.Result == ConfirmationDialogResult.Yes)
                 {
                     SuccessReturnModel savingResult = _projectSettingsService.SaveSettings(false);
                     if (savingResult.Success == false)
@@ -530,7 +528,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
                 }
                 else
                 {
-                    if (result != null && result.Result == ConfirmationDialogResult.Deny)
+                    if (result != null && result.Result == ConfirmationDialogResult.No)
                     {
                         _projectSettingsService.ForgetSaveLocation();
                     }
@@ -548,7 +546,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
                     },
                     cancellationToken);
 
-                if (result?.Result == ConfirmationDialogResult.Accept)
+                if (result?.Result == ConfirmationDialogResult.Yes)
                 {
                     SuccessReturnModel savingResult = _projectSettingsService.SaveSettings(false);
                     if (savingResult.Success == false)
@@ -673,7 +671,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
                     },
                     cancellationToken);
 
-                if (result?.Result == ConfirmationDialogResult.Accept)
+                if (result?.Result == ConfirmationDialogResult.Yes)
                 {
                     await OnSaveOsciDataAsync();
                 }

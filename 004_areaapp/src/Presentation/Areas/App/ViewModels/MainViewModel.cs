@@ -92,15 +92,15 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
                 var result = await _confirmationDialogNavigator.TryShowAsync(vm =>
                 {
                     vm.CancelButtonVisible = true;
-                    vm.Message = _localizationService.GetString(() => Dialogs.UnsavedProjectDataClosingText);
+                    vm.Message = _localizationService.GetString(() => Localization.Dialogs.UnsavedProjectDataClosingText);
                 }, cancellationToken);
 
-                if (result is not null && result.Result == ConfirmationDialogResult.Save)
+                if (result is not null && result.Result == ConfirmationDialogResult.Yes)
                 {
                     return _projectSettingsService.SaveSettings(false).Success;
                 }
 
-                return result is not null && result.Result == ConfirmationDialogResult.NoSave;
+                return result is not null && result.Result == ConfirmationDialogResult.No;
             }
 
             return true;

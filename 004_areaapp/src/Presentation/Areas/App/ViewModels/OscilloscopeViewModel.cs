@@ -30,6 +30,38 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
         public IAsyncRelayCommand ChangeFormulaCommand { get; }
         public IRelayCommand<MouseWheelEventArgs> MouseWheelCommand { get; }
 
+        public OscilloscopeViewModel(IOscilloscopeService oscilloscopeService, IDeviceConnectionService deviceConnectionService,
+            IProjectSettingsService projectSettingsService, ILocalizationService localizationService,
+            IDialogNavigator<EnterFormulaDialogViewModel> dialogNavigationService)
+        {
+            _oscilloscopeService = oscilloscopeService;
+            _deviceConnectionService = deviceConnectionService;
+            _projectSettingsService = projectSettingsService;
+            _localizationService = localizationService;
+            _dialogNavigationService = dialogNavigationService;
+
+            _channel1Brush = Brushes.Blue;
+            _channel2Brush = Brushes.Red;
+            _takeEveryNthValue = 1;
+            _valueScale = 1;
+            _defaultMaxValue = _newMaxValue = 5;
+            _valuesPerDiv = 10;
+
+            ChangeFormulaCommand = new AsyncRelayCommand<string?>(OnChangeFormulaAsync);
+            MouseWheelCommand = new RelayCommand<MouseWheelEventArgs>(OnMouseWheel);
+
+            _oscilloscopeService.OsciChanged -= OnOsciChanged;
+            _oscilloscopeService.OsciChanged += OnOsciChanged;
+            _oscilloscopeService.PollRateChanged -= OnPollRateChanged;
+            _oscilloscopeService.PollRateChanged += OnPollRateChanged;
+            _oscilloscopeService.ChannelRenamed -= OnChannelRenamed;
+            _oscilloscopeService.ChannelRenamed += OnChannelRenamed;
+            _deviceConnectionService.ConnectionChanged -= OnConnectionChanged;
+            _deviceConnectionService.ConnectionChanged += OnConnectionChanged;
+            _projectSettingsService.ProjectSettingsLoaded -= OnLoadProjectSettings;
+            _projectSettingsService.ProjectSettingsLoaded += OnLoadProjectSettings;
+        }
+
 
         private Brush _channel1Brush;
         public Brush Channel1Brush
@@ -175,8 +207,8 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
         public bool ShowChannel2 => !string.IsNullOrEmpty(_selectedChannel2) && AvailableChannels.Any(x => x.Id == _selectedChannel2);
         public ClippingType Channel1Clipping => _oscilloscopeService.ClippingOccurs(_selectedChannel1 ?? "");
         public ClippingType Channel2Clipping => _oscilloscopeService.ClippingOccurs(_selectedChannel2 ?? "");
-        public bool HasUpperClipping => Channel1Clipping == ClippingType.UpperClipping || Channel1Clipping == ClippingType.BothClipping || Channel2Clipping == ClippingType.UpperClipping || Channel2Clipping == ClippingType.BothClipping;
-        public bool HasLowerClipping => Channel1Clipping == ClippingType.LowerClipping || Channel1Clipping == ClippingType.BothClipping || Channel2Clipping == ClippingType.LowerClipping || Channel2Clipping == ClippingType.BothClipping;
+        public bool HasUpperClipping => Channel1Clipping == ClippingType.Upper || Channel1Clipping == ClippingType.Both || Channel2Clipping == ClippingType.Upper || Channel2Clipping == ClippingType.Both;
+        public bool HasLowerClipping => Channel1Clipping == ClippingType.Lower || Channel1Clipping == ClippingType.Both || Channel2Clipping == ClippingType.Lower || Channel2Clipping == ClippingType.Both;
         private bool _useTrigger { get; set; }
         public bool UseTrigger
         {

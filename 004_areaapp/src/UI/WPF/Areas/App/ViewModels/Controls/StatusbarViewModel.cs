@@ -37,7 +37,7 @@ public class StatusbarViewModel : ObservableObject
     {
         if (_deviceConnectionService.ConnectedDevice != null)
         {
-            var pg = _deviceService.GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.EmitterPhase && x.IsActive);
+            var pg = _deviceService.GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Emitter && x.IsActive);
             var suppliedVoltageParameter = pg?.Parameters.FirstOrDefault(x => x.Id == ParameterNameLists.CommonParameterIds.SuppliedVoltage);
             NumericParameter? numericParameter = suppliedVoltageParameter as NumericParameter;
             if (numericParameter != null)
@@ -84,7 +84,7 @@ public class StatusbarViewModel : ObservableObject
     {
         get
         {
-            bool coreBoardError = _deviceService.Errors.Any(x => x.ErrorType == ParameterGroupType.CoreBoard);
+            bool coreBoardError = _deviceService.Errors.Any(x => x.ErrorType == ParameterGroupType.Core);
             return coreBoardError ? "!" : "";
         }
     }
@@ -93,7 +93,7 @@ public class StatusbarViewModel : ObservableObject
     {
         get
         {
-            bool emitterError = _deviceService.Errors.Any(x => x.ErrorType == ParameterGroupType.EmitterPhase);
+            bool emitterError = _deviceService.Errors.Any(x => x.ErrorType == ParameterGroupType.Emitter);
             return emitterError ? "!" : "";
         }
     }
@@ -102,7 +102,7 @@ public class StatusbarViewModel : ObservableObject
     {
         get
         {
-            bool detectorError = _deviceService.Errors.Any(x => x.ErrorType == ParameterGroupType.DetectorPhase);
+            bool detectorError = _deviceService.Errors.Any(x => x.ErrorType == ParameterGroupType.Detector);
             return detectorError ? "!" : "";
         }
     }
@@ -123,8 +123,8 @@ public class StatusbarViewModel : ObservableObject
     }
 
     public bool HasCoreBoard { get { return DeviceIsCommunicative ? true : false; } }
-    public bool HasEmitter { get { if (DeviceIsCommunicative) { var pg = _deviceService.GetAllParameterGroups(); if (pg == null) { return false; } return pg.Any(x => x.ParameterGroupType == ParameterGroupType.EmitterPhase); } else { return false; } } }
-    public bool HasDetector { get { if (DeviceIsCommunicative) { var pg = _deviceService.GetAllParameterGroups(); if (pg == null) { return false; } return pg.Any(x => x.ParameterGroupType == ParameterGroupType.DetectorPhase); } else { return false; } } }
+    public bool HasEmitter { get { if (DeviceIsCommunicative) { var pg = _deviceService.GetAllParameterGroups(); if (pg == null) { return false; } return pg.Any(x => x.ParameterGroupType == ParameterGroupType.Emitter); } else { return false; } } }
+    public bool HasDetector { get { if (DeviceIsCommunicative) { var pg = _deviceService.GetAllParameterGroups(); if (pg == null) { return false; } return pg.Any(x => x.ParameterGroupType == ParameterGroupType.Detector); } else { return false; } } }
 
     private bool DeviceIsCommunicative
     {

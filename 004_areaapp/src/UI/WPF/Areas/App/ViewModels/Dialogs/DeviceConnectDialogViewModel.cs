@@ -9,8 +9,6 @@ using ElbeLix.EvalKit.Business.Services;
 using ElbeLix.EvalKit.Common.Utils;
 using ElbeLix.EvalKit.Common.Utils.Enums;
 using LanriRen.Serial;
-using LanriRen.Serial.Ports;
-using LanriRen.Serial.Ports.Models;
 
 namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels.Dialogs;
 
