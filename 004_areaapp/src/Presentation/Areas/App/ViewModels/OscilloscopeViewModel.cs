@@ -50,15 +50,10 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
             ChangeFormulaCommand = new AsyncRelayCommand<string?>(OnChangeFormulaAsync);
             MouseWheelCommand = new RelayCommand<MouseWheelEventArgs>(OnMouseWheel);
 
-            _oscilloscopeService.OsciChanged -= OnOsciChanged;
             _oscilloscopeService.OsciChanged += OnOsciChanged;
-            _oscilloscopeService.PollRateChanged -= OnPollRateChanged;
             _oscilloscopeService.PollRateChanged += OnPollRateChanged;
-            _oscilloscopeService.ChannelRenamed -= OnChannelRenamed;
             _oscilloscopeService.ChannelRenamed += OnChannelRenamed;
-            _deviceConnectionService.ConnectionChanged -= OnConnectionChanged;
             _deviceConnectionService.ConnectionChanged += OnConnectionChanged;
-            _projectSettingsService.ProjectSettingsLoaded -= OnLoadProjectSettings;
             _projectSettingsService.ProjectSettingsLoaded += OnLoadProjectSettings;
         }
 
