@@ -51,7 +51,7 @@ namespace Business.Tests
         }
 
         [Fact]
-        public async Task Auto_range_sets_gain_and_offset_of_each_channel_of_the_detector_and_steps_them()
+        public async Task Auto_range_steps_gain_and_offset_of_each_channel_until_its_raw_values_no_longer_clip()
         {
             await using var kit = new EvalKit(96);
             var device = await ChopSlowlyAsync(kit);
@@ -64,9 +64,15 @@ namespace Business.Tests
             osci.StartAutoRange();
             await EvalKit.UntilAsync(() => ranged == 2 && osci.AutoRangesRunning == 0, 60);
 
-            // Gain and offset start at their maximum (255) and reach the board.
-            await EvalKit.UntilAsync(() => kit.Board.Memory[0x2060] == 255 && kit.Board.Memory[0x2062] == 255);
-            Assert.All(device.Group(2).ParameterSubGroups, x => Assert.Equal(255.0, x.Parameters.Single(x => x.Id.EndsWith("gain")).GetValue()));
+            // Gain and offset start at their maximum (255), where the stand-in's square wave clips at 4095, and step down until the
+            // raw values no longer clip; the board holds each channel's last values.
+            foreach (var (channel, k) in device.Group(2).ParameterSubGroups.Select((x, k) => (x, k)))
+            {
+                var values = new[] { "gain", "offset" }.Select(id => (double)channel.Parameters.Single(x => x.Id.EndsWith(id)).GetValue()).ToArray();
+                Assert.Equal(values, new double[] { kit.Board.Memory[0x2060 + 2 * k], kit.Board.Memory[0x2061 + 2 * k] });
+                Assert.True(values.Min() < 255);
+                Assert.Equal(ClippingType.None, osci.ClippingOccurs(channel.Id));
+            }
         }
     }
 }

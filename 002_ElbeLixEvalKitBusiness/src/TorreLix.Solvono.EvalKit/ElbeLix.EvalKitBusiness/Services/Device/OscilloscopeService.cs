@@ -492,10 +492,10 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                                 Thread.Sleep(30);
                                 offsetParameter.Value = offsetParameter.Max;
                                 Thread.Sleep(30);
-                                _ = Task.Run(() =>
+                                _ = Task.Factory.StartNew(() =>
                                 {
                                     NextAutoRangeStep(10, channel.Id, gainParameter, offsetParameter, chopperFrequencyParameter, AutoRangeChange.Unchanged, autoRangeId);
-                                });
+                                }, TaskCreationOptions.LongRunning); // on its own thread: a step sleeps 200 ms + a period, which on a pool thread starves the pool that reads the values it waits for
                             }
                         }
 
