@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using ElbeLix.EvalKit.Common.Utils.Enums;
 using ElbeLix.EvalKit.Presentation.Common.Models;
 using ElbeLix.EvalKit.Serial.Telegrams;
 using ElbeLix.EvalKit.Serial.Utils;
@@ -133,6 +134,42 @@ public class BaseParameter<T> : IBaseParameter
         var language = LocalizationManager.Current.CurrentCulture.TwoLetterISOLanguageName;
         return (translations.FirstOrDefault(x => x.Culture?.TwoLetterISOLanguageName == language)
             ?? translations.FirstOrDefault(x => x.Culture?.TwoLetterISOLanguageName == "en"))?.Translation ?? "";
+    }
+
+    /// <summary>
+    /// Gets the number from the little endian bytes of its data type.
+    /// </summary>
+    protected static double FromBytes(ParameterDataType dataType, byte[] value)
+    {
+        return dataType switch
+        {
+            ParameterDataType.UInt16 => BitConverter.ToUInt16(value, 0),
+            ParameterDataType.Int16 => BitConverter.ToInt16(value, 0),
+            ParameterDataType.UInt32 => BitConverter.ToUInt32(value, 0),
+            ParameterDataType.Int32 => BitConverter.ToInt32(value, 0),
+            ParameterDataType.UInt64 => BitConverter.ToUInt64(value, 0),
+            ParameterDataType.Int64 => BitConverter.ToInt64(value, 0),
+            ParameterDataType.Float => BitConverter.ToSingle(value, 0),
+            _ => value.Length == 0 ? 0 : value[0],
+        };
+    }
+
+    /// <summary>
+    /// Gets the little endian bytes of the number in its data type.
+    /// </summary>
+    protected static byte[] ToBytes(ParameterDataType dataType, double value)
+    {
+        return dataType switch
+        {
+            ParameterDataType.UInt16 => BitConverter.GetBytes((ushort)value),
+            ParameterDataType.Int16 => BitConverter.GetBytes((short)value),
+            ParameterDataType.UInt32 => BitConverter.GetBytes((uint)value),
+            ParameterDataType.Int32 => BitConverter.GetBytes((int)value),
+            ParameterDataType.UInt64 => BitConverter.GetBytes((ulong)value),
+            ParameterDataType.Int64 => BitConverter.GetBytes((long)value),
+            ParameterDataType.Float => BitConverter.GetBytes((float)value),
+            _ => new[] { (byte)value },
+        };
     }
 
     protected void NotifyPropertyChanged([CallerMemberName] string propertyName = "")

@@ -66,17 +66,7 @@ public class NumericParameter : BaseParameter<double?>
     /// </summary>
     public override void SetValueFromBytes(byte[] value)
     {
-        Value = DataType switch
-        {
-            ParameterDataType.UInt16 => BitConverter.ToUInt16(value, 0),
-            ParameterDataType.Int16 => BitConverter.ToInt16(value, 0),
-            ParameterDataType.UInt32 => BitConverter.ToUInt32(value, 0),
-            ParameterDataType.Int32 => BitConverter.ToInt32(value, 0),
-            ParameterDataType.UInt64 => BitConverter.ToUInt64(value, 0),
-            ParameterDataType.Int64 => BitConverter.ToInt64(value, 0),
-            ParameterDataType.Float => BitConverter.ToSingle(value, 0),
-            _ => value.Length == 0 ? 0 : value[0],
-        };
+        Value = FromBytes(DataType, value);
     }
 
     /// <summary>
@@ -84,17 +74,6 @@ public class NumericParameter : BaseParameter<double?>
     /// </summary>
     public override byte[] GetBytesFromValue()
     {
-        var value = Value ?? 0;
-        return DataType switch
-        {
-            ParameterDataType.UInt16 => BitConverter.GetBytes((ushort)value),
-            ParameterDataType.Int16 => BitConverter.GetBytes((short)value),
-            ParameterDataType.UInt32 => BitConverter.GetBytes((uint)value),
-            ParameterDataType.Int32 => BitConverter.GetBytes((int)value),
-            ParameterDataType.UInt64 => BitConverter.GetBytes((ulong)value),
-            ParameterDataType.Int64 => BitConverter.GetBytes((long)value),
-            ParameterDataType.Float => BitConverter.GetBytes((float)value),
-            _ => new[] { (byte)value },
-        };
+        return ToBytes(DataType, Value ?? 0);
     }
 }
