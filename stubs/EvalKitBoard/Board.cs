@@ -91,7 +91,9 @@ namespace EvalKitBoard
         {
             pty = new Pty();
             PortName = "/dev/ttyUSB" + link;
-            if (new FileInfo(PortName).LinkTarget != null) File.Delete(PortName);
+            // Links that a killed stand-in left: its number, or a pty that is gone or taken again (this one).
+            foreach (var stale in Directory.GetFiles("/dev", "ttyUSB*").Select(x => new FileInfo(x)).Where(x => x.LinkTarget != null))
+                if (stale.FullName == PortName || stale.LinkTarget == pty.Name || !File.Exists(stale.LinkTarget)) stale.Delete();
             File.CreateSymbolicLink(PortName, pty.Name);
             running = true;
             thread = new Thread(Serve) { IsBackground = true, Name = "EvalKitBoard " + PortName };
@@ -279,11 +281,12 @@ namespace EvalKitBoard
 
         public void Dispose()
         {
+            if (pty == null) return;
             running = false;
             thread?.Join();
             streamThread?.Join();
-            if (PortName != null && new FileInfo(PortName).LinkTarget == pty.Name) File.Delete(PortName);
-            pty?.Dispose();
+            if (new FileInfo(PortName).LinkTarget == pty.Name) File.Delete(PortName);
+            pty.Dispose();
             pty = null;
         }
     }

@@ -8,21 +8,14 @@ namespace Business.Tests
     public class ConnectTests
     {
         [Fact]
-        public async Task Connect_reads_the_boards_and_fills_the_type_dropdowns_and_disconnect_keeps_the_groups()
+        public async Task Connect_reads_the_boards_and_fills_the_type_dropdowns_disconnect_keeps_the_groups_and_the_scan_finds_the_board()
         {
             await using var kit = new EvalKit(91);
             var connection = kit.Get<IDeviceConnectionService>();
-            // The port scan writes to every /dev/ttyUSB*: wait until the stand-ins of the other test projects are gone.
-            await EvalKit.UntilAsync(() => Directory.GetFiles("/dev", "ttyUSB*").SequenceEqual(new[] { kit.Board.PortName }), 600);
 
-            // The scan gives a port 50 ms (100 ms to connect), its opening included: a try may miss while the code is still cold.
-            int count = 0;
-            for (int i = 0; i < 5 && count == 0; i++) count = await connection.AvailableDeviceCountAsync();
-            Assert.Equal(1, count);
-            for (int i = 0; i < 5 && !connection.ConnectedDeviceIsCommunicative; i++) await connection.ConnectToDeviceAsync();
-            await kit.SettleAsync();
+            // By its port name, as the device dialog connects when more than one board answers the scan.
+            var device = await kit.ConnectAsync();
 
-            var device = kit.Device;
             Assert.True(connection.ConnectedDeviceIsCommunicative);
             Assert.Equal(kit.Board.PortName, connection.ConnectedToPort);
             Assert.Equal(new[] { ParameterGroupType.Emitter, ParameterGroupType.Detector, ParameterGroupType.Detector }, device.ParameterGroups.Select(x => x.ParameterGroupType));
@@ -38,6 +31,16 @@ namespace Business.Tests
             Assert.False(connection.ConnectedDeviceIsCommunicative);
             Assert.Equal("none", connection.ConnectedToPort);
             Assert.Same(groups, kit.Device.ParameterGroups);
+
+            // The port scan writes to every /dev/ttyUSB*: wait until the stand-ins of the other test projects are gone. Then it finds
+            // the board and connects on its first call: it gives a port 50 ms, which the serial path's first run in a process
+            // (the runtime compiling it, some 55 ms here) would take up.
+            await EvalKit.UntilAsync(() => Directory.GetFiles("/dev", "ttyUSB*").SequenceEqual(new[] { kit.Board.PortName }), 600);
+            Assert.Equal(1, await connection.AvailableDeviceCountAsync());
+            await connection.ConnectToDeviceAsync();
+
+            Assert.True(connection.ConnectedDeviceIsCommunicative);
+            Assert.Equal(kit.Board.PortName, connection.ConnectedToPort);
         }
 
         /// <summary>Stops answering when told to: a board that is unplugged.</summary>
@@ -51,8 +54,10 @@ namespace Business.Tests
             }
         }
 
-        [Fact]
-        public async Task Connection_lost_when_the_board_stops_answering_is_raised_once_and_leaves_the_device_offline()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task Connection_lost_when_the_board_stops_answering_or_is_pulled_is_raised_once_and_leaves_the_device_offline(bool pulled)
         {
             var board = new UnpluggedBoard();
             await using var kit = new EvalKit(92, board);
@@ -61,7 +66,9 @@ namespace Business.Tests
             kit.Get<IDeviceConnectionService>().ConnectionLost += (s, e) => lost++;
             kit.Get<IOscilloscopeService>().AutoModeStopped += (s, e) => stopped++;
 
-            board.Unplugged = true;
+            // Pulled: the port is gone (its pty closed, its link removed); else it stays open and silent.
+            if (pulled) board.Dispose();
+            else board.Unplugged = true;
             await EvalKit.UntilAsync(() => lost > 0, 60);
             await EvalKit.UntilAsync(() => stopped > 0);
             await Task.Delay(1500);

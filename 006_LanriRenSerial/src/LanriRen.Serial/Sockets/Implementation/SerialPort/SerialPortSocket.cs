@@ -63,7 +63,18 @@ public class SerialPortSocket<TOptions> : SerialSocketBase
         try
         {
             var serialPort = _serialPort ?? throw new SerialSocketDisconnectedException($"The socket {this.Name} is not open.");
-            await request.ExecuteAsync(serialPort).ConfigureAwait(false);
+            try
+            {
+                await request.ExecuteAsync(serialPort).ConfigureAwait(false);
+            }
+            catch (Exception x) when (x is IOException or ObjectDisposedException)
+            {
+                // The port is gone (e.g. unplugged): its stream takes no more IO, and a request given to it would never end.
+                // Closed here, the next request opens the port anew or fails with it.
+                _serialPort = null;
+                serialPort.Dispose();
+                throw;
+            }
         }
         finally
         {
