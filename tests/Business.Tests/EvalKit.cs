@@ -63,11 +63,14 @@ namespace Business.Tests
 
         public async ValueTask DisposeAsync()
         {
-            // As the app disconnects: the oscilloscope first.
+            // As the app disconnects: the oscilloscope first; the writes that the connect queued are done before the port closes.
             if (Get<IOscilloscopeService>().OsciIsRunning)
                 await Get<IOscilloscopeService>().StopOsciDataAsync();
             if (Get<IDeviceConnectionService>().ConnectedDeviceIsCommunicative)
+            {
+                await SettleAsync();
                 await Get<IDeviceConnectionService>().DisconnectDeviceAsync();
+            }
             await Services.DisposeAsync();
             Board?.Dispose();
         }

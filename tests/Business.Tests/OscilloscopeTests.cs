@@ -47,7 +47,6 @@ namespace Business.Tests
             Assert.False(osci.OsciIsRunning);
             Assert.Equal(1, stopped);
             Assert.Equal(new byte[] { 0, 0, 0 }, new[] { kit.Board.Memory[0x002B], kit.Board.Memory[0x102B], kit.Board.Memory[0x202B] });
-            await kit.SettleAsync();
         }
 
         [Fact]

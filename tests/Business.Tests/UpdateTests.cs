@@ -19,6 +19,8 @@ namespace Business.Tests
         /// <summary>A firmware package in Updates/: the JSON describing it and the firmware file.</summary>
         static string Package(string board, string version, string file, string content, string checksum)
         {
+            // Only this package: one that a killed run left would be offered too.
+            foreach (var left in Directory.GetFiles(Updates, "*.cpf")) File.Delete(left);
             var path = Path.Combine(Updates, $"{board}-{version}.cpf");
             using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
             using (var json = new StreamWriter(zip.CreateEntry("firmware.json").Open()))
@@ -64,7 +66,6 @@ namespace Business.Tests
                 Assert.Equal(HexData, kit.Board.Flash(1).Skip(0xE000).Take(16));
                 Assert.Equal(SlotState.App, kit.Board.State(1));
                 Assert.True(kit.Device.IsCommunicative);
-                await kit.SettleAsync();
             }
             finally
             {
@@ -86,7 +87,6 @@ namespace Business.Tests
                 // valsaFen: 1 when the flash checksum is not the expected one.
                 Assert.Equal(1, Assert.IsType<FirmwareupdateErrorEventArgs>(Assert.Single(results)).ExitCode);
                 Assert.True(kit.Device.IsCommunicative);
-                await kit.SettleAsync();
             }
             finally
             {
@@ -110,7 +110,6 @@ namespace Business.Tests
                 Assert.Equal(74, Assert.IsType<FirmwareupdateErrorEventArgs>(Assert.Single(results)).ExitCode);
                 Assert.Equal(1, kit.Board.Memory[0x0028]);
                 Assert.True(kit.Device.IsCommunicative);
-                await kit.SettleAsync();
             }
             finally
             {
