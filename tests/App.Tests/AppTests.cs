@@ -34,6 +34,8 @@ namespace App.Tests
             Assert.NotEmpty(board.ParameterGroups);
             Assert.Equal("none", viewModels.OfType<StatusbarViewModel>().Single().ConnectedToPort);
             Assert.False(kit.Get<IProjectSettingsService>().HasUnsavedChanges);
+            // Beside the program: the manual (Ribbon) and the copyright information (licence dialog) they open.
+            Assert.All(new[] { "Manual.pdf", "Copyright information for eNDIRi2.pdf" }, x => Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "doc", x))));
         }
 
         [Fact]
@@ -73,10 +75,11 @@ namespace App.Tests
         }
 
         [Fact]
-        public async Task The_status_bar_shows_the_port_modules_and_voltage_of_the_connected_device()
+        public async Task The_status_bar_shows_the_port_modules_and_voltage_of_the_connected_device_and_the_core_board_error_toggles()
         {
             await using var kit = new EvalKit(101);
             var statusbar = kit.Create<StatusbarViewModel>();
+            var ribbon = kit.Create<RibbonViewModel>();
             AppStart.Load(kit.Services);
             Assert.Equal("", statusbar.EmitterSymbol);
 
@@ -89,6 +92,12 @@ namespace App.Tests
             Assert.True(statusbar.HasCoreBoard);
             Assert.Equal(new[] { "✓", "✓" }, new[] { statusbar.EmitterSymbol, statusbar.DetectorSymbol });
             Assert.StartsWith("12", statusbar.SuppliedVoltage);
+
+            var coreBoardError = kit.Get<IDeviceConnectionService>().ConnectedDevice.Parameters.Single(x => x.Name == "Fehlermeldungen");
+            ribbon.CoreBoardErrorCommand.Execute(null);
+            Assert.Equal("Ein Fehler ist aufgetreten.", coreBoardError.GetValue());
+            ribbon.CoreBoardErrorCommand.Execute(null);
+            Assert.Null(coreBoardError.GetValue());
         }
     }
 }
