@@ -90,6 +90,28 @@ namespace Business.Tests
         }
 
         [Fact]
+        public async Task Project_opened_with_no_board_gives_back_the_values_of_its_groups_and_channels()
+        {
+            string path;
+            await using (var saved = new EvalKit())
+            {
+                var projects = saved.Get<IProjectSettingsService>();
+                projects.LoadDefaultSettings();
+                ((NumericParameter)saved.Device.ParameterGroups[0].Parameters.Parameter("power")).Value = 0.25;
+                ((NumericParameter)saved.Device.ParameterGroups[1].ParameterSubGroups[0].Parameters.Parameter("channel1gain")).Value = 77;
+                projects.SaveSettingsToMemory();
+                path = ProjectFile(saved.Get<IServiceContext>().ProjectSettings);
+            }
+            await using var kit = new EvalKit();
+            kit.Get<IProjectSettingsService>().LoadDefaultSettings();
+
+            Assert.True(kit.Get<IProjectSettingsService>().LoadSettings(path).Success);
+
+            Assert.Equal(0.25, kit.Device.ParameterGroups[0].Parameters.Parameter("power").GetValue());
+            Assert.Equal(77.0, kit.Device.ParameterGroups[1].ParameterSubGroups[0].Parameters.Parameter("channel1gain").GetValue());
+        }
+
+        [Fact]
         public async Task Catalogs_are_read_at_start_and_the_detector_type_changes_offline()
         {
             await using var kit = new EvalKit();

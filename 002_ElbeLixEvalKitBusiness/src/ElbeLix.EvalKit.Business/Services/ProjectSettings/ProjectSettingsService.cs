@@ -496,6 +496,16 @@ namespace ElbeLix.EvalKit.Business.Services.ProjectSettings
                                     subParameterGroup.Parameters.ForEach(e => e.ParentParameterGroup = subParameterGroup);
                                 }
 
+                                foreach (var parameter in subParameterGroup.Parameters.Where(x => !x.IsDeviceInformation))
+                                {
+                                    var newParameter = pg.Parameters.FirstOrDefault(x => x.Id == parameter.Id);
+
+                                    if (newParameter != null)
+                                    {
+                                        parameter.SetValue(newParameter.Value);
+                                    }
+                                }
+
                                 newParameterGroup.ParameterSubGroups.Add(subParameterGroup);
                             }
 
