@@ -11,7 +11,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.Views
     /// Turns the values of an oscilloscope channel into the points of a Polyline.
     /// Bindings: 0 values, 1 number of visible values, 2 value scale, 3 offset, 4 width, 5 height of the plot.
     /// The newest value lies on the right edge, the width holds the visible number of values; 0 lies on the
-    /// bottom edge and 5000 / scale on the top edge (the range OscilloscopeViewModel.ValueScale1Max labels).
+    /// bottom edge and 5 / scale (in the channel's unit) on the top edge, the value OscilloscopeViewModel.ValueScale1Max labels it with.
     /// </summary>
     public class ValuesToPointsConverter : IMultiValueConverter
     {
@@ -32,7 +32,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.Views
             double step = width / Math.Max(1, visible - 1);
             for (int i = Math.Max(0, data.Count - (int)visible); i < data.Count; i++)
             {
-                points.Add(new Point(width - (data.Count - 1 - i) * step, height - (data[i] + offset) * scale * height / 5000.0));
+                points.Add(new Point(width - (data.Count - 1 - i) * step, height - (data[i] + offset) * scale * height / 5.0));
             }
 
             return points;
