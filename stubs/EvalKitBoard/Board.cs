@@ -138,37 +138,42 @@ namespace EvalKitBoard
             }
         }
 
-        /// <summary>While auto mode is on, sends the frames of the switched-on slots each period; switched off, those of one more period.
-        /// The frames go out at 500 bytes/s, below what a 9600 baud line carries (960), as a host reading byte by byte (~1.1 ms a
-        /// byte here) follows with its requests between them. The detector channels see the emitter's
-        /// light chopped at its frequency: a square wave of raw ADC counts around 2048 + 16 (offset - 128), ± 2 gain, clipped to 0..4095.</summary>
+        /// <summary>While auto mode is on, each period one switched-on slot has its turn, in slot order, and sends its frame on every
+        /// pollRate-th of its turns: a slot of poll rate 1 sends once in (period × switched-on slots). Switched off, each switched-on
+        /// slot sends once more, all in one write. The periods keep to the clock (a late one is caught up, up to 100 ms), as from the core board's USB
+        /// virtual port. The detector channels see the emitter's light chopped at its frequency: a square wave of raw ADC counts
+        /// around 2048 + 16 (offset - 128), ± 2 gain, clipped to 0..4095.</summary>
         void Stream()
         {
             bool on = false;
+            long turn = 0;
+            var turns = new long[5];
             var time = System.Diagnostics.Stopwatch.StartNew();
-            for (long period = 1; running; period++)
+            for (double due = 0; running;)
             {
-                Thread.Sleep(Math.Max(1, BitConverter.ToInt32(Memory, AutoModePeriod) / 1000));
-                int sent = 0;
+                due = Math.Max(due + Math.Max(100, BitConverter.ToInt32(Memory, AutoModePeriod)) / 1000.0, time.Elapsed.TotalMilliseconds - 100);
+                while (running && time.Elapsed.TotalMilliseconds < due) Thread.Sleep(1);
                 lock (sendLock)
                 {
                     bool last = on && Memory[AutoMode] == 0;
                     on = Memory[AutoMode] != 0;
-                    if (!on && !last) continue;
+                    var slots = Enumerable.Range(1, 4).Where(n => (Memory[AutoModeSlots] >> (n - 1) & 1) != 0 && Memory[AutoModeSlots + 9 + n] != 0).ToList();
+                    if ((!on && !last) || slots.Count == 0) continue;
+                    if (!last) slots = new List<int> { slots[(int)(turn++ % slots.Count)] };
                     int chopper = Enumerable.Range(1, 4).Where(s => types[s] == SlotType.Emitter).Select(s => (int)BitConverter.ToUInt16(Memory, 0x1000 * s + Frequency)).FirstOrDefault(10);
                     int light = Math.Sin(2 * Math.PI * chopper * time.Elapsed.TotalSeconds) >= 0 ? 1 : -1;
                     for (int slot = 1; slot <= 4; slot++)
                         for (int k = 0, b = 0x1000 * slot; k < 5 && types[slot] >= SlotType.Pyro; k++)
                             BitConverter.GetBytes((ushort)Math.Clamp(2048 + 16 * (Memory[b + Gains + 2 * k + 1] - 128) + light * 2 * Memory[b + Gains + 2 * k], 0, 4095)).CopyTo(Memory, b + Measurement + 2 * k);
-                    for (int n = 1; n <= 4; n++)
+                    var frames = new List<byte>();
+                    foreach (int n in slots)
                     {
                         int start = BitConverter.ToUInt16(Memory, AutoModeSlots + 2 * n) & 0x7FFF, length = Memory[AutoModeSlots + 9 + n];
-                        if ((Memory[AutoModeSlots] >> (n - 1) & 1) == 0 || length == 0 || (period % Math.Max(1, (int)Memory[AutoModeSlots + 13 + n]) != 0 && !last)) continue;
-                        Send(Frame(start | 0x8000, length, Memory.Skip(start).Take(length).ToArray()));
-                        sent += 6 + length;
+                        if (last || turns[n]++ % Math.Max(1, (int)Memory[AutoModeSlots + 13 + n]) == 0)
+                            frames.AddRange(Frame(start | 0x8000, length, Memory.Skip(start).Take(length).ToArray()));
                     }
+                    if (frames.Count > 0) Send(frames.ToArray());
                 }
-                Thread.Sleep(sent * 2);
             }
         }
 

@@ -1,8 +1,6 @@
 using ElbeLix.EvalKit.Business.Context;
 using ElbeLix.EvalKit.Business.Services.Device.Interfaces;
 using ElbeLix.EvalKit.Common.Utils.Enums;
-using ElbeLix.EvalKit.Serial.Data.Parameters;
-using LanriRen.Serial.Devices;
 
 namespace Business.Tests
 {
@@ -11,21 +9,11 @@ namespace Business.Tests
         // The stand-in's pyro channels at gain and offset 128: a square wave of 2048 ± 256 counts, 3.3 V (URefADC) at 4095.
         const double High = 2304 * 3.3 / 4095, Low = 1792 * 3.3 / 4095;
 
-        /// <summary>Connects and sets the chopper frequency to 1 Hz: a period of the light holds some 40 frames of the stand-in, and an
-        /// auto range step, which looks at the last period, sees the values that follow its gain or offset (written behind the polling).</summary>
-        static async Task<IEvalKitDevice> ChopSlowlyAsync(EvalKit kit)
-        {
-            var device = await kit.ConnectAsync();
-            ((NumericParameter)device.Group(1).Parameters.Parameter("frequency")).Value = 1;
-            await kit.SettleAsync();
-            return device;
-        }
-
         [Fact]
-        public async Task Oscilloscope_streams_frames_into_the_channel_values_until_stopped()
+        public async Task Oscilloscope_streams_a_value_set_each_period_of_the_switched_on_slots_into_the_channel_values_until_stopped()
         {
             await using var kit = new EvalKit(95);
-            await ChopSlowlyAsync(kit);
+            await kit.ConnectAsync();
             var osci = kit.Get<IOscilloscopeService>();
             var data = kit.Get<IServiceContext>().OsciData;
             int stopped = 0;
@@ -34,11 +22,16 @@ namespace Business.Tests
             await osci.StartOsciDataAsync();
             Assert.True(osci.OsciIsRunning);
             Assert.Equal(129, kit.Board.Memory[0x102B]);
-            await EvalKit.UntilAsync(() => osci.ValueCount > 30 && data[^1].Channel1PtPValue > 0 && data[^1].UValue > 0);
+            await EvalKit.UntilAsync(() => data.Count > 0 && data[^1].Timestamp > data[0].Timestamp.AddSeconds(1.5) && data[^1].Channel1PtPValue > 0 && data[^1].UValue > 0);
             var channel1 = osci.GetValuesForChannel("channel1", 1, 1, 0);
             var last = data[^1];
+            // A period of the default 10 Hz chopper holds some 33 value sets, one every 1000 µs × 3 slots (detector, U, I): the last
+            // second's ten periods.
+            double perChopperPeriod = data.Count(x => x.Timestamp > last.Timestamp.AddSeconds(-1)) / 10.0;
             await osci.StopOsciDataAsync();
 
+            Assert.Equal(3000, osci.PollRate);
+            Assert.InRange(perChopperPeriod, 25, 42);
             Assert.All(channel1, x => Assert.True(Math.Abs(x - High) < 1e-9 || Math.Abs(x - Low) < 1e-9));
             Assert.Equal(High - Low, last.Channel1PtPValue, 9);
             Assert.InRange(last.Channel1RMSValue, 0.1, (High - Low) / 2 + 1e-9);
@@ -53,18 +46,18 @@ namespace Business.Tests
         public async Task Auto_range_steps_gain_and_offset_of_each_channel_until_its_raw_values_no_longer_clip()
         {
             await using var kit = new EvalKit(96);
-            var device = await ChopSlowlyAsync(kit);
+            var device = await kit.ConnectAsync();
             var osci = kit.Get<IOscilloscopeService>();
             int ranged = 0;
             osci.AutoRangeRunning += (s, e) => ranged++;
             await osci.StartOsciDataAsync();
-            await EvalKit.UntilAsync(() => osci.ValueCount > 10);
+            await EvalKit.UntilAsync(() => osci.ValueCount > 100);
 
             osci.StartAutoRange();
             await EvalKit.UntilAsync(() => ranged == 2 && osci.AutoRangesRunning == 0, 60);
 
             // Gain and offset start at their maximum (255), where the stand-in's square wave clips at 4095, and step down until the
-            // raw values no longer clip; the board holds each channel's last values.
+            // raw values of a chopper period (10 Hz) no longer clip; the board holds each channel's last values.
             foreach (var (channel, k) in device.Group(2).ParameterSubGroups.Select((x, k) => (x, k)))
             {
                 var values = new[] { "gain", "offset" }.Select(id => (double)channel.Parameters.Single(x => x.Id.EndsWith(id)).GetValue()).ToArray();

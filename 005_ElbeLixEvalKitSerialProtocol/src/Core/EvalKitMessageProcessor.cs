@@ -137,7 +137,8 @@ namespace ElbeLix.EvalKit.Serial.Core {
         }
 
         public async Task HandleReceivedByteAsync() {
-            byte[] memoryBuffer = new byte[1]; // one byte per read: every byte that came, and only those, reaches the queue
+            if(!_isAutoModeActive) { await Task.Delay(1).ConfigureAwait(false); return; } // no stream: what comes answers the requests of the normal mode
+            byte[] memoryBuffer = new byte[Math.Max(1, _socket.BytesToRead)]; // all bytes that came, at least one: each read takes a turn of the port, and only bytes that came reach the queue
             try {
                 await _socket.ReadAsync(memoryBuffer, new CancellationTokenSource(100).Token).ConfigureAwait(false);
 

@@ -29,6 +29,11 @@ public class SerialPortSocket<TOptions> : SerialSocketBase
     }
 
     /// <summary>
+    /// Gets the number of received bytes that no request has read yet; 0 while the port is not open.
+    /// </summary>
+    public int BytesToRead => _serialPort?.BytesToRead ?? 0;
+
+    /// <summary>
     /// Opens the serial port with the current options, unless it is open.
     /// </summary>
     /// <exception cref="SerialSocketDisconnectedException">The socket was closed.</exception>
