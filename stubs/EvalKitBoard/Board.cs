@@ -140,9 +140,9 @@ namespace EvalKitBoard
 
         /// <summary>While auto mode is on, each period one switched-on slot has its turn, in slot order, and sends its frame on every
         /// pollRate-th of its turns: a slot of poll rate 1 sends once in (period × switched-on slots). Switched off, each switched-on
-        /// slot sends once more, all in one write. The periods keep to the clock (a late one is caught up, up to 100 ms), as from the core board's USB
-        /// virtual port. The detector channels see the emitter's light chopped at its frequency: a square wave of raw ADC counts
-        /// around 2048 + 16 (offset - 128), ± 2 gain, clipped to 0..4095.</summary>
+        /// slot sends once more, all in one write. The periods keep to the clock (a late one is caught up, up to 100 ms), as from
+        /// the core board's USB virtual port. The detector channels see the emitter's light chopped at its frequency: a square wave
+        /// of raw ADC counts around 2048 + 16 (offset - 128), ± 2 gain, clipped to 0..4095.</summary>
         void Stream()
         {
             bool on = false;

@@ -3,7 +3,6 @@ using ElbeLix.EvalKit.Business.Services.Device.Interfaces;
 using ElbeLix.EvalKit.Business.Services.ProjectSettings;
 using ElbeLix.EvalKit.Presentation.Areas.App.ViewModels;
 using ElbeLix.EvalKit.Presentation.Areas.App.ViewModels.Dialogs;
-using ElbeLix.EvalKit.Serial.Telegrams;
 using LanriRen.WindowsDesktop.App;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -84,8 +83,6 @@ namespace App.Tests
             Assert.Equal("", statusbar.EmitterSymbol);
 
             await kit.Get<IDeviceConnectionService>().ConnectToDeviceAsync(kit.Board.PortName);
-            // The connect queues writes without awaiting them: a read behind them returns when they are done.
-            await kit.Get<IDeviceConnectionService>().ConnectedDevice.Telegram.ExecuteAsync(new ReadDataTelegram(new byte[] { 0x00, 0x00 }, new byte[] { 4 }, 4));
 
             Assert.True(statusbar.IsConnected);
             Assert.Equal(kit.Board.PortName, statusbar.ConnectedToPort);

@@ -1,5 +1,6 @@
 using ElbeLix.EvalKit.App;
 using ElbeLix.EvalKit.Business.Services.Device.Interfaces;
+using ElbeLix.EvalKit.Serial.Telegrams;
 using EvalKitBoard;
 using LanriRen.WindowsDesktop.App;
 using LanriRen.WindowsDesktop.App.ErrorHandling;
@@ -52,8 +53,14 @@ namespace App.Tests
 
         public async ValueTask DisposeAsync()
         {
-            if (Get<IDeviceConnectionService>().ConnectedDeviceIsCommunicative)
-                await Get<IDeviceConnectionService>().DisconnectDeviceAsync();
+            // The connect queues writes without awaiting them, and one that fails after the disconnect ends the process: a read
+            // behind them on the same port returns when they are done.
+            var connection = Get<IDeviceConnectionService>();
+            if (connection.ConnectedDeviceIsCommunicative)
+            {
+                await connection.ConnectedDevice.Telegram.ExecuteAsync(new ReadDataTelegram(new byte[] { 0x00, 0x00 }, new byte[] { 4 }, 4));
+                await connection.DisconnectDeviceAsync();
+            }
             await Services.DisposeAsync();
             Board?.Dispose();
         }
