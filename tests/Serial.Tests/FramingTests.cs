@@ -73,5 +73,29 @@ namespace Serial.Tests
             Assert.Empty(answer);
             await services.GetRequiredService<IEvalKitDeviceManager>().CloseDeviceAsync(board.PortName);
         }
+
+        [Fact]
+        public async Task In_auto_mode_a_frame_whose_rest_does_not_come_is_dropped()
+        {
+            using var board = new Board();
+            board.Start(88);
+            await using var services = Services();
+            var device = services.GetRequiredService<IEvalKitDeviceManager>().GetDevice(board.PortName);
+            await device.Telegram.ExecuteAsync(new ReadDataTelegram(new byte[] { 0x00, 0x00 }, new byte[] { 4 }, 4));
+            var socket = (EvalKitSocket)device.Socket;
+            var processor = new EvalKitMessageProcessor(socket);
+            processor.SetAutoModeStartFrames(new List<byte[]> { new byte[] { 0x02, 0xA0, 0xDC, 0x04 } });
+
+            // Listening starts in the middle of a frame, and the stream stops in the middle of the next one.
+            var frame = Board.Frame(0xA0DC, 4, new byte[] { 1, 2, 3, 4 });
+            board.Send(frame[4..].Concat(frame[..6]).ToArray());
+            for (int i = 0; i < 200 && socket.BytesToRead < 12; i++) await Task.Delay(10);
+            await processor.HandleReceivedByteAsync();
+            var frames = await Task.Run(() => processor.ReadEventData(CancellationToken.None, frame.Length)).WaitAsync(TimeSpan.FromSeconds(5));
+            processor.SetAutoModeStartFrames(new List<byte[]>());
+
+            Assert.Empty(frames);
+            await services.GetRequiredService<IEvalKitDeviceManager>().CloseDeviceAsync(board.PortName);
+        }
     }
 }

@@ -15,7 +15,7 @@ namespace ElbeLix.EvalKit.Serial.Core {
         private static List<byte[]> _autoModeStartFrames = new();
 
         private static ConcurrentDictionary<string, FrameInforamtion> _framesToWaitFor = new();
-        private static Dictionary<byte[], byte[]> _autoModeAnswers = new();
+        private static ConcurrentDictionary<byte[], byte[]> _autoModeAnswers = new();
         private static bool _isAutoModeActive = false;
 
         public List<byte[]> AutoModeStartFrames { get => _autoModeStartFrames; }
@@ -76,7 +76,7 @@ namespace ElbeLix.EvalKit.Serial.Core {
 
                     _framesToWaitFor.Remove(frameStartString, out _);
                     var data = _autoModeAnswers[frameStart].Skip(4).Take(_autoModeAnswers[frameStart].Length - 6).ToArray().AsMemory();
-                    _autoModeAnswers.Remove(frameInformation.FrameData);
+                    _autoModeAnswers.Remove(frameInformation.FrameData, out _);
 
                     return (default, data);
                 }
@@ -197,6 +197,8 @@ namespace ElbeLix.EvalKit.Serial.Core {
                         do {
                             dequeued = _receivedBytes.TryDequeue(out result);
                         } while (!dequeued && now.AddSeconds(1) > DateTime.Now);
+
+                        if(!dequeued) { return automodeFrames; } // no byte for a second: the unfinished frame is dropped
 
                         automodeFrame.Add(result);
 
