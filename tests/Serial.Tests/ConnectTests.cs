@@ -27,6 +27,7 @@ namespace Serial.Tests
             var device = await ConnectAsync(services, board.PortName);
 
             Assert.Equal((double)Board.CoreId, device.Parameters.Parameter("deviceid").GetValue());
+            Assert.Equal("1.0.0", device.Parameters.Parameter("softwareversion").GetValue());
             Assert.Equal(new[] { "Emitter : Interface 1", "Pyro : Interface 2", "Thermopile : Interface 3", "- : Interface 4" },
                 ((string)device.Parameters.Parameter("connecteddevices").GetValue()).Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries));
             Assert.Equal(new[] { ParameterGroupType.Emitter, ParameterGroupType.Detector, ParameterGroupType.Detector }, device.ParameterGroups.Select(x => x.ParameterGroupType));
@@ -60,6 +61,10 @@ namespace Serial.Tests
             Assert.Equal("Core board", device.DisplayName);
             Assert.NotNull(device.Parameters.Parameter("automodestartaddress1"));
             Assert.Contains(device.ParameterGroups[0].Parameters, x => x.Id == "power");
+            // The board tree: a parameter row selected in a group without sub-groups keeps its selection and selects the group.
+            device.ParameterGroups[0].DisplayParameterSubGroups.Single(x => x.Parameter.Id == "power").IsSelected = true;
+            Assert.True(device.ParameterGroups[0].DisplayParameterSubGroups.Single(x => x.Parameter.Id == "power").IsSelected);
+            Assert.True(device.ParameterGroups[0].IsSelected);
             Assert.Equal(new[] { "channel1", "channel2", "channel3", "channel4", "ptc" }, device.ParameterGroups[1].ParameterSubGroups.Select(x => x.Id));
             Assert.Contains("channel4offset", device.ParameterGroups[1].ParameterSubGroups[3].Parameters.Select(x => x.Id));
             Assert.Equal(new[] { "", "PYD-2CH" }, ((StringValueDropdownParameter)device.ParameterGroups[1].Parameters.Parameter("detectortype")).ValidValues.Keys);

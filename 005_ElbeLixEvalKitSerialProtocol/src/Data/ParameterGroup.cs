@@ -11,6 +11,7 @@ public class ParameterGroup : INotifyPropertyChanged
     private List<double?> _oscilloscopeValues = new();
     private bool _isExpanded;
     private bool _hardwareDifferentFromProjectFile;
+    private readonly Dictionary<IBaseParameter, ParameterGroup> _parameterRows = new();
     public string Id { get; set; }
     public bool IsInBootloader { get; set; }
     public string DefaultName { get; set; }
@@ -80,7 +81,7 @@ public class ParameterGroup : INotifyPropertyChanged
             }
 
             return Parameters.Where(x => x is { IsReadOnly: false, Visible: true })
-                .Select(x => new ParameterGroup
+                .Select(x => _parameterRows.TryGetValue(x, out var row) ? row : _parameterRows[x] = new ParameterGroup
                     { Translation = () => x.Name, Parameter = x }).ToList();
         }
     }

@@ -14,7 +14,7 @@ public class StringParameter : BaseParameter<string?>
 
     public override void SetValueFromBytes(byte[] value)
     {
-        Value = Encoding.ASCII.GetString(value);
+        Value = Encoding.ASCII.GetString(value).TrimEnd('\0');
     }
 
     public override byte[] GetBytesFromValue()

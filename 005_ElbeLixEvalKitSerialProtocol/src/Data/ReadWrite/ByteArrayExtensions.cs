@@ -6,7 +6,7 @@ internal static class ByteArrayExtensions
 {
     public static byte[] Read(this ISerialReader reader, int expectedLength)
     {
-        var result = Span<byte>.Empty;
+        Span<byte> result = new byte[expectedLength];
         reader.ReadBytes(result, expectedLength);
         return result.ToArray();
     }
