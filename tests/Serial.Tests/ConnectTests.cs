@@ -26,6 +26,7 @@ namespace Serial.Tests
 
             var device = await ConnectAsync(services, board.PortName);
 
+            Assert.Equal(0, services.GetRequiredService<ISerialTelegramServiceWorkerStatus>().WaitingCount);
             Assert.Equal((double)Board.CoreId, device.Parameters.Parameter("deviceid").GetValue());
             Assert.Equal("1.0.0", device.Parameters.Parameter("softwareversion").GetValue());
             Assert.Equal(new[] { "Emitter : Interface 1", "Pyro : Interface 2", "Thermopile : Interface 3", "- : Interface 4" },

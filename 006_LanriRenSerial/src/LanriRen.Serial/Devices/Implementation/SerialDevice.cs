@@ -211,7 +211,7 @@ public class SerialDevice : ISerialDevice
         protected override void OnCanceled<TResult>(
             ISerialTelegram<TResult> telegram,
             OperationCanceledException exception)
-            => _context.OnTelegramFailed(telegram, exception);
+            => _context.OnTelegramCanceled(telegram, exception);
 
         protected override void OnFailed<TResult>(
             ISerialTelegram<TResult> telegram,
@@ -231,7 +231,7 @@ public class SerialDevice : ISerialDevice
             ISerialStreamTelegram<TItem> telegram,
             IReadOnlyList<TItem> items,
             OperationCanceledException exception)
-            => _context.OnTelegramFailed(telegram, exception);
+            => _context.OnTelegramCanceled(telegram, exception);
 
         protected override void OnFailed<TItem>(
             ISerialStreamTelegram<TItem> telegram,

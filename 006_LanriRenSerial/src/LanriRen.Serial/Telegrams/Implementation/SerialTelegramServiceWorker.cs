@@ -41,7 +41,9 @@ public class SerialTelegramServiceWorker
 			}
 
 			// Creates a new channel worker and starts it by pushing the telegram execution
-			// onto it (that is why we do not have to call "TryAddExecution").
+			// onto it (that is why we do not have to call "TryAddExecution"); counted as waiting
+			// here, as "TryAddExecution" counts the others.
+			Interlocked.Increment(ref this._waitingCount);
 			var worker = new SocketWorker(this, socket, execution);
 			this._workers.Add(worker);
 			Interlocked.Increment(ref this._channelCount);
@@ -66,6 +68,7 @@ public class SerialTelegramServiceWorker
 					continue;
 				}
 				this._workers.RemoveAt(i);
+				Interlocked.Decrement(ref this._channelCount);
 				i--;
 			}
 		}

@@ -94,8 +94,9 @@ public class SerialPortSocket<TOptions> : SerialSocketBase
         try
         {
             _isClosed = true;
-            _serialPort?.Dispose();
+            var serialPort = _serialPort;
             _serialPort = null;
+            serialPort?.Dispose();
         }
         finally
         {
