@@ -121,6 +121,7 @@ namespace ElbeLix.EvalKit.Serial.Core {
 
                 var end = endMessageBuffer[endMessageBuffer.Length - 1];
                 if(end != 0x03) { throw new InvalidSerialResponseException($"Invalid end code. Expected: 0x03, Actual: {end}"); }
+                if(!Check(buffer.Skip(1).Concat(messageBuffer).ToArray(), checksum)) { throw new InvalidSerialResponseException($"Invalid checksum: {checksum}"); }
 
                 return (default, messageBuffer.AsMemory());
             }

@@ -56,7 +56,7 @@ internal static class DateTimeOffsetExtensions
         }
 
         Span<byte> bytes = stackalloc byte[7];
-        var dayOfWeek = value.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)value.DayOfWeek;
+        var dayOfWeek = ((int)value.DayOfWeek - (int)firstDayOfWeek + 7) % 7 + 1;
         bytes[0] = BcdNumber.ConvertToBcd((byte)(value.Year - 2000));
         bytes[1] = BcdNumber.ConvertToBcd((byte)dayOfWeek);
         bytes[2] = BcdNumber.ConvertToBcd((byte)value.Month);

@@ -96,7 +96,7 @@ namespace ElbeLix.EvalKit.Serial.Core
                 }
                 else
                 {
-                    ParameterDataChanged(sender ?? this, new ParameterUpdateEventArgs());
+                    ParameterDataChanged(sender ?? this, args ?? new ParameterUpdateEventArgs());
                 }
             }
         }

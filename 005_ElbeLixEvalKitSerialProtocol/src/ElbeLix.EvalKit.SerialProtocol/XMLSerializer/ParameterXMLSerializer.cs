@@ -99,7 +99,7 @@ public static class ParameterXMLSerializer
 			List<IBaseParameter> parameterList = new List<IBaseParameter>();
 			// Deserialize the wrapper holding the XML models.
 			var serializer = new XmlSerializer(typeof(ParametersXMLWrapper));
-			using (FileStream fs = new FileStream(fileName, FileMode.Open))
+			using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			{
 				var wrapper = serializer.Deserialize(fs) as ParametersXMLWrapper ?? new ParametersXMLWrapper();
 

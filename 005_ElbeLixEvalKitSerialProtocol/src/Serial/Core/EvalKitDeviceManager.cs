@@ -45,8 +45,8 @@ namespace ElbeLix.EvalKit.Serial.Core
             if (ConnectedDevices.Any(x => x.Name == name))
             {
                 var device = ConnectedDevices.First(x => x.Name == name);
-                await device.CloseAsync();
                 ConnectedDevices.Remove(device);
+                await device.CloseAsync();
             }
         }
 
