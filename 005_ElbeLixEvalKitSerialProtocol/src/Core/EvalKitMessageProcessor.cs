@@ -21,6 +21,7 @@ namespace ElbeLix.EvalKit.Serial.Core {
         public List<byte[]> AutoModeStartFrames { get => _autoModeStartFrames; }
         protected static readonly ArrayPool<byte> ArrayPool = ArrayPool<byte>.Shared;
 
+        private static List<byte> _allBytes = new();
         private static List<byte> _errorRegister = new() { 0x02, 0x00, 0x20, 0x02 };
 
         private static readonly object _lock = new object();
@@ -144,6 +145,7 @@ namespace ElbeLix.EvalKit.Serial.Core {
 
                 foreach (var buffer in memoryBuffer) {
                     _receivedBytes.Enqueue(buffer);
+                    _allBytes.Add(buffer);
                 }
             }
             finally {
