@@ -82,14 +82,9 @@ namespace valsaFen
                     HexFileLine hfl = new HexFileLine(line);
                     lineNumber++;
                     hfl.ParseLine();
-                    if (hfl.Datatyp > 2)
+                    if (hfl.Datatyp >= 2)
                     {
                         LBAline = hfl;
-                        if(LBAline.Recordtyp == Recordtype.START_SEGMENT_ADDRESS)
-                        {
-                            _hexStartAdd = LBAline.Segment;
-                        }
-                        
                     }
                     if(hfl.Recordtyp == Recordtype.DATA_RECORD)
                     {
@@ -110,6 +105,7 @@ namespace valsaFen
 
                     }
                     if (hfl.IsValid()) hexList.Add(hfl);
+                    else throw new FormatException("Wrong checksum");
                 }
                 if (Debug)
                 {
@@ -140,14 +136,14 @@ namespace valsaFen
             {
                 if (line.Recordtyp == Recordtype.DATA_RECORD)
                 {
-                    if(startAddress<= line.Address && line.Address <= endAddress)
+                    if(line.Address <= endAddress && startAddress < line.Address + line.Length)
                     {
                         int i = (int)(line.Address - startAddress);
                         byte[] data = line.Data;
 
                         for(int j = 0; j<line.Length; j++)
                         {
-                            if(i+j < pageSize) page[i + j] = data[j];
+                            if(i+j >= 0 && i+j < pageSize) page[i + j] = data[j];
                         }
                     }
                 }

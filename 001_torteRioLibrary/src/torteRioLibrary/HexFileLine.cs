@@ -57,9 +57,9 @@ namespace valsaFen
                 }
                 else if(_datatyp== Recordtype.START_SEGMENT_ADDRESS)
                 {
-                    ushort ip = BitConverter.ToUInt16(_data, 0);
-                    ushort cs = BitConverter.ToUInt16(_data, 2);
-                    return ((uint)ip<<4) + cs;
+                    ushort cs = BitConverter.ToUInt16(_data.Take(2).Reverse().ToArray(), 0);
+                    ushort ip = BitConverter.ToUInt16(_data.Skip(2).Reverse().ToArray(), 0);
+                    return ((uint)cs<<4) + ip;
                 }
                 else return _segment;
             }
