@@ -53,6 +53,15 @@ namespace valsaFen
         public virtual String AppVersion { get { return _appVersion; } }
         public virtual bool Debug { get { return _debug; } set { _debug = value; } }
         public virtual bool Verbose { get { return _verbose; } set { _verbose = value; } }
+        private int ReadBytes(byte[] buffer)
+        {
+            int read = 0;
+            while (read < buffer.Length)
+            {
+                read += _serialPort.Read(buffer, read, buffer.Length - read);
+            }
+            return read;
+        }
         protected Telegram ReadValue(ushort reg, byte len)
         {
             Telegram telegram = null;
@@ -69,22 +78,23 @@ namespace valsaFen
                         System.Threading.Thread.Sleep(1000);
                         telegram = new Telegram();
                         head = new byte[4];
-                        read = _serialPort.Read(head, 0, 4);
+                        read = ReadBytes(head);
                         if (read == 4)
                         {
                             telegram.AddHead(head);
                             int length = telegram.Length;
                             head = new byte[length];
-                            _serialPort.Read(head, 0, length);
+                            ReadBytes(head);
                             telegram.AddData(head);
                             head = new byte[2];
-                            _serialPort.Read(head, 0, 2);
+                            ReadBytes(head);
                             telegram.AddTail(head);
                         }
                     }
                     catch (TimeoutException tex)
                     {
                         System.Diagnostics.Debug.WriteLine(tex.StackTrace.ToString());
+                        telegram = null;
                     }
                     catch (Exception ex)
                     {
@@ -116,29 +126,30 @@ namespace valsaFen
                         telegram = new Telegram();
                         System.Threading.Thread.Sleep(sleep);
                         head = new byte[4];
-                        _serialPort.Read(head, 0, 4);
+                        ReadBytes(head);
                         telegram.AddHead(head);
                         if (telegram.Register >= 0x8000)
                         {
                             int length = telegram.Length;
                             head = new byte[length];
-                            _serialPort.Read(head, 0, length);
+                            ReadBytes(head);
                             telegram.AddData(head);
                         }
                         else if (telegram.Register == 0x20)
                         {
                             int length = telegram.Length;
                             head = new byte[length];
-                            _serialPort.Read(head, 0, length);
+                            ReadBytes(head);
                             telegram.AddData(head);
                         }
                         head = new byte[2];
-                        _serialPort.Read(head, 0, 2);
+                        ReadBytes(head);
                         telegram.AddTail(head);
                     }
                     catch (TimeoutException tex)
                     {
                         System.Diagnostics.Debug.WriteLine(tex.StackTrace.ToString());
+                        telegram = null;
                     }
                     catch (Exception ex)
                     {
@@ -167,29 +178,30 @@ namespace valsaFen
                         telegram = new Telegram();
                         System.Threading.Thread.Sleep(sleep);
                         head = new byte[4];
-                        _serialPort.Read(head, 0, 4);
+                        ReadBytes(head);
                         telegram.AddHead(head);
                         if (telegram.Register >= 0x8000)
                         {
                             int length = telegram.Length;
                             head = new byte[length];
-                            _serialPort.Read(head, 0, length);
+                            ReadBytes(head);
                             telegram.AddData(head);
                         }
                         else if (telegram.Register == 0x20)
                         {
                             int length = telegram.Length;
                             head = new byte[length];
-                            _serialPort.Read(head, 0, length);
+                            ReadBytes(head);
                             telegram.AddData(head);
                         }
                         head = new byte[2];
-                        _serialPort.Read(head, 0, 2);
+                        ReadBytes(head);
                         telegram.AddTail(head);
                     }
                     catch (TimeoutException tex)
                     {
                         System.Diagnostics.Debug.WriteLine(tex.StackTrace.ToString());
+                        telegram = null;
                     }
                     catch (Exception ex)
                     {
@@ -219,29 +231,30 @@ namespace valsaFen
 
                         System.Threading.Thread.Sleep(sleep); 
                         head = new byte[4];
-                        _serialPort.Read(head, 0, 4);
+                        ReadBytes(head);
                         telegram.AddHead(head);
                         if (telegram.Register >= 0x8000)
                         {
                             int length = telegram.Length;
                             head = new byte[length];
-                            _serialPort.Read(head, 0, length);
+                            ReadBytes(head);
                             telegram.AddData(head);
                         }
                         else if (telegram.Register == 0x20)
                         {
                             int length = telegram.Length;
                             head = new byte[length];
-                            _serialPort.Read(head, 0, length);
+                            ReadBytes(head);
                             telegram.AddData(head);
                         }
                         head = new byte[2];
-                        _serialPort.Read(head, 0, 2);
+                        ReadBytes(head);
                         telegram.AddTail(head);
                     }
                     catch (TimeoutException tex)
                     {
                         System.Diagnostics.Debug.WriteLine(tex.StackTrace.ToString());
+                        telegram = null;
                     }
                     catch (Exception ex)
                     {

@@ -95,7 +95,7 @@ namespace valsaFen
                                 if (_register >= 0x8000)
                                 {
                                     _data = new byte[_length];
-                                    state = 4;
+                                    state = _length > 0 ? 4 : 5;
                                 }
                                 else
                                     state = 5;
@@ -116,7 +116,7 @@ namespace valsaFen
                             default:
                                 return null;
                         }
-                    } while (port.BytesToRead > 0);
+                    } while (port.IsOpen);
                 }
             }
             else
