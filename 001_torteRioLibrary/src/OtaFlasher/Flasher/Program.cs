@@ -80,10 +80,8 @@ namespace valsaFen
                 {
                     bool serialport = program.AuslesenDevice();
 
-                    if (serialport)
+                    if (serialport && program.ReadHexFile())
                     {
-                        program.ReadHexFile();
-
                         try
                         {
                             program.ProgramHexFile();
@@ -103,6 +101,8 @@ namespace valsaFen
                             {
                                 Console.WriteLine(err1.Message);
                             }
+
+                            program.error = (int)Program_Error.HEX_ERROR;
                         }
                         catch (FormatException err2)
                         {
@@ -114,7 +114,7 @@ namespace valsaFen
                             program.error = 21;
                         }
                     }
-                    else
+                    else if (!serialport)
                     {
                         program.error = 1;
                     }
@@ -444,6 +444,7 @@ namespace valsaFen
             }
 
             core = new Core(serialPort);
+            core.SetTimeout(1000);
             core.DisableAutomatic();
 
             uint deviceIdFromEmitter;
@@ -672,6 +673,7 @@ namespace valsaFen
             catch (Exception ex)
             {
                 Console.WriteLine(ex.StackTrace);
+                error = (int)Program_Error.HEX_ERROR;
             }
 
             return false;
@@ -840,7 +842,7 @@ namespace valsaFen
 
                 string checkSumFirmware = newCheckSum.ToString("X8");
 
-                if (checkSumFirmware != checksumFromBatch)
+                if (checksumFromBatch != null && checkSumFirmware != checksumFromBatch)
                 {
                     Console.WriteLine("Error: Die Checksummen sind nicht identisch!");
                     Thread.Sleep(2000);
