@@ -78,7 +78,7 @@ namespace valsaFen
             if (other == null)
                 return 1;
             if (version == null)
-                return -1;
+                return other.version == null ? 0 : -1;
             try
             {
                 if (GetMajor() != other.GetMajor())

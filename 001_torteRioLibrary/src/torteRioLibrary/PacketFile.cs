@@ -34,7 +34,7 @@ namespace valsaFen
         {
             if (_packetFileName == null) throw new NullReferenceException("String in constructor is NULL");
             int i = _packetFileName.LastIndexOf('.');
-            string ext = _packetFileName.Substring(i, _packetFileName.Length - i);
+            string ext = i < 0 ? string.Empty : _packetFileName.Substring(i, _packetFileName.Length - i);
             if (ext.Equals(fileExtention))
             {
                 if (File.Exists(_packetFileName))
@@ -61,6 +61,7 @@ namespace valsaFen
                             _hexFile = new HexFile(filename);
                         }
                     }
+                    _packetFile.Dispose();
                     _data = _jsonFile.Read();
                     _hexFile.Read();                  
                 }
