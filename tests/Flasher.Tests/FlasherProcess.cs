@@ -14,10 +14,10 @@ namespace Flasher.Tests
         public static string HexChecksum =>
             ((uint)(0xFF * (2 * (Board.AppEnd - Board.AppStart) - HexData.Length) + HexData.Sum(b => b))).ToString("X8");
 
-        public static string NewDirectory(string hexName = "app.hex")
+        public static string NewDirectory(string hexName = "app.hex", string hex = Hex)
         {
             string dir = Directory.CreateTempSubdirectory("flasher-tests").FullName;
-            File.WriteAllText(Path.Combine(dir, hexName), Hex);
+            File.WriteAllText(Path.Combine(dir, hexName), hex);
             return dir;
         }
 
