@@ -28,7 +28,7 @@ namespace ElbeLix.EvalKit.Common.Utils.Converters
                     ? (hide ? ScrollBarVisibility.Hidden : ScrollBarVisibility.Disabled)
                     : ScrollBarVisibility.Visible;
             }
-            return isInverse ? ScrollBarVisibility.Visible : ScrollBarVisibility.Disabled;
+            return isInverse ? ScrollBarVisibility.Visible : hide ? ScrollBarVisibility.Hidden : ScrollBarVisibility.Disabled;
         }
 
         public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)

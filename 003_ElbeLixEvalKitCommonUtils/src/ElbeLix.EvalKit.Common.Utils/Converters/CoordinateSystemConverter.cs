@@ -34,7 +34,7 @@ namespace ElbeLix.EvalKit.Common.Utils.Converters
         double avgDim = dim / 2;
         if (val == 0)
         {
-            return avgDim + shift - zero;
+            return avgDim + shift;
         }
 
         double lowerDim;

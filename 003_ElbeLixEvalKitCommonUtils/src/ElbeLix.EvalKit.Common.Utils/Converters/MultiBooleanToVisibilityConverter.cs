@@ -16,11 +16,11 @@ namespace ElbeLix.EvalKit.Common.Utils.Converters
 
             if (parameter as string != null && (parameter as string).ToUpper().Contains("PAIRS"))
             {
-                bool flag = true;
+                bool flag = false;
                 for (int i = 0; i < values.Count() / 2; i++)
                 {
                     if (values[i * 2] is bool && (bool)values[i * 2] && values[i * 2 + 1] is bool && (bool)values[i * 2 + 1])
-                        flag = false;
+                        flag = true;
                 }
                 if (flag)
                     result = result == Visibility.Visible ? Visibility.Hidden : Visibility.Visible;
