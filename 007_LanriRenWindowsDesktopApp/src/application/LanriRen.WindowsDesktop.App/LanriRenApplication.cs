@@ -74,17 +74,22 @@ public abstract class LanriRenApplication : Application, IAppService
             ReasonSessionEnding.Shutdown => AppClosingReason.ShutdownSessions,
             _                            => throw new InvalidEnumArgumentException(nameof(e), (int) e.ReasonSessionEnding, typeof(ReasonSessionEnding))
         };
-        if (!await TryCloseAsync(reason, default))
+        // The session end takes its answer when this returns: an observer that asks the user answers later, so the end
+        // is cancelled until then, and the app shuts itself down if it may close.
+        var closing = TryCloseAsync(reason, default);
+        if (!closing.IsCompleted || !await closing)
         {
             e.Cancel = true;
         }
 
         base.OnSessionEnding(e);
+        await closing;
     }
     protected override void OnExit(ExitEventArgs e)
     {
-        CreateAppObserverFacade()
-            .OnExit(e.ApplicationExitCode);
+        if (_appHost is not null)
+            CreateAppObserverFacade()
+                .OnExit(e.ApplicationExitCode);
 
         _appHost?.Dispose();
         _singleAppInstance?.Dispose();

@@ -22,7 +22,18 @@ internal sealed class SingleAppInstance : IDisposable
         var guid = entryAssembly.GetCustomAttribute<GuidAttribute>()?.Value ?? entryAssembly.Location;
         
         _mutex = new Mutex(false, $@"Global\{guid}");
-        if (!_mutex.WaitOne(millisecondsTimeout: 0, exitContext: true))
+        bool ownsMutex;
+        try
+        {
+            ownsMutex = _mutex.WaitOne(millisecondsTimeout: 0, exitContext: true);
+        }
+        catch (AbandonedMutexException)
+        {
+            // The previous instance ended without releasing it: this instance owns it now.
+            ownsMutex = true;
+        }
+
+        if (!ownsMutex)
         {
             var currentProcess = Process.GetCurrentProcess();
             foreach (var process in GetExistingProcesses().OrderBy(p => p.StartTime))
