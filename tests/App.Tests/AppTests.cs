@@ -4,6 +4,8 @@ using ElbeLix.EvalKit.Business.Services.ProjectSettings;
 using ElbeLix.EvalKit.Presentation.Areas.App.ViewModels;
 using ElbeLix.EvalKit.Presentation.Areas.App.ViewModels.Dialogs;
 using LanriRen.WindowsDesktop.App;
+using LanriRen.WindowsDesktop.App.ErrorHandling;
+using LanriRen.WindowsDesktop.App.Services;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace App.Tests
@@ -95,6 +97,29 @@ namespace App.Tests
             Assert.Equal("Ein Fehler ist aufgetreten.", coreBoardError.GetValue());
             ribbon.CoreBoardErrorCommand.Execute(null);
             Assert.Null(coreBoardError.GetValue());
+        }
+
+        [Fact]
+        public async Task The_error_of_a_task_observed_without_owner_is_shown_though_another_task_is_observed_while_it_runs()
+        {
+            await using var kit = new EvalKit();
+            using var errors = new ShownErrors(kit.Get<IViewSynchronizer>());
+            var running = new TaskCompletionSource();
+            errors.ObserveTask(null, running.Task, false);
+            errors.ObserveTask(null, Task.CompletedTask, false);
+
+            running.SetException(new IOException("port gone"));
+            Assert.IsType<IOException>(await errors.Shown.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+
+        /// <summary>Takes the first error shown, where the app shows a message box.</summary>
+        sealed class ShownErrors(IViewSynchronizer viewSynchronizer) : ErrorVisualizerBase(viewSynchronizer)
+        {
+            public readonly TaskCompletionSource<Exception> Shown = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+            protected override Task CoreShowErrorAsync(Exception exception, CancellationToken cancellationToken) => Task.FromResult(Shown.TrySetResult(exception));
+
+            protected override Task CoreShowErrorsAsync(IReadOnlyList<Exception> exceptions, CancellationToken cancellationToken) => CoreShowErrorAsync(exceptions[0], cancellationToken);
         }
     }
 }

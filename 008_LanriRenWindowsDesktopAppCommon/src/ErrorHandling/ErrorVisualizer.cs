@@ -114,7 +114,7 @@ public abstract class ErrorVisualizerBase : IErrorVisualizer, IDisposable
         public TaskObserver(IErrorVisualizer errorVisualizer, object? ownerKey)
         {
             _errorVisualizer = errorVisualizer;
-            _ownerKeyRef = new WeakReference(ownerKey);
+            _ownerKeyRef = ownerKey is null ? null : new WeakReference(ownerKey);
         }
 
         public bool IsAlive => _ownerKeyRef?.IsAlive ?? (_isCompleted == false);
@@ -266,7 +266,7 @@ public static class ErrorVisualizerExtensions
     }
 
     public static void ObserveExecution(this IErrorVisualizer @this, params IAsyncRelayCommand[] commands) =>
-        CoreObserveExecution(@this, commands.AsEnumerable(), true);
+        CoreObserveExecution(@this, commands.AsEnumerable(), false);
 
     public static void ObserveExecution(this IErrorVisualizer @this, bool ignoreCancellation, params IAsyncRelayCommand[] commands) =>
         CoreObserveExecution(@this, commands.AsEnumerable(), ignoreCancellation);

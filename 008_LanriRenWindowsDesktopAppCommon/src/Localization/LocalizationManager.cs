@@ -97,7 +97,7 @@ public sealed class LocalizationManager : ILocalizationManager, ILocalizationSer
         culture ??= CurrentCulture;
 
         var (resourcesType, key) = ParseGetValueExpression(getValueExpression);
-        var result = (TValue?)GetValueInternal(resourcesType, key, culture);
+        var result = (TValue?)(GetValueInternal(resourcesType, key, culture) ?? default(TValue));
 
         if (result is null && (typeof(TValue) == typeof(string) || typeof(TValue) == typeof(object)))
             result = (TValue?)(object?)GetDefaultStringValue(resourcesType, key, culture);

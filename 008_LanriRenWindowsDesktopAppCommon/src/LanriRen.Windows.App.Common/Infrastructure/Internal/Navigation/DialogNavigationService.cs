@@ -273,7 +273,7 @@ namespace LanriRen.WindowsDesktop.App.Navigation.Internal
         {
             while (node != null)
             {
-                if (node.ViewModel is IDisposable disposable) { disposable.Dispose(); }
+                if (node.ViewModel is IDisposable disposable and not IAsyncDisposable) { disposable.Dispose(); }
                 if (node.ViewModel is IAsyncDisposable asyncDisposable) { await asyncDisposable.DisposeAsync(); }
                 node = node.Following;
             }
