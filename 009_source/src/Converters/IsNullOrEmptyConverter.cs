@@ -21,7 +21,7 @@ public sealed class IsNullOrEmptyConverter :
         Type targetType,
         object? parameter,
         CultureInfo culture)
-        => value is not string str
+        => (value ?? "") is not string str
             ? Boxed.Get(false)
             : Boxed.Get(Not
                 ? !string.IsNullOrEmpty(str)

@@ -45,10 +45,10 @@ public sealed class ViewModelParameter : DependencyObject
 
         if (Value == null)
         {
-            return type.IsClass ? null : Activator.CreateInstance(type);
+            return type.IsValueType ? Activator.CreateInstance(type) : null;
         }
 
-        if (Value.GetType() == type)
+        if (type.IsInstanceOfType(Value))
         {
             return Value;
         }

@@ -57,7 +57,7 @@ internal abstract class ActiveViewModelProxyBase<TProxy, TNavigationService> : D
 
         void onOwnerLoaded(object sender, RoutedEventArgs e)
         {
-            e.Handled = TrySetNavigatedHandler(sender as DependencyObject, add: true);
+            TrySetNavigatedHandler(sender as DependencyObject, add: true);
         }
 
         void onOwnerUnloaded(object sender, RoutedEventArgs e)
