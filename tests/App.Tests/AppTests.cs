@@ -100,16 +100,20 @@ namespace App.Tests
         }
 
         [Fact]
-        public async Task The_error_of_a_task_observed_without_owner_is_shown_though_another_task_is_observed_while_it_runs()
+        public void The_error_of_a_task_observed_without_owner_is_shown_though_another_task_is_observed_while_it_runs()
         {
-            await using var kit = new EvalKit();
-            using var errors = new ShownErrors(kit.Get<IViewSynchronizer>());
-            var running = new TaskCompletionSource();
-            errors.ObserveTask(null, running.Task, false);
-            errors.ObserveTask(null, Task.CompletedTask, false);
+            // The app's view synchronizer on this thread, which the run holds as the main thread while it waits.
+            var viewSynchronizer = new ServiceCollection().AddCurrentViewSynchronizer().BuildServiceProvider().GetRequiredService<IViewSynchronizer>();
+            using var errors = new ShownErrors(viewSynchronizer);
+            viewSynchronizer.Run<object>(async () =>
+            {
+                var running = new TaskCompletionSource();
+                errors.ObserveTask(null, running.Task, false);
+                errors.ObserveTask(null, Task.CompletedTask, false);
 
-            running.SetException(new IOException("port gone"));
-            Assert.IsType<IOException>(await errors.Shown.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+                running.SetException(new IOException("port gone"));
+                Assert.IsType<IOException>(await errors.Shown.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            });
         }
 
         /// <summary>Takes the first error shown, where the app shows a message box.</summary>
