@@ -2,6 +2,7 @@ using ElbeLix.EvalKit.Business.Services.Device.Interfaces;
 using ElbeLix.EvalKit.Business.Services.Device.Models;
 using ElbeLix.EvalKit.Common.Utils.Enums;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
+using EvalKitBoard;
 
 namespace Business.Tests
 {
@@ -53,6 +54,39 @@ namespace Business.Tests
             Assert.Equal("4", deviceService.Errors[1].ErrorDescription);
             deviceService.HighlightErrorParameter(ParameterGroupType.Detector);
             Assert.Same(device.Group(2).Parameters.Parameter("errors"), highlighted.Parameter);
+        }
+
+        /// <summary>Notes when it answers a read of the core's error register (Environment.TickCount).</summary>
+        sealed class ErrorReadBoard : Board
+        {
+            public readonly List<int> Reads = new List<int>();
+
+            protected override ushort Read(int address, int length, out byte[] data)
+            {
+                if (address == ErrorFlag) lock (Reads) Reads.Add(Environment.TickCount);
+                return base.Read(address, length, out data);
+            }
+        }
+
+        [Fact]
+        public async Task Polling_restarted_while_a_poll_reads_polls_the_errors_once()
+        {
+            var board = new ErrorReadBoard();
+            await using var kit = new EvalKit(102, board);
+            await kit.ConnectAsync();
+            List<int> Reads() { lock (board.Reads) return board.Reads.ToList(); }
+            var connected = Reads().Count;
+
+            // The error poll reads the core's error register first, then each board's 50 ms apart: restarted (as a reconnect
+            // or a project load restarts it) in between.
+            await EvalKit.UntilAsync(() => Reads().Count > connected);
+            kit.Get<IDevicePollService>().StartPollingData();
+            var restarted = Reads().Count;
+            await EvalKit.UntilAsync(() => Reads().Count >= restarted + 6, 30);
+
+            // One timer, started 250 ms after its poll ends; another one left running would read in between.
+            var reads = Reads().Skip(restarted).ToList();
+            Assert.All(reads.Zip(reads.Skip(1)), x => Assert.True(x.Second - x.First >= 250));
         }
     }
 }

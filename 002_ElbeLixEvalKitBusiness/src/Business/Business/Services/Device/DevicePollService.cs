@@ -166,7 +166,9 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             {
                 try
                 {
-                    foreach (var errorParameter in _errorParameters)
+                    IBaseParameter[] errorParameters;
+                    lock (_lockObj) errorParameters = _errorParameters.ToArray();
+                    foreach (var errorParameter in errorParameters)
                     {
                         await SetParameterValueAsync(errorParameter, ServiceContext.ConnectedDevice.Telegram, ()=> { ServiceContext.TriggerErrorsChanged(); });
                         System.Threading.Thread.Sleep(50);
@@ -177,9 +179,13 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                 }
             }
 
-            if (sender != null && sender.GetType() == typeof(Timer))
+            lock (_lockObj)
             {
-                ((Timer)sender).Start();
+                // Only a timer still polling: a stop or restart meanwhile has stopped and dropped it.
+                if (sender != null && sender.GetType() == typeof(Timer) && _dataPollingTimers.Contains((Timer)sender))
+                {
+                    ((Timer)sender).Start();
+                }
             }
         }
 
@@ -194,7 +200,9 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             {
                 try
                 {
-                    foreach (var voltageParameter in _voltageParameters)
+                    IBaseParameter[] voltageParameters;
+                    lock (_lockObj) voltageParameters = _voltageParameters.ToArray();
+                    foreach (var voltageParameter in voltageParameters)
                     {
                         await SetParameterValueAsync(voltageParameter, ServiceContext.ConnectedDevice.Telegram);
                     }
@@ -204,9 +212,12 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                 }
             }
 
-            if (sender != null && sender.GetType() == typeof(Timer))
+            lock (_lockObj)
             {
-                ((Timer)sender).Start();
+                if (sender != null && sender.GetType() == typeof(Timer) && _dataPollingTimers.Contains((Timer)sender))
+                {
+                    ((Timer)sender).Start();
+                }
             }
         }
 
