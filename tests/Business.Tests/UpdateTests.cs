@@ -1,8 +1,10 @@
 using System.IO.Compression;
+using ElbeLix.EvalKit.Business.Services.Device.Interfaces;
 using ElbeLix.EvalKit.Business.Services.Device.Models;
 using ElbeLix.EvalKit.Business.Services.Update;
 using ElbeLix.EvalKit.Business.Services.Update.Models;
 using ElbeLix.EvalKit.Common.Utils.Enums;
+using ElbeLix.EvalKit.Serial.Telegrams;
 using EvalKitBoard;
 
 namespace Business.Tests
@@ -87,6 +89,54 @@ namespace Business.Tests
                 // valsaFen: 1 when the flash checksum is not the expected one.
                 Assert.Equal(1, Assert.IsType<FirmwareupdateErrorEventArgs>(Assert.Single(results)).ExitCode);
                 Assert.True(kit.Device.IsCommunicative);
+            }
+            finally
+            {
+                File.Delete(package);
+            }
+        }
+
+        [Fact]
+        public async Task Update_whose_package_is_gone_when_it_runs_reports_the_error_and_leaves_the_board_connected()
+        {
+            var package = Package("emitter", "1.1.0", "app.hex", Hex, HexChecksum);
+            try
+            {
+                await using var kit = new EvalKit(103);
+                var (request, results) = await RequestUpdateAsync(kit, 1);
+                File.Delete(package);
+
+                await kit.Get<IUpdateService>().RunInterfaceFWUpdateAsync(request.SwParameter, request.DeviceInterface);
+
+                Assert.IsType<FirmwareupdateErrorEventArgs>(Assert.Single(results));
+                Assert.True(kit.Device.IsCommunicative);
+            }
+            finally
+            {
+                File.Delete(package);
+            }
+        }
+
+        [Fact]
+        public async Task Board_in_its_bootloader_is_offered_only_the_firmware_of_its_kind()
+        {
+            var package = Package("detector", "1.1.0", "app.hex", Hex, HexChecksum);
+            try
+            {
+                await using var kit = new EvalKit(104);
+                var updates = kit.Get<IUpdateService>();
+                updates.LoadUpdates();
+                await kit.ConnectAsync();
+                // The emitter's application enters its bootloader (flash mode 1); connected again, the app finds it there.
+                await kit.Device.Telegram.ExecuteAsync(new WriteDataTelegram(new byte[] { 0x10, 0x28 }, new byte[] { 1 }, 1));
+                await kit.Get<IDeviceConnectionService>().DisconnectDeviceAsync();
+                var device = await kit.ConnectAsync();
+                Assert.True(device.Group(1).IsInBootloader);
+
+                updates.CheckForDeviceUpdates();
+
+                Assert.False(device.Group(1).Parameters.Parameter("softwareversion").DisplayWarningMessageAsButton);
+                Assert.True(device.Group(2).Parameters.Parameter("softwareversion").DisplayWarningMessageAsButton);
             }
             finally
             {

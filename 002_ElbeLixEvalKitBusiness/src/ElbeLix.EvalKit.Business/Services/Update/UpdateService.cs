@@ -124,7 +124,7 @@ namespace ElbeLix.EvalKit.Business.Services.Update
                 {
 
 
-                    ZipFile zipFile = new ZipFile(firmwareVersion.ZipFilename);
+                    using ZipFile zipFile = new ZipFile(firmwareVersion.ZipFilename);
 
                     if (Directory.Exists(tempExtractPath)) Directory.Delete(tempExtractPath, true);
                     Directory.CreateDirectory(tempExtractPath);
@@ -187,10 +187,11 @@ namespace ElbeLix.EvalKit.Business.Services.Update
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    ServiceContext.TriggerFirmwareupdateError(this, -1, ex.Message);
                 }
-                Directory.Delete(tempExtractPath, true);
+                if (Directory.Exists(tempExtractPath)) Directory.Delete(tempExtractPath, true);
             }
         }
         public void LoadUpdates()
@@ -304,7 +305,8 @@ namespace ElbeLix.EvalKit.Business.Services.Update
             {
                 return ServiceContext.FirmwareVersions.Where(x =>
                   (x.HardwareMaxVersion == null || VersionTools.GreaterThanOrEqualTo(x.HardwareMaxVersion, hw)) &&
-                  (x.HardwareMinVersion == null || VersionTools.LowerThanOrEqualTo(x.HardwareMinVersion, hw))).OrderByDescending(x => x.AppVersion).FirstOrDefault();
+                  (x.HardwareMinVersion == null || VersionTools.LowerThanOrEqualTo(x.HardwareMinVersion, hw)) &&
+                  x.Interface.ToLower() == parameterGroup.ParameterGroupType.ToString().ToLower()).OrderByDescending(x => x.AppVersion).FirstOrDefault();
             }
             else
             {
