@@ -69,6 +69,8 @@ namespace Business.Tests
             // Pulled: the port is gone (its pty closed, its link removed); else it stays open and silent.
             if (pulled) board.Dispose();
             else board.Unplugged = true;
+            // A value changed as the board goes: its write fails, which must not end the program.
+            ((NumericParameter)kit.Device.Group(2).ParameterSubGroups[0].Parameters.Parameter("channel1gain")).Value = 100;
             await EvalKit.UntilAsync(() => lost > 0, 60);
             await EvalKit.UntilAsync(() => stopped > 0);
             await Task.Delay(1500);

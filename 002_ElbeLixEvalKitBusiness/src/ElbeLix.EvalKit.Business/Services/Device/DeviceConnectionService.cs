@@ -384,7 +384,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             var ParamR = (NumericParameter)calculationParameter;
 
 
-            ParamR.SetValue(ParamU.Value / ParamI.Value);
+            ParamR.SetValue(ParamI.Value != 0 ? ParamU.Value / ParamI.Value : null);
         }
 
         private void CalculatePParameter(object sender, ParameterValueUpdateEventArgs e)
@@ -501,7 +501,14 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                 if (parameter.CombinedAddress != null && !parameter.IsReadOnly && parameter.Visible)
                 {
                     var valueBytes = parameter.GetBytesFromValue();
-                    await telegramService.ExecuteAsync(new WriteDataTelegram(parameter.CombinedAddress, parameter.GetBytesFromValue(), parameter.Length));
+                    try
+                    {
+                        await telegramService.ExecuteAsync(new WriteDataTelegram(parameter.CombinedAddress, parameter.GetBytesFromValue(), parameter.Length));
+                    }
+                    catch (Exception)
+                    {
+                        // A write that fails (timeout, no answer) must not end the program; the polling notices a lost connection.
+                    }
                 }
             }
         }
