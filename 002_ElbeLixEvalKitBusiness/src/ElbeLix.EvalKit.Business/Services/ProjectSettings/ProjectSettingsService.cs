@@ -466,25 +466,25 @@ namespace ElbeLix.EvalKit.Business.Services.ProjectSettings
                                 {
                                     if (pg.Id == "channel1")
                                     {
-                                        var chParameters = detectorParameters.Where(x => x.Id.StartsWith("channel1")).ToList();
+                                        var chParameters = detectorParameters.Where(x => x.Id?.StartsWith("channel1") == true).ToList();
                                         subParameterGroup.Parameters = ServiceContext.ConnectedDevice.GetCHParameters(new byte[0], chParameters);
                                         subParameterGroup.Parameters.ForEach(e => e.ParentParameterGroup = subParameterGroup);
                                     }
                                     else if (pg.Id == "channel2")
                                     {
-                                        var chParameters = detectorParameters.Where(x => x.Id.StartsWith("channel2")).ToList();
+                                        var chParameters = detectorParameters.Where(x => x.Id?.StartsWith("channel2") == true).ToList();
                                         subParameterGroup.Parameters = ServiceContext.ConnectedDevice.GetCHParameters(new byte[0], chParameters);
                                         subParameterGroup.Parameters.ForEach(e => e.ParentParameterGroup = subParameterGroup);
                                     }
                                     else if (pg.Id == "channel3")
                                     {
-                                        var chParameters = detectorParameters.Where(x => x.Id.StartsWith("channel3")).ToList();
+                                        var chParameters = detectorParameters.Where(x => x.Id?.StartsWith("channel3") == true).ToList();
                                         subParameterGroup.Parameters = ServiceContext.ConnectedDevice.GetCHParameters(new byte[0], chParameters);
                                         subParameterGroup.Parameters.ForEach(e => e.ParentParameterGroup = subParameterGroup);
                                     }
                                     else if (pg.Id == "channel4")
                                     {
-                                        var chParameters = detectorParameters.Where(x => x.Id.StartsWith("channel4")).ToList();
+                                        var chParameters = detectorParameters.Where(x => x.Id?.StartsWith("channel4") == true).ToList();
                                         subParameterGroup.Parameters = ServiceContext.ConnectedDevice.GetCHParameters(new byte[0], chParameters);
                                         subParameterGroup.Parameters.ForEach(e => e.ParentParameterGroup = subParameterGroup);
                                     }
