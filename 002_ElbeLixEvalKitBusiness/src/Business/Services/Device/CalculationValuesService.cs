@@ -35,7 +35,7 @@ public class CalculationValuesService : ServiceBase, ICalculationValuesService
 
         foreach (var file in directory.GetFiles())
         {
-            using (FileStream fs = new FileStream(file.FullName, FileMode.Open))
+            using (FileStream fs = new FileStream(file.FullName, FileMode.Open, FileAccess.Read))
             {
                 try
                 {

@@ -27,7 +27,7 @@ namespace ElbeLix.EvalKit.Business.Services
 
             if (File.Exists(_settingsFileLocation))
             {
-                using (FileStream fs = new FileStream(_settingsFileLocation, FileMode.Open))
+                using (FileStream fs = new FileStream(_settingsFileLocation, FileMode.Open, FileAccess.Read))
                 {
                     var settingsFile = serializer.Deserialize(fs);
                     if (settingsFile != null)
