@@ -39,9 +39,9 @@ namespace ElbeLix.EvalKit.Business.Services.Update
             await RunAndReportAsync(DfuUtil, false, "-e", "-R");
         }
 
-        public async Task GetDevicesInDFUModeAsync()
+        public async Task<List<string>> GetDevicesInDFUModeAsync()
         {
-            await RunAndReportAsync(DfuUtil, false, "-l");
+            return DevicesInDFUMode(await RunAndReportAsync(DfuUtil, false, "-l")).ToList();
         }
 
         public async Task UpdateCoreFirmwareAsync(string file)
@@ -61,9 +61,10 @@ namespace ElbeLix.EvalKit.Business.Services.Update
         }
 
         /// <summary>
-        /// Runs the tool; a failure comes back as FirmwareupdateError with its exit code, a success as SuccessfulFirmwareUpdate if asked for.
+        /// Runs the tool and returns its output; a failure comes back as FirmwareupdateError with its exit code, a success as
+        /// SuccessfulFirmwareUpdate if asked for.
         /// </summary>
-        private async Task RunAndReportAsync(string tool, bool reportSuccess, params string[] arguments)
+        private async Task<string> RunAndReportAsync(string tool, bool reportSuccess, params string[] arguments)
         {
             var (exitCode, output) = await RunAsync(tool, arguments);
             if (exitCode != 0)
@@ -74,6 +75,7 @@ namespace ElbeLix.EvalKit.Business.Services.Update
             {
                 ServiceContext.TriggerSuccessfulFirmwareUpdate(this, output);
             }
+            return output;
         }
 
         /// <summary>

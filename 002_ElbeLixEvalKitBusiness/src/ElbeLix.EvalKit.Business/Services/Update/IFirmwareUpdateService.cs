@@ -4,7 +4,7 @@ namespace ElbeLix.EvalKit.Business.Services.Update
     {
         Task SetDeviceIntoDFUModeAsync();
         Task SetDeviceIntoApplicationModeAsync();
-        Task GetDevicesInDFUModeAsync();
+        Task<List<string>> GetDevicesInDFUModeAsync();
         Task UpdateCoreFirmwareAsync(string file);
         Task UpdateInterfaceFirmwareAsync(string file, string comPort, int interfaceNumber, string checksum);
     }
