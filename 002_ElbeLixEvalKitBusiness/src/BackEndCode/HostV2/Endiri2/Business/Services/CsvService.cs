@@ -114,9 +114,9 @@ namespace ElbeLix.EvalKit.Business.Services
 
         }
 
-        private string GetParameters(List<IBaseParameter>? parameters)
+        private string? GetParameters(List<IBaseParameter>? parameters)
         {
-            var parameterInfo = string.Empty;
+            string? parameterInfo = null;
             if (parameters != null)
             {
                 var values = new List<string>();
