@@ -66,5 +66,21 @@ namespace Business.Tests
                 Assert.Equal(ClippingType.None, osci.ClippingOccurs(channel.Id));
             }
         }
+
+        [Fact]
+        public async Task Oscilloscope_stops_when_the_connection_is_lost()
+        {
+            await using var kit = new EvalKit(102);
+            await kit.ConnectAsync();
+            var osci = kit.Get<IOscilloscopeService>();
+            int stopped = 0;
+            osci.AutoModeStopped += (s, e) => stopped++;
+            await osci.StartOsciDataAsync();
+            await EvalKit.UntilAsync(() => osci.ValueCount > 100);
+
+            // The board goes away: the polls fail until the connection is lost, and the oscilloscope stops.
+            kit.Board.Dispose();
+            await EvalKit.UntilAsync(() => stopped == 1 && !osci.OsciIsRunning, 30);
+        }
     }
 }

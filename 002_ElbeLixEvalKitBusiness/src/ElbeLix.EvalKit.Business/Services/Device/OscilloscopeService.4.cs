@@ -14,7 +14,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
     {
         public async Task EnableInterfaceAsync(bool enable, byte enableValue, ParameterGroupType parameterGroupType, string enableParameterId)
         {
-            if (ServiceContext.ConnectedDevice == null)
+            if (!(ServiceContext.ConnectedDevice?.IsCommunicative ?? false))
                 return;
 
             var parameterGroup = _deviceService.GetAllParameterGroups()

@@ -251,7 +251,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                     {
 
                     }
-                } while (!success);
+                } while (!success && (ServiceContext.ConnectedDevice?.IsCommunicative ?? false)); // retried while connected: a lost connection leaves the offline device
             }
         }
         protected async Task DisableListeningToAutoModeAsync()
