@@ -1,6 +1,7 @@
 using ElbeLix.EvalKit.Business.Context;
 using ElbeLix.EvalKit.Business.Services.Device.Interfaces;
 using ElbeLix.EvalKit.Common.Utils.Enums;
+using EvalKitBoard;
 
 namespace Business.Tests
 {
@@ -13,7 +14,9 @@ namespace Business.Tests
         public async Task Oscilloscope_streams_a_value_set_each_period_of_the_switched_on_slots_into_the_channel_values_until_stopped()
         {
             await using var kit = new EvalKit(95);
-            await kit.ConnectAsync();
+            // Channel 2 at gain 0: a constant signal.
+            (await kit.ConnectAsync()).Group(2).ParameterSubGroups[1].Parameters.Single(x => x.Id.EndsWith("gain")).SetValue(0.0);
+            await kit.SettleAsync();
             var osci = kit.Get<IOscilloscopeService>();
             var data = kit.Get<IServiceContext>().OsciData;
             int stopped = 0;
@@ -37,15 +40,19 @@ namespace Business.Tests
             Assert.InRange(last.Channel1RMSValue, 0.1, (High - Low) / 2 + 1e-9);
             Assert.Equal(5.0, last.UValue);
             Assert.Equal(5.0 * last.IValue, last.PValue, 9);
+            Assert.All(data, x => Assert.Equal(0, x.Channel2RMSValue, 6));
             Assert.False(osci.OsciIsRunning);
             Assert.Equal(1, stopped);
             Assert.Equal(new byte[] { 0, 0, 0 }, new[] { kit.Board.Memory[0x002B], kit.Board.Memory[0x102B], kit.Board.Memory[0x202B] });
         }
 
-        [Fact]
-        public async Task Auto_range_steps_gain_and_offset_of_each_channel_until_its_raw_values_no_longer_clip()
+        [Theory]
+        [InlineData(10)]
+        [InlineData(0)] // no chopping: a constant signal, ranged on periods of 1 s
+        public async Task Auto_range_steps_gain_and_offset_of_each_channel_until_its_raw_values_no_longer_clip(int chopper)
         {
             await using var kit = new EvalKit(96);
+            BitConverter.GetBytes((ushort)chopper).CopyTo(kit.Board.Memory, 0x1000 + Board.Frequency);
             var device = await kit.ConnectAsync();
             var osci = kit.Get<IOscilloscopeService>();
             int ranged = 0;
@@ -57,7 +64,7 @@ namespace Business.Tests
             await EvalKit.UntilAsync(() => ranged == 2 && osci.AutoRangesRunning == 0, 60);
 
             // Gain and offset start at their maximum (255), where the stand-in's square wave clips at 4095, and step down until the
-            // raw values of a chopper period (10 Hz) no longer clip; the board holds each channel's last values.
+            // raw values of a chopper period no longer clip; the board holds each channel's last values.
             foreach (var (channel, k) in device.Group(2).ParameterSubGroups.Select((x, k) => (x, k)))
             {
                 var values = new[] { "gain", "offset" }.Select(id => (double)channel.Parameters.Single(x => x.Id.EndsWith(id)).GetValue()).ToArray();

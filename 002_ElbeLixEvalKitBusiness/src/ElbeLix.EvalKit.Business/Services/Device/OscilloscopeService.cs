@@ -21,7 +21,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             Thread.Sleep(200);
             var rawValues = new List<double>();
 
-            Thread.Sleep((int)Math.Ceiling(1.0 / (chopperFrequency.Value ?? 1) * 1000));
+            Thread.Sleep((int)Math.Ceiling(1.0 / Math.Max(chopperFrequency.Value ?? 1, 1) * 1000)); // a chopper at 0 Hz has no period: 1 Hz, as for no value
             rawValues = GetChannelRawValuesForOnePeriod(channelName);
 
             var change = AutoRangeChange.Unchanged;

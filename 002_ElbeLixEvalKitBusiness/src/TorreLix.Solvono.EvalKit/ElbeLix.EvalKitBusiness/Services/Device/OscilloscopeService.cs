@@ -297,7 +297,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             }
 
             var lastItem = ServiceContext.OsciData.Last();
-            double period = 1.0 / (chopperFrequencyParameter.Value ?? 1);
+            double period = 1.0 / Math.Max(chopperFrequencyParameter.Value ?? 1, 1); // a chopper at 0 Hz has no period: 1 Hz, as for no value
 
             int valuesPreSec = ValuesPerSec == 0 ? 1 : ValuesPerSec;
             int time2Check = (int)(valuesPreSec / (chopperFrequencyParameter.Value ?? 1) * numberOfPeriods);
@@ -413,7 +413,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             }
 
             double mean_sqr = Math.Pow(mean, 2);
-            var rmsValue = Math.Sqrt(sqrMean - mean_sqr);
+            var rmsValue = Math.Sqrt(Math.Max(0, sqrMean - mean_sqr)); // a constant signal can round to slightly below 0
 
             switch (channel)
             {
