@@ -16,6 +16,9 @@ namespace Business.Tests
 
             Assert.All(new[] { "ch1*2", "(ch1+ch2)/2", "-ch1", "ch1rms-ch2ptp", "u*i", "1.5e-3*ptc" }, x => Assert.True(osci.FormulaIsValid(x), x));
             Assert.All(new[] { "(ch1+ch2", "+ch1", "ch1*", "ch1**2", "ch1/abc" }, x => Assert.False(osci.FormulaIsValid(x), x));
+            // A long number that ends in a letter is refused at once.
+            var longNumber = Task.Run(() => osci.FormulaIsValid(new string('1', 40) + "x"));
+            Assert.True(longNumber.Wait(TimeSpan.FromSeconds(10)) && !longNumber.Result);
         }
 
         [Fact]

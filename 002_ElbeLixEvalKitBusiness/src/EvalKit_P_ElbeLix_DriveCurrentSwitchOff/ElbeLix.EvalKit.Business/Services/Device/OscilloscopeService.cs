@@ -376,7 +376,8 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                 return false;
             }
 
-            Regex regex = new Regex(@"^(\(*(-*[0-9.]+e{1}[-+]+[0-9.]+)*([0-9.])*(p)*(u)*(r)*(i)*(ch1)*(ch2)*(ch3)*(ch4)*(ch1rms)*(ch2rms)*(ch3rms)*(ch4rms)*(ch1ptp)*(ch2ptp)*(ch3ptp)*(ch4ptp)*(ptc)*(\+(?!\/)(?!\*)(?!\+)(?!\-{2,})|\-(?!\/)(?!\*)(?!\+)(?!\-{2,})|\*(?!\/)(?!\*)(?!\+{2,})(?!\-{2,})|\/(?!\/)(?!\*)(?!\+{2,})(?!\-{2,}))*\)*)*$");
+            // One token per repetition: a run of digits can be split in one way only, so a long formula is checked at once.
+            Regex regex = new Regex(@"^(\(|-*[0-9.]+e{1}[-+]+[0-9.]+|[0-9.]|p|u|r|i|ch1|ch2|ch3|ch4|ch1rms|ch2rms|ch3rms|ch4rms|ch1ptp|ch2ptp|ch3ptp|ch4ptp|ptc|\+(?!\/)(?!\*)(?!\+)(?!\-{2,})|\-(?!\/)(?!\*)(?!\+)(?!\-{2,})|\*(?!\/)(?!\*)(?!\+{2,})(?!\-{2,})|\/(?!\/)(?!\*)(?!\+{2,})(?!\-{2,})|\))*$");
 
             return regex.IsMatch(formula);
         }
