@@ -98,7 +98,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             {
                 return;
             }
-            if (checkChecksum && Checksum.Check(dataEntry.Skip(1).Take(skipItems + takeItems - 1).ToArray(), dataEntry[skipItems + takeItems]))
+            if (!checkChecksum || Checksum.Check(dataEntry.Skip(1).Take(skipItems + takeItems - 1).ToArray(), dataEntry[skipItems + takeItems]))
             {
                 parameter.SetValueFromBytes(dataEntry.Skip(skipItems).Take(takeItems).ToArray());
             }
