@@ -221,10 +221,10 @@ public partial class OscilloscopeService : ServiceBase, IOscilloscopeService
             foreach (var parameterGroupParameter in parameterGroup.Parameters)
                 if (parameterGroupParameter is NumericParameter numericParameter && numericParameter.Value > to)
                     await ServiceContext.OnDecreaseAutoRange(parameterGroup.Id,
-                        parameterGroup.TelegramActualValue.Value, numericParameter, 0);
+                        parameterGroup.TelegramActualValue.Value, numericParameter, to);
                 else if (parameterGroupParameter is NumericParameter numericParameterZero && numericParameterZero.Value < to)
                     await ServiceContext.OnIncreaseAutoRange(parameterGroup.Id,
-                        parameterGroup.TelegramActualValue.Value, numericParameterZero, 0);
+                        parameterGroup.TelegramActualValue.Value, numericParameterZero, to);
         }
 
         if (Resolver.Resolve<IRegisterValueProcessor>() is OscilloscopeRegisterValueProcessor gainRegisterValueProcessor)
@@ -544,7 +544,7 @@ public partial class OscilloscopeService : ServiceBase, IOscilloscopeService
 
                             lastRangeStepInternal(rangeStep);
 
-                            break;
+                            return;
                         }
 
 
