@@ -43,7 +43,8 @@ namespace ElbeLix.EvalKit.Business.Services.Device
 
             EvalKitMessageProcessor messageProcessor = new EvalKitMessageProcessor((EvalKitSocket)ServiceContext.ConnectedDevice.Socket);
             int chars = messageProcessor.AutoModeStartFrames.Count != 0 ? messageProcessor.AutoModeStartFrames.Min(x => x[3]) : 0;
-            List<List<byte>> response = messageProcessor.ReadEventData(new CancellationTokenSource(5000).Token, 4 + chars + 2); // 4 bytes command string + string + 1 byte state + 1 byte checksum
+            using CancellationTokenSource cancellation = new CancellationTokenSource(5000);
+            List<List<byte>> response = messageProcessor.ReadEventData(cancellation.Token, 4 + chars + 2); // 4 bytes command string + string + 1 byte state + 1 byte checksum
 
             List<ParameterGroup> groups = ServiceContext.ConnectedDevice.GetAllParameterGroups();
             ParameterGroup? uParameterGroup = groups.FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Emitter && x.IsActive);

@@ -497,6 +497,10 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                                     NextAutoRangeStep(10, channel.Id, gainParameter, offsetParameter, chopperFrequencyParameter, AutoRangeChange.Unchanged, autoRangeId);
                                 }, TaskCreationOptions.LongRunning); // on its own thread: a step sleeps 200 ms + a period, which on a pool thread starves the pool that reads the values it waits for
                             }
+                            else
+                            {
+                                ServiceContext.AutoRangesRunning.TryRemove(autoRangeId, out _);
+                            }
                         }
 
                     });
