@@ -98,7 +98,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             {
                 return;
             }
-            if (checkChecksum && Checksum.Check(dataEntry.Skip(1).Take(skipItems + takeItems - 1).ToArray(), dataEntry[skipItems + takeItems]))
+            if (!checkChecksum || Checksum.Check(dataEntry.Skip(1).Take(skipItems + takeItems - 1).ToArray(), dataEntry[skipItems + takeItems]))
             {
                 parameter.SetValueFromBytes(dataEntry.Skip(skipItems).Take(takeItems).ToArray());
             }
@@ -251,7 +251,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                     {
 
                     }
-                } while (!success);
+                } while (!success && (ServiceContext.ConnectedDevice?.IsCommunicative ?? false)); // retried while connected: a lost connection leaves the offline device
             }
         }
         protected async Task DisableListeningToAutoModeAsync()
@@ -376,7 +376,8 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                 return false;
             }
 
-            Regex regex = new Regex(@"^(\(*(-*[0-9.]+e{1}[-+]+[0-9.]+)*([0-9.])*(p)*(u)*(r)*(i)*(ch1)*(ch2)*(ch3)*(ch4)*(ch1rms)*(ch2rms)*(ch3rms)*(ch4rms)*(ch1ptp)*(ch2ptp)*(ch3ptp)*(ch4ptp)*(ptc)*(\+(?!\/)(?!\*)(?!\+)(?!\-{2,})|\-(?!\/)(?!\*)(?!\+)(?!\-{2,})|\*(?!\/)(?!\*)(?!\+{2,})(?!\-{2,})|\/(?!\/)(?!\*)(?!\+{2,})(?!\-{2,}))*\)*)*$");
+            // One token per repetition: a run of digits can be split in one way only, so a long formula is checked at once.
+            Regex regex = new Regex(@"^(\(|-*[0-9.]+e{1}[-+]+[0-9.]+|[0-9.]|p|u|r|i|ch1|ch2|ch3|ch4|ch1rms|ch2rms|ch3rms|ch4rms|ch1ptp|ch2ptp|ch3ptp|ch4ptp|ptc|\+(?!\/)(?!\*)(?!\+)(?!\-{2,})|\-(?!\/)(?!\*)(?!\+)(?!\-{2,})|\*(?!\/)(?!\*)(?!\+{2,})(?!\-{2,})|\/(?!\/)(?!\*)(?!\+{2,})(?!\-{2,})|\))*$");
 
             return regex.IsMatch(formula);
         }
