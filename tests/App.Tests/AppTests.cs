@@ -1,9 +1,13 @@
+using System.Globalization;
 using ElbeLix.EvalKit.App;
 using ElbeLix.EvalKit.Business.Services.Device.Interfaces;
 using ElbeLix.EvalKit.Business.Services.ProjectSettings;
 using ElbeLix.EvalKit.Presentation.Areas.App.ViewModels;
 using ElbeLix.EvalKit.Presentation.Areas.App.ViewModels.Dialogs;
+using ElbeLix.EvalKit.Serial.Data;
+using ElbeLix.EvalKit.Serial.Data.Parameters;
 using LanriRen.WindowsDesktop.App;
+using LanriRen.WindowsDesktop.App.Localization;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace App.Tests
@@ -71,6 +75,79 @@ namespace App.Tests
 
             Assert.Equal("Bench", group.Name);
             Assert.True(kit.Get<IProjectSettingsService>().HasUnsavedChanges);
+        }
+
+        /// <summary>Chooses the type of the group's only catalog (the board's type parameter) as the user does.</summary>
+        static void ChooseCatalogType(ParameterGroup group, string typeId)
+        {
+            var type = (StringValueDropdownParameter)group.Parameters.Single(x => x.Id == typeId);
+            type.SetValue(type.ValidValues.Keys.Single(x => x != ""));
+        }
+
+        static double ChannelValue(ParameterGroup detector, string id) => detector.ParameterSubGroups[0].Parameters.Single(x => x.Id == id).GetValue();
+
+        [Fact]
+        public async Task A_detector_type_chosen_for_the_connected_pyro_board_in_German_names_its_channels_with_the_catalog_values()
+        {
+            await using var kit = new EvalKit(102);
+            kit.Create<BoardViewModel>();
+            AppStart.Load(kit.Services);
+            await kit.Get<IDeviceConnectionService>().ConnectToDeviceAsync(kit.Board.PortName);
+            var pyro = kit.Get<IDeviceConnectionService>().ConnectedDevice.ParameterGroups[1];
+            var localization = kit.Get<ILocalizationManager>();
+
+            localization.SetCulture(CultureInfo.GetCultureInfo("de"));
+            try
+            {
+                ChooseCatalogType(pyro, "detectortype");
+            }
+            finally
+            {
+                localization.SetCulture(CultureInfo.GetCultureInfo("en"));
+            }
+
+            Assert.Equal(("CO2", 0.18, 4.26), (pyro.ParameterSubGroups[0].Name, ChannelValue(pyro, "hw"), ChannelValue(pyro, "cwl")));
+        }
+
+        [Fact]
+        public async Task A_detector_type_chosen_offline_in_German_asks_and_gives_the_detector_the_channels_of_the_catalog()
+        {
+            await using var kit = new EvalKit();
+            kit.Create<BoardViewModel>();
+            AppStart.Load(kit.Services);
+            var detector = kit.Get<IDeviceConnectionService>().ConnectedDevice.ParameterGroups[1];
+            var localization = kit.Get<ILocalizationManager>();
+
+            localization.SetCulture(CultureInfo.GetCultureInfo("de"));
+            try
+            {
+                ChooseCatalogType(detector, "detectortype");
+                await kit.Dialog<ConfirmationDialogViewModel>().YesCommand.ExecuteAsync(null);
+                for (int i = 0; i < 200 && detector.ParameterSubGroups.Count != 2; i++) await Task.Delay(25);
+            }
+            finally
+            {
+                localization.SetCulture(CultureInfo.GetCultureInfo("en"));
+            }
+
+            Assert.Equal(new[] { "channel1", "channel2" }, detector.ParameterSubGroups.Select(x => x.Id));
+            Assert.Equal((0.18, 4.26), (ChannelValue(detector, "hw"), ChannelValue(detector, "cwl")));
+        }
+
+        [Fact]
+        public async Task An_emitter_type_chosen_in_the_offline_project_after_it_was_saved_and_loaded_again_sets_the_power_of_the_catalog()
+        {
+            await using var kit = new EvalKit();
+            kit.Create<BoardViewModel>();
+            AppStart.Load(kit.Services);
+            var projects = kit.Get<IProjectSettingsService>();
+            projects.SaveSettingsToMemory();
+            projects.LoadSettingsFromMemory();
+            var emitter = kit.Get<IDeviceConnectionService>().ConnectedDevice.ParameterGroups[0];
+
+            ChooseCatalogType(emitter, "emittertype");
+
+            Assert.Equal(0.3, ((NumericParameter)emitter.Parameters.Single(x => x.Id == "power")).Value);
         }
 
         [Fact]

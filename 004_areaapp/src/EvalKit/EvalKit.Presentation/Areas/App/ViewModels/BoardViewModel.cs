@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
@@ -265,9 +266,9 @@ public class BoardViewModel : ObservableObject
 
             if (parameterGroup is not null && parameterGroup.ParameterSubGroups is not null)
             {
-                var detectorTypeCatalog = _catalogFileService.GetDetectorTypeWithId(detectorTypeParameter?.GetValue() ?? "");
+                DetectorCatalog? detectorTypeCatalog = _catalogFileService.GetDetectorTypeWithId(detectorTypeParameter?.GetValue() ?? "");
 
-                if (_deviceConnectionService.IsDeviceConnected && _deviceConnectionService.ConnectedDeviceIsCommunicative && lastSelectedDetector != (detectorTypeParameter?.GetValue() ?? "") || _projectSettingsService.IsLoadingProjectSettings)
+                if (_deviceConnectionService.IsDeviceConnected && _deviceConnectionService.ConnectedDeviceIsCommunicative && (lastSelectedDetector != (detectorTypeParameter?.GetValue() ?? "") || _projectSettingsService.IsLoadingProjectSettings))
                 {
                     if (detectorTypeCatalog is not null)
                     {
@@ -283,12 +284,12 @@ public class BoardViewModel : ObservableObject
                                 var wavelengthParameter = channelGroup.Where(x => x.Id == "channel" + (i+1).ToString()).SelectMany(x => x.Parameters).Where(e => e.Id == ElbeLix.EvalKit.Common.Utils.Enums.ParameterNameLists.ChannelParameterIds.CWL).FirstOrDefault();
                                 if (detectorResponsivityParameter is not null && detectorResponsivityParameter is ElbeLix.EvalKit.Serial.Data.Parameters.NumericParameter)
                                 {
-                                    (detectorResponsivityParameter as NumericParameter)!.Value = double.Parse(detectorTypeCatalog.Article.Channels[i].HW ?? "0");
+                                    (detectorResponsivityParameter as NumericParameter)!.Value = double.Parse(detectorTypeCatalog.Article.Channels[i].HW ?? "0", CultureInfo.InvariantCulture);
                                     (detectorResponsivityParameter as NumericParameter)!.Unit = detectorTypeCatalog.Article.Channels[i].Unit ?? "";
                                 }
                                 if (wavelengthParameter is not null)
                                 {
-                                    (wavelengthParameter as NumericParameter)!.Value = double.Parse(detectorTypeCatalog.Article.Channels[i].CWL ?? "0");
+                                    (wavelengthParameter as NumericParameter)!.Value = double.Parse(detectorTypeCatalog.Article.Channels[i].CWL ?? "0", CultureInfo.InvariantCulture);
                                     (wavelengthParameter as NumericParameter)!.Unit = detectorTypeCatalog.Article.Channels[i].Unit ?? "";
                                 }
                             }
@@ -348,12 +349,12 @@ public class BoardViewModel : ObservableObject
                                     var wavelengthParameter = parameterGroup.ParameterSubGroups.Where(x => x.Id == "channel" + (i+1).ToString()).SelectMany(x => x.Parameters).Where(e => e.Id == ElbeLix.EvalKit.Common.Utils.Enums.ParameterNameLists.ChannelParameterIds.CWL).FirstOrDefault();
                                     if (detectorResponsivityParameter is not null && detectorResponsivityParameter is ElbeLix.EvalKit.Serial.Data.Parameters.NumericParameter)
                                     {
-                                        (detectorResponsivityParameter as NumericParameter)!.Value = double.Parse(detectorTypeCatalog.Article.Channels[i].HW ?? "0");
+                                        (detectorResponsivityParameter as NumericParameter)!.Value = double.Parse(detectorTypeCatalog.Article.Channels[i].HW ?? "0", CultureInfo.InvariantCulture);
                                         (detectorResponsivityParameter as NumericParameter)!.Unit = detectorTypeCatalog.Article.Channels[i].Unit ?? "";
                                     }
                                     if (wavelengthParameter is not null)
                                     {
-                                        (wavelengthParameter as NumericParameter)!.Value = double.Parse(detectorTypeCatalog.Article.Channels[i].CWL ?? "0");
+                                        (wavelengthParameter as NumericParameter)!.Value = double.Parse(detectorTypeCatalog.Article.Channels[i].CWL ?? "0", CultureInfo.InvariantCulture);
                                         (wavelengthParameter as NumericParameter)!.Unit = detectorTypeCatalog.Article.Channels[i].Unit ?? "";
                                     }
                                 }
@@ -420,13 +421,13 @@ public class BoardViewModel : ObservableObject
                 {
                     if (powerParameter is not null)
                     {
-                        powerParameter.Value = (Convert.ToDouble(emitterCatalog?.Article?.Nominalpower?.Value ?? "0"))/1000;
-                        powerParameter.Max = Convert.ToDouble(emitterCatalog?.Article?.Maximumpower?.Value ?? "0") /1000;
+                        powerParameter.Value = (Convert.ToDouble(emitterCatalog?.Article?.Nominalpower?.Value ?? "0", CultureInfo.InvariantCulture))/1000;
+                        powerParameter.Max = Convert.ToDouble(emitterCatalog?.Article?.Maximumpower?.Value ?? "0", CultureInfo.InvariantCulture) /1000;
                     }
                     if (maxPowerParameter is not null)
                     {
                         maxPowerParameter.Unit = emitterCatalog?.Article?.Maximumpower?.Unit ?? "";
-                        maxPowerParameter.Value = Convert.ToDouble(emitterCatalog?.Article?.Maximumpower?.Value ?? "0");
+                        maxPowerParameter.Value = Convert.ToDouble(emitterCatalog?.Article?.Maximumpower?.Value ?? "0", CultureInfo.InvariantCulture);
                     }
                     OnPropertyChanged(nameof(ParameterGroups));
                     OnPropertyChanged(nameof(Parameters));
@@ -444,14 +445,14 @@ public class BoardViewModel : ObservableObject
         string? epromHWVersion = relevantParameters.FirstOrDefault(x => x.Id == ElbeLix.EvalKit.Common.Utils.Enums.ParameterNameLists.CommonParameterIds.HardwareVersion)?.GetValue();
         if (epromHWVersion?.Contains(".") == false)
         {
-            if (int.Parse(epromHWVersion ?? "") < int.Parse(compatibility.Hardware ?? ""))
+            if (int.TryParse(epromHWVersion, out var hwVersion) && int.TryParse(compatibility.Hardware, out var minHwVersion) && hwVersion < minHwVersion)
             {
                 return false;
             }
         }
 
         string? epromSWVersion = relevantParameters.FirstOrDefault(x => x.Id == ElbeLix.EvalKit.Common.Utils.Enums.ParameterNameLists.CommonParameterIds.SoftwareVersion)?.GetValue();
-        if (epromSWVersion is null || Version.Parse(epromSWVersion ?? "") < Version.Parse(compatibility.Firmware ?? ""))
+        if (!Version.TryParse(epromSWVersion, out var swVersion) || Version.TryParse(compatibility.Firmware, out var minSwVersion) && swVersion < minSwVersion)
         {
             return false;
         }
