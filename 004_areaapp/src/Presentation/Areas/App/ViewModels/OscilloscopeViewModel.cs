@@ -117,6 +117,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
                 _channel1Offset = value;
                 OnPropertyChanged(nameof(Channel1Offset));
                 OnPropertyChanged(nameof(TriggerLevel));
+                SetProjectSettings();
             }
         }
 
@@ -372,6 +373,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
                 Formula1 = settingsModel.Formula1;
                 Formula2 = settingsModel.Formula2;
                 ValueScale = settingsModel.ValueScale;
+                _newMaxValue = Math.Round(_defaultMaxValue / (decimal)ValueScale, 3);
                 if (settingsModel.TimeVisible != null)
                 {
                     SetTimespan(settingsModel.TimeVisible ?? 1);
@@ -506,6 +508,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
         {
             if (_deviceConnectionService.ConnectedDevice is not null)
             {
+                _deviceConnectionService.ConnectedDevice.OsciDataChanged -= OnOsciChanged;
                 _deviceConnectionService.ConnectedDevice.OsciDataChanged += OnOsciChanged;
             }
             OnPropertyChanged(nameof(AvailableChannels));
