@@ -336,7 +336,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
             string dll = Environment.ProcessPath != null ? new FileInfo(Environment.ProcessPath).DirectoryName ?? "" : Environment.CurrentDirectory;
             if (File.Exists(dll + "\\doc\\Manual.pdf"))
             {
-                Process.Start(new ProcessStartInfo(dll + "\\doc\\Manual.pdf") { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(dll + "\\doc\\Manual.pdf") { UseShellExecute = true })?.Dispose();
             }
         }
 
@@ -651,15 +651,18 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
         {
             CancellationToken cancellationToken = default;
 
-            Task.Run(() => _oscilloscopeService.StopOsciDataAsync()).Forget();
+            Task stopping = Task.Run(() => _oscilloscopeService.StopOsciDataAsync());
 
-            await _loadingDialogNavigator.TryShowAsync(
+            LoadingDialogViewModel loading = await _loadingDialogNavigator.TryShowAsync(
                 vm =>
                 {
                     vm.LoadingInfoText = _localizationService.GetString(() => Localization.Dialogs.WaitForEndingAutoMode);
                     _oscilloscopeService.AutoModeStopped += vm.CloseLoadingScreen;
+                    stopping.ContinueWith(x => vm.CloseLoadingScreen(this, EventArgs.Empty), TaskContinuationOptions.OnlyOnFaulted).Forget();
                 },
                 cancellationToken);
+            _oscilloscopeService.AutoModeStopped -= loading.CloseLoadingScreen;
+            await stopping;
 
             if (_oscilloscopeService.IsAutoRecorderEnabled == true)
             {

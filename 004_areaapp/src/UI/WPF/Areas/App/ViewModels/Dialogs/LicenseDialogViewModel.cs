@@ -60,6 +60,6 @@ public class LicenseDialogViewModel : DialogViewModel
             UseShellExecute = true
         };
 
-        Process.Start(startInfo);
+        Process.Start(startInfo)?.Dispose();
     }
 }
