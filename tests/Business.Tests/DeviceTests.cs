@@ -72,7 +72,7 @@ namespace Business.Tests
         public async Task Polling_restarted_while_a_poll_reads_polls_the_errors_once()
         {
             var board = new ErrorReadBoard();
-            await using var kit = new EvalKit(102, board);
+            await using var kit = new EvalKit(105, board);
             await kit.ConnectAsync();
             List<int> Reads() { lock (board.Reads) return board.Reads.ToList(); }
             var connected = Reads().Count;

@@ -77,7 +77,7 @@ namespace Business.Tests
         [Fact]
         public async Task Oscilloscope_stops_when_the_connection_is_lost()
         {
-            await using var kit = new EvalKit(102);
+            await using var kit = new EvalKit(106);
             await kit.ConnectAsync();
             var osci = kit.Get<IOscilloscopeService>();
             int stopped = 0;
