@@ -35,6 +35,33 @@ namespace Serial.Tests
             await services.GetRequiredService<IEvalKitDeviceManager>().CloseDeviceAsync(board.PortName);
         }
 
+        /// <summary>Loses its replies to reads of 0x2FF0, as a board pulled after a request went out.</summary>
+        sealed class LosingBoard : Board
+        {
+            public override void Send(byte[] frame)
+            {
+                if (frame[1] != 0xAF || frame[2] != 0xF0) base.Send(frame);
+            }
+        }
+
+        [Fact]
+        public async Task In_auto_mode_a_request_whose_answer_is_lost_fails_and_the_next_is_answered()
+        {
+            using var board = new LosingBoard();
+            board.Start(84);
+            await using var services = Services();
+            var device = await ConnectAsync(services, board.PortName);
+            await using var stream = await AutoMode.OnAsync(device);
+
+            var lost = device.Telegram.ExecuteAsync(new ReadDataTelegram(new byte[] { 0x2F, 0xF0 }, new byte[] { 1 }, 1));
+            var answer = await device.Telegram.ExecuteAsync(new ReadDataTelegram(new byte[] { 0x20, 0xB0 }, new byte[] { 1 }, 1)).WaitAsync(TimeSpan.FromSeconds(10));
+            await stream.OffAsync();
+
+            await Assert.ThrowsAsync<TimeoutException>(() => lost);
+            Assert.Equal(new byte[] { 2 }, answer);
+            await services.GetRequiredService<IEvalKitDeviceManager>().CloseDeviceAsync(board.PortName);
+        }
+
         /// <summary>Auto mode as the oscilloscope of the business layer (002) runs it: set up, a receiving loop and a 16 ms frame loop.</summary>
         internal sealed class AutoMode : IAsyncDisposable
         {

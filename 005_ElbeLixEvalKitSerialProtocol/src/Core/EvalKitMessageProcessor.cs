@@ -60,12 +60,17 @@ namespace ElbeLix.EvalKit.Serial.Core {
                 _framesToWaitFor[frameStartString] = frameInformation;
 
                 int counter = 0;
+                var waited = System.Diagnostics.Stopwatch.StartNew();
                 do {
                     counter++; await Task.Delay(1).ConfigureAwait(false); // waits without taking the CPU from the receiving loop
-                } while(!(_autoModeAnswers.ContainsKey(frameStart)) && !cancellationToken.IsCancellationRequested);
+                } while(!(_autoModeAnswers.ContainsKey(frameStart)) && !cancellationToken.IsCancellationRequested && waited.ElapsedMilliseconds < 500);
 
                 if(cancellationToken.IsCancellationRequested) {
                     return (default, new byte[] { });
+                }
+                else if(!_autoModeAnswers.ContainsKey(frameStart)) { // the answer is lost (e.g. the board was pulled): the next requests go on
+                    _framesToWaitFor.Remove(frameStartString, out _);
+                    throw new TimeoutException($"The answer {frameStartString} did not come within 500 ms.");
                 }
                 else {
                     var frame = _autoModeAnswers[frameStart];
