@@ -99,20 +99,20 @@ public class SerialTelegramServiceWorker
 			this._owner = owner;
 		}
 
-		protected override void OnExceptionStarting(ITelegramExecution execution) {
-			base.OnExceptionStarting(execution);
+		protected override void OnExecutionStarting(ITelegramExecution execution) {
+			base.OnExecutionStarting(execution);
 			Interlocked.Increment(ref this._owner._workingCount);
 			Interlocked.Decrement(ref this._owner._waitingCount);
 		}
 
-		protected override void OnExceptionFinished(ITelegramExecution execution) {
-			base.OnExceptionFinished(execution);
+		protected override void OnExecutionFinished(ITelegramExecution execution) {
+			base.OnExecutionFinished(execution);
 			Interlocked.Decrement(ref this._owner._workingCount);
 		}
 
-		protected override void OnExceptionFailed(ITelegramExecution execution,
+		protected override void OnExecutionFailed(ITelegramExecution execution,
 			Exception exception) {
-			base.OnExceptionFailed(execution, exception);
+			base.OnExecutionFailed(execution, exception);
 			Interlocked.Decrement(ref this._owner._workingCount);
 		}
 

@@ -46,9 +46,9 @@ internal abstract class SerialTelegramSocketWorker : IAsyncDisposable {
 		await this._executionLoop.ConfigureAwait(false);
 	}
 
-	protected virtual void OnExceptionStarting(ITelegramExecution execution) { }
-	protected virtual void OnExceptionFinished(ITelegramExecution execution) { }
-	protected virtual void OnExceptionFailed(ITelegramExecution execution, Exception exception) { }
+	protected virtual void OnExecutionStarting(ITelegramExecution execution) { }
+	protected virtual void OnExecutionFinished(ITelegramExecution execution) { }
+	protected virtual void OnExecutionFailed(ITelegramExecution execution, Exception exception) { }
 
 	private bool Enqueue(ITelegramExecution execution) {
 		Interlocked.Increment(ref this._pendingCount);
@@ -61,7 +61,7 @@ internal abstract class SerialTelegramSocketWorker : IAsyncDisposable {
 
 	private async Task RunExecutionLoopAsync() {
 		await foreach (var execution in this._executions.Reader.ReadAllAsync().ConfigureAwait(false)) {
-			this.OnExceptionStarting(execution);
+			this.OnExecutionStarting(execution);
 			Exception? error = null;
 			try {
 				await execution.ExecuteAsync().ConfigureAwait(false);
@@ -70,9 +70,9 @@ internal abstract class SerialTelegramSocketWorker : IAsyncDisposable {
 			}
 			Interlocked.Decrement(ref this._pendingCount);
 			if (error is null) {
-				this.OnExceptionFinished(execution);
+				this.OnExecutionFinished(execution);
 			} else {
-				this.OnExceptionFailed(execution, error);
+				this.OnExecutionFailed(execution, error);
 			}
 		}
 	}
