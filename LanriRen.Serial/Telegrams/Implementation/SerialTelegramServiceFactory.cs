@@ -11,9 +11,9 @@ public abstract class SerialTelegramServiceFactory : ISerialTelegramServiceFacto
 		=> this.Create(socket);
 }
 
-public sealed class SerialTelegramServiceFactory<TSocket>
+public sealed class SerialTelegramServiceFactory<TTelegramService>
 	: SerialTelegramServiceFactory
-	where TSocket : SerialTelegramService {
+	where TTelegramService : SerialTelegramService {
 	private readonly IServiceProvider _serviceProvider;
 
 	public SerialTelegramServiceFactory(IServiceProvider serviceProvider) {
@@ -24,7 +24,7 @@ public sealed class SerialTelegramServiceFactory<TSocket>
 		var args = ActivatorUtilities.CreateInstance<SerialTelegramService.Args>
 			(this._serviceProvider, socket);
 
-		var service = ActivatorUtilities.CreateInstance<TSocket>(this._serviceProvider, args);
+		var service = ActivatorUtilities.CreateInstance<TTelegramService>(this._serviceProvider, args);
 
 		return service;
 	}
