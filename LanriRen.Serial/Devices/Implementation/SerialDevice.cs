@@ -184,8 +184,7 @@ public class SerialDevice : ISerialDevice
         private ISerialTelegramService CreateTelegramService()
         {
             ISerialSocket socket = _socketManager.GetSocket(_context.Name);
-            ISerialTelegramService telegramService = _telegramServiceFactory.Create(socket);
-            return telegramService;
+            return _telegramServiceFactory.Create(socket);
         }
 
         protected override void OnExecuting(ISerialTelegram telegram)

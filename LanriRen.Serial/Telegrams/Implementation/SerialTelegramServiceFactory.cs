@@ -24,8 +24,6 @@ public sealed class SerialTelegramServiceFactory<TTelegramService>
 		var args = ActivatorUtilities.CreateInstance<SerialTelegramService.Args>
 			(this._serviceProvider, socket);
 
-		var service = ActivatorUtilities.CreateInstance<TTelegramService>(this._serviceProvider, args);
-
-		return service;
+		return ActivatorUtilities.CreateInstance<TTelegramService>(this._serviceProvider, args);
 	}
 }
