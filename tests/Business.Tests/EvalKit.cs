@@ -5,7 +5,7 @@ using ElbeLix.EvalKit.Serial.Data;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
 using ElbeLix.EvalKit.Serial.Telegrams;
 using EvalKitBoard;
-using LanriRen.Serial.Devices;
+using ElbeLix.EvalKit.Serial.Core;
 using LanriRen.WindowsDesktop.App;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;

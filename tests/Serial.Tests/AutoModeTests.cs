@@ -2,7 +2,6 @@ using ElbeLix.EvalKit.Common.Utils.Utilities;
 using ElbeLix.EvalKit.Serial.Core;
 using ElbeLix.EvalKit.Serial.Telegrams;
 using EvalKitBoard;
-using LanriRen.Serial.Devices;
 using Microsoft.Extensions.DependencyInjection;
 using static Serial.Tests.EvalKit;
 

@@ -6,7 +6,6 @@ using ElbeLix.EvalKit.Serial.Core;
 using ElbeLix.EvalKit.Serial.Data;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
 using ElbeLix.EvalKit.Serial.Telegrams;
-using LanriRen.Serial.Devices;
 using LanriRen.WindowsDesktop.App.Localization;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -7,7 +7,7 @@ using ElbeLix.EvalKit.Business.Services.Update.Models;
 using ElbeLix.EvalKit.Serial.CatalogFileModels;
 using ElbeLix.EvalKit.Serial.Data;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
-using LanriRen.Serial.Devices;
+using ElbeLix.EvalKit.Serial.Core;
 
 namespace ElbeLix.EvalKit.Business.Context
 {

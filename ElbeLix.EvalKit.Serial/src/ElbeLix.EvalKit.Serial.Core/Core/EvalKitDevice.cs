@@ -10,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using LanriRen.Serial.Devices;
 using LanriRen.Serial.Devices.Implementation;
 using LanriRen.Serial.Exceptions;
 using LanriRen.Serial.Telegrams;

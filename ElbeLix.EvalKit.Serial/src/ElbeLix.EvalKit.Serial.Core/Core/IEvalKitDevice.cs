@@ -1,8 +1,8 @@
-using ElbeLix.EvalKit.Serial.Core;
 using ElbeLix.EvalKit.Serial.Data;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
+using LanriRen.Serial.Devices;
 
-namespace LanriRen.Serial.Devices;
+namespace ElbeLix.EvalKit.Serial.Core;
 
 /// <summary>
 /// An EvalKit: the core board with its parameters and the parameter groups of its interface boards.

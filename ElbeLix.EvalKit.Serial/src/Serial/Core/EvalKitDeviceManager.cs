@@ -5,11 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using LanriRen.Serial.Devices;
 using LanriRen.Serial.Devices.Implementation;
 
 using LanriRen.Serial.Telegrams;
-using IEvalKitDevice = LanriRen.Serial.Devices.IEvalKitDevice;
 using LanriRen.WindowsDesktop.App.Localization;
 
 namespace ElbeLix.EvalKit.Serial.Core
@@ -140,7 +138,7 @@ namespace ElbeLix.EvalKit.Serial.Core
 
         //Create Channels and adds them to detector parameter group
         //The logic of addchannel codes are already exists in evalkit devices
-        public void ChangeDummyDetectorType(int channelCount, DetectorType detectorType, Data.ParameterGroup detector, LanriRen.Serial.Devices.IEvalKitDevice evalKitDevice)
+        public void ChangeDummyDetectorType(int channelCount, DetectorType detectorType, Data.ParameterGroup detector, IEvalKitDevice evalKitDevice)
         {
             if (evalKitDevice is EvalKitDummyDevice)
             {

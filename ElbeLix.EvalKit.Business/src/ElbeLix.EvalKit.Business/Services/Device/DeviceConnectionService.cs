@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using LanriRen.Serial.Devices;
 using LanriRen.Serial.Devices.Implementation;
 using LanriRen.Serial.Exceptions;
 using LanriRen.Serial.Sockets;

@@ -1,4 +1,4 @@
-using LanriRen.Serial.Devices;
+using ElbeLix.EvalKit.Serial.Core;
 
 namespace ElbeLix.EvalKit.Business.Services.Device.Interfaces
 {

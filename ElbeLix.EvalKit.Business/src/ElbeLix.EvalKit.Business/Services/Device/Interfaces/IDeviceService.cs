@@ -2,7 +2,7 @@ using ElbeLix.EvalKit.Business.Services.Device.Models;
 using ElbeLix.EvalKit.Common.Utils.Enums;
 using ElbeLix.EvalKit.Serial.Data;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
-using LanriRen.Serial.Devices;
+using ElbeLix.EvalKit.Serial.Core;
 
 namespace ElbeLix.EvalKit.Business.Services.Device.Interfaces
 {

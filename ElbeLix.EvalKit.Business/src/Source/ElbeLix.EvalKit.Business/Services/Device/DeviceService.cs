@@ -7,7 +7,6 @@ using ElbeLix.EvalKit.Common.Utils.Enums;
 using ElbeLix.EvalKit.Serial.Core;
 using ElbeLix.EvalKit.Serial.Data;
 using ElbeLix.EvalKit.Serial.Data.Parameters;
-using LanriRen.Serial.Devices;
 using static ElbeLix.EvalKit.Common.Utils.Enums.ParameterNameLists;
 
 namespace ElbeLix.EvalKit.Business.Services.Device

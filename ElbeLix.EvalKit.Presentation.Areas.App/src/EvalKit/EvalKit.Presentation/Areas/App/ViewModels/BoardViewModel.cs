@@ -18,7 +18,7 @@ using ElbeLix.EvalKit.Serial.Data.Parameters;
 using ElbeLix.EvalKit.Serial.CatalogFileModels;
 using LanriRen.WindowsDesktop.App.Localization;
 using LanriRen.WindowsDesktop.App.Navigation;
-using LanriRen.Serial.Devices;
+using ElbeLix.EvalKit.Serial.Core;
 
 namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels;
 
