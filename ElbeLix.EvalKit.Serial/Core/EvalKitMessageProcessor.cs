@@ -215,21 +215,21 @@ namespace ElbeLix.EvalKit.Serial.Core {
                                     break;
                                 }
 
-                                var xxx = _autoModeStartFrames
+                                var isAutoModeStartFrame = _autoModeStartFrames
                                     .Any(x => (automodeFrame[0] == x[0] && automodeFrame[1] == x[1] && automodeFrame[2] == x[2] && automodeFrame[3] == x[3]));
 
-                                if(xxx) {
+                                if(isAutoModeStartFrame) {
                                     startframeFound = true;
                                 }
 
-                                var baum2 = BitConverter.ToString(automodeFrame.ToArray());
+                                var frameStartString = BitConverter.ToString(automodeFrame.ToArray());
 
-                                if(_framesToWaitFor.ContainsKey(baum2)) {
-                                    var blaub = _framesToWaitFor[baum2];
+                                if(_framesToWaitFor.ContainsKey(frameStartString)) {
+                                    var frameInformation = _framesToWaitFor[frameStartString];
                                     startframeFound = true;
                                     isWaitFrame = true;
-                                    waitFrameAddress = blaub.FrameData;
-                                    isWriteResponseFrame = blaub.IsWriteResponse;
+                                    waitFrameAddress = frameInformation.FrameData;
+                                    isWriteResponseFrame = frameInformation.IsWriteResponse;
                                     break;
                                 }
 
