@@ -31,8 +31,8 @@ namespace ElbeLix.EvalKit.Serial.Core
 
             var deviceContext = GetDeviceContext(name);
             
-            var eks5Args = new SerialDevice.Args(deviceContext, _socketManager, _telegramServiceFactory);
-            IEvalKitDevice value = CreateDevice(eks5Args);
+            var deviceArgs = new SerialDevice.Args(deviceContext, _socketManager, _telegramServiceFactory);
+            IEvalKitDevice value = CreateDevice(deviceArgs);
             ConnectedDevices.Add(value);
 
             return value;
@@ -72,20 +72,20 @@ namespace ElbeLix.EvalKit.Serial.Core
             {
                 if (parameterGroup.ParameterGroupType == groupType)
                 {
-                    var type = parameterGroup.Parameters.Where(x => x.Id == parameterId).FirstOrDefault() as StringValueDropdownParameter;
-                    var address = parameterGroup.Parameters.Where(x => x.Id == Common.Utils.Enums.ParameterNameLists.CommonParameterIds.DeviceId).FirstOrDefault() as NumericParameter;
-                    var channel = parameterGroup.Parameters.Where(x => x.Id == Common.Utils.Enums.ParameterNameLists.DetectorParameterIds.ChannelCount).FirstOrDefault() as NumericParameter;
-                    if (type != null && address != null)
+                    var typeParameter = parameterGroup.Parameters.Where(x => x.Id == parameterId).FirstOrDefault() as StringValueDropdownParameter;
+                    var deviceIdParameter = parameterGroup.Parameters.Where(x => x.Id == Common.Utils.Enums.ParameterNameLists.CommonParameterIds.DeviceId).FirstOrDefault() as NumericParameter;
+                    var channelCountParameter = parameterGroup.Parameters.Where(x => x.Id == Common.Utils.Enums.ParameterNameLists.DetectorParameterIds.ChannelCount).FirstOrDefault() as NumericParameter;
+                    if (typeParameter != null && deviceIdParameter != null)
                     {
-                        type.UntranslatedValidValues = new Dictionary<string, string>();
-                        type.UntranslatedValidValues.Add(string.Empty, "-");
+                        typeParameter.UntranslatedValidValues = new Dictionary<string, string>();
+                        typeParameter.UntranslatedValidValues.Add(string.Empty, "-");
                         for (int i = 0; i < catalogs.Count; i++)
                         {
-                            type.IsTranslated = false;
-                            if (typeof(T) == typeof(EmitterCatalog)) { AddValidValue(type.UntranslatedValidValues, catalogs[i] as EmitterCatalog, address.GetBytesFromValue(), isDummyDevice); }
-                            if (typeof(T) == typeof(DetectorCatalog)) { AddValidValue(type.UntranslatedValidValues, catalogs[i] as DetectorCatalog, address.GetBytesFromValue(), (int?)channel?.Value ?? 0, isDummyDevice); }
+                            typeParameter.IsTranslated = false;
+                            if (typeof(T) == typeof(EmitterCatalog)) { AddValidValue(typeParameter.UntranslatedValidValues, catalogs[i] as EmitterCatalog, deviceIdParameter.GetBytesFromValue(), isDummyDevice); }
+                            if (typeof(T) == typeof(DetectorCatalog)) { AddValidValue(typeParameter.UntranslatedValidValues, catalogs[i] as DetectorCatalog, deviceIdParameter.GetBytesFromValue(), (int?)channelCountParameter?.Value ?? 0, isDummyDevice); }
                         }
-                        type.SetValue(type.GetValue());
+                        typeParameter.SetValue(typeParameter.GetValue());
                     }
                 }
 
