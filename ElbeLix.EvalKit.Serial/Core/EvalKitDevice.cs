@@ -209,8 +209,8 @@ namespace ElbeLix.EvalKit.Serial.Core
             }
             NumericParameter suppliedVoltageParameter = sender as NumericParameter;
 
-            var maxPowerParameter = (sender as NumericParameter)?.RelatedParameters.FirstOrDefault(x => x.Id == EmitterParameterIds.MaxPower) as NumericParameter;
-            var powerParameter = (sender as NumericParameter)?.RelatedParameters.FirstOrDefault(x => x.Id == EmitterParameterIds.Power) as NumericParameter;
+            var maxPowerParameter = suppliedVoltageParameter?.RelatedParameters.FirstOrDefault(x => x.Id == EmitterParameterIds.MaxPower) as NumericParameter;
+            var powerParameter = suppliedVoltageParameter?.RelatedParameters.FirstOrDefault(x => x.Id == EmitterParameterIds.Power) as NumericParameter;
 
             if (suppliedVoltageParameter.Value < 10)
             {
@@ -375,7 +375,7 @@ namespace ElbeLix.EvalKit.Serial.Core
         public List<IBaseParameter> GetEmitterParameters(byte[] address)
         {
             List<IBaseParameter> emitterParameters = XMLSerializer.ParameterXMLSerializer.DeserializeParameters(GetDirectoryAndFileName("EmitterParameters.xml"), address);
-            StringValueDropdownParameter emitterTypeParameter = (StringValueDropdownParameter)emitterParameters.FirstOrDefault(x => x.Id == "emittertype");
+            StringValueDropdownParameter emitterTypeParameter = (StringValueDropdownParameter)emitterParameters.FirstOrDefault(x => x.Id == EmitterParameterIds.EmitterType);
             if (emitterTypeParameter != null)
             {
                 emitterTypeParameter.AfterValueUpdated += OnEmitterTypeChanged;
@@ -438,7 +438,7 @@ namespace ElbeLix.EvalKit.Serial.Core
             await LoadInterfaceBoardAsync(new byte[] { 0x40, 0x00 }, connectedDevices);
             ((StringParameter)Parameters.First(x => x.Id == CoreParameterIds.ConnectedDevices)).Value = string.Join("\n\r", connectedDevices);
 
-            var emitterGroups = GetAllParameterGroups();
+            var allParameterGroups = GetAllParameterGroups();
 
             foreach (var parameterGroup in ParameterGroups)
             {
@@ -448,15 +448,15 @@ namespace ElbeLix.EvalKit.Serial.Core
                     AddAdditionalParameterDependencies(parameterGroup?.Parameters ?? new List<IBaseParameter>());
                 }
             }
-            if (emitterGroups.Any(x => x.ParameterGroupType == ParameterGroupType.Emitter))
+            if (allParameterGroups.Any(x => x.ParameterGroupType == ParameterGroupType.Emitter))
             {
                 //select emitter/led group by default
-                emitterGroups.First(x => x.ParameterGroupType == ParameterGroupType.Emitter).IsActive = true;
+                allParameterGroups.First(x => x.ParameterGroupType == ParameterGroupType.Emitter).IsActive = true;
             }
-            if (emitterGroups.Any(x => x.ParameterGroupType == ParameterGroupType.Detector))
+            if (allParameterGroups.Any(x => x.ParameterGroupType == ParameterGroupType.Detector))
             {
                 //select other parameter group (eg. detector)
-                emitterGroups.First(x => x.ParameterGroupType == ParameterGroupType.Detector).IsActive = true;
+                allParameterGroups.First(x => x.ParameterGroupType == ParameterGroupType.Detector).IsActive = true;
             }
         }
 
