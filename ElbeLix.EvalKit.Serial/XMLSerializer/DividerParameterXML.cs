@@ -11,20 +11,20 @@ public class DividerParameterXML : BaseParameterXML
 	/// <summary>
 	/// Converts an instance of <see cref="DividerParameter"/> to <see cref="DividerParameterXML"/>.
 	/// </summary>
-	/// <param name="booleanParameter">The <see cref="DividerParameter"/> to convert.</param>
-	public void ToDividerParameterXML(DividerParameter booleanParameter)
+	/// <param name="dividerParameter">The <see cref="DividerParameter"/> to convert.</param>
+	public void ToDividerParameterXML(DividerParameter dividerParameter)
 	{
-		Id = booleanParameter.Id;
-		Translations = booleanParameter.Translations;
-		IsReadOnly = booleanParameter.IsReadOnly;
-		Visible = booleanParameter.Visible;
-		CanWriteExpertMode = booleanParameter.CanWriteExpertMode;
-		IsDeviceInformation = booleanParameter.IsDeviceInformation;
-		Address = booleanParameter.Address;
-		Length = booleanParameter.Length;
-		IgnoresInterfaceBoardAddress = booleanParameter.IgnoresInterfaceBoardAddress;
-		SaveToProjectFile = booleanParameter.SaveToProjectFile;
-		SaveToCsvFile = booleanParameter.SaveToCsvFile;
+		Id = dividerParameter.Id;
+		Translations = dividerParameter.Translations;
+		IsReadOnly = dividerParameter.IsReadOnly;
+		Visible = dividerParameter.Visible;
+		CanWriteExpertMode = dividerParameter.CanWriteExpertMode;
+		IsDeviceInformation = dividerParameter.IsDeviceInformation;
+		Address = dividerParameter.Address;
+		Length = dividerParameter.Length;
+		IgnoresInterfaceBoardAddress = dividerParameter.IgnoresInterfaceBoardAddress;
+		SaveToProjectFile = dividerParameter.SaveToProjectFile;
+		SaveToCsvFile = dividerParameter.SaveToCsvFile;
 	}
 
 	/// <summary>
