@@ -88,11 +88,9 @@ namespace ElbeLix.EvalKit.Serial.Core {
             }
             //The Evalkit autoMode is not cyclic running
             else {
-                byte[] memoryBuffer = new byte[4];
+                byte[] buffer = new byte[4];
 
-                await _socket.ReadAsync(memoryBuffer, cancellationToken).ConfigureAwait(false);
-
-                var buffer = memoryBuffer.ToArray();
+                await _socket.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
 
                 // parse frame
                 var start = buffer[0];
@@ -109,19 +107,15 @@ namespace ElbeLix.EvalKit.Serial.Core {
                     }
                 }
 
-                byte[] messageMemoryBuffer = new byte[dataCount];
+                byte[] messageBuffer = new byte[dataCount];
 
                 if(dataCount != 0x00) {
-                    await _socket.ReadAsync(messageMemoryBuffer, cancellationToken).ConfigureAwait(false);
+                    await _socket.ReadAsync(messageBuffer, cancellationToken).ConfigureAwait(false);
                 }
 
-                var messageBuffer = messageMemoryBuffer.ToArray();
+                byte[] endMessageBuffer = new byte[2];
 
-                byte[] endMessageMemoryBuffer = new byte[2];
-
-                await _socket.ReadAsync(endMessageMemoryBuffer, cancellationToken).ConfigureAwait(false);
-
-                var endMessageBuffer = endMessageMemoryBuffer.ToArray();
+                await _socket.ReadAsync(endMessageBuffer, cancellationToken).ConfigureAwait(false);
 
                 var checksum = endMessageBuffer[endMessageBuffer.Length - 2];
 
