@@ -88,11 +88,9 @@ namespace ElbeLix.EvalKit.Serial.Core {
             }
             //The Evalkit autoMode is not cyclic running
             else {
-                byte[] memoryBuffer = new byte[4];
+                byte[] buffer = new byte[4];
 
-                await _socket.ReadAsync(memoryBuffer, cancellationToken).ConfigureAwait(false);
-
-                var buffer = memoryBuffer.ToArray();
+                await _socket.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
 
                 // parse frame
                 var start = buffer[0];
@@ -109,19 +107,15 @@ namespace ElbeLix.EvalKit.Serial.Core {
                     }
                 }
 
-                byte[] messageMemoryBuffer = new byte[dataCount];
+                byte[] messageBuffer = new byte[dataCount];
 
                 if(dataCount != 0x00) {
-                    await _socket.ReadAsync(messageMemoryBuffer, cancellationToken).ConfigureAwait(false);
+                    await _socket.ReadAsync(messageBuffer, cancellationToken).ConfigureAwait(false);
                 }
 
-                var messageBuffer = messageMemoryBuffer.ToArray();
+                byte[] endMessageBuffer = new byte[2];
 
-                byte[] endMessageMemoryBuffer = new byte[2];
-
-                await _socket.ReadAsync(endMessageMemoryBuffer, cancellationToken).ConfigureAwait(false);
-
-                var endMessageBuffer = endMessageMemoryBuffer.ToArray();
+                await _socket.ReadAsync(endMessageBuffer, cancellationToken).ConfigureAwait(false);
 
                 var checksum = endMessageBuffer[endMessageBuffer.Length - 2];
 
@@ -215,21 +209,21 @@ namespace ElbeLix.EvalKit.Serial.Core {
                                     break;
                                 }
 
-                                var xxx = _autoModeStartFrames
+                                var isAutoModeStartFrame = _autoModeStartFrames
                                     .Any(x => (automodeFrame[0] == x[0] && automodeFrame[1] == x[1] && automodeFrame[2] == x[2] && automodeFrame[3] == x[3]));
 
-                                if(xxx) {
+                                if(isAutoModeStartFrame) {
                                     startframeFound = true;
                                 }
 
-                                var baum2 = BitConverter.ToString(automodeFrame.ToArray());
+                                var frameStartString = BitConverter.ToString(automodeFrame.ToArray());
 
-                                if(_framesToWaitFor.ContainsKey(baum2)) {
-                                    var blaub = _framesToWaitFor[baum2];
+                                if(_framesToWaitFor.ContainsKey(frameStartString)) {
+                                    var frameInformation = _framesToWaitFor[frameStartString];
                                     startframeFound = true;
                                     isWaitFrame = true;
-                                    waitFrameAddress = blaub.FrameData;
-                                    isWriteResponseFrame = blaub.IsWriteResponse;
+                                    waitFrameAddress = frameInformation.FrameData;
+                                    isWriteResponseFrame = frameInformation.IsWriteResponse;
                                     break;
                                 }
 
