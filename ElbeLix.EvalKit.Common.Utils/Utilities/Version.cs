@@ -23,7 +23,6 @@ namespace ElbeLix.EvalKit.Common.Utils.Utilities
             }
 
 
-            FileInfo fileInfo = new FileInfo(Environment.ProcessPath ?? Environment.CurrentDirectory);
             FileInfo hashFile = new FileInfo(Path.Combine(AppContext.BaseDirectory, "VersionHash.txt"));
             if (!hashFile.Exists)
             {
