@@ -218,11 +218,11 @@ namespace ElbeLix.EvalKit.Business.Services.Update
                             int size = readStream.Read(buf, 0, (int)entry.Size);
                             buf = buf.Take(size).ToArray();
 
-                            FirmwareVersion? xxx = System.Text.Json.JsonSerializer.Deserialize<FirmwareVersion>(System.Text.Encoding.UTF8.GetString(buf));
-                            if (xxx != null)
+                            FirmwareVersion? firmwareVersion = System.Text.Json.JsonSerializer.Deserialize<FirmwareVersion>(System.Text.Encoding.UTF8.GetString(buf));
+                            if (firmwareVersion != null)
                             {
-                                xxx.ZipFilename = fInfo.FullName;
-                                ServiceContext.FirmwareVersions.Add(xxx);
+                                firmwareVersion.ZipFilename = fInfo.FullName;
+                                ServiceContext.FirmwareVersions.Add(firmwareVersion);
                             }
                         }
                     }
@@ -237,11 +237,11 @@ namespace ElbeLix.EvalKit.Business.Services.Update
                 if (fInfo.Name.ToUpper().Any(x => x == 'V'))
                 {
                     string[] values = fInfo.Name.ToUpper().Split("V");
-                    string ms = values[1].Replace(fInfo.Extension.ToUpper(), "");
+                    string versionText = values[1].Replace(fInfo.Extension.ToUpper(), "");
                     try
                     {
-                        Version bla = Version.Parse(ms);
-                        if (VersionTools.GreaterThan(bla, currentVersion))
+                        Version installerVersion = Version.Parse(versionText);
+                        if (VersionTools.GreaterThan(installerVersion, currentVersion))
                         {
                             return true;
                         }
@@ -264,13 +264,13 @@ namespace ElbeLix.EvalKit.Business.Services.Update
                 if (fInfo.Name.ToUpper().Any(x => x == 'V'))
                 {
                     string[] values = fInfo.Name.ToUpper().Split("V");
-                    string ms = values[1].Replace(fInfo.Extension.ToUpper(), "");
+                    string versionText = values[1].Replace(fInfo.Extension.ToUpper(), "");
                     try
                     {
-                        Version bla = Version.Parse(ms);
-                        if (!result.HasValue || VersionTools.LowerThanOrEqualTo(result.Value.Value, bla))
+                        Version installerVersion = Version.Parse(versionText);
+                        if (!result.HasValue || VersionTools.LowerThanOrEqualTo(result.Value.Value, installerVersion))
                         {
-                            result = new KeyValuePair<string, Version>(fInfo.Name, bla);
+                            result = new KeyValuePair<string, Version>(fInfo.Name, installerVersion);
 
                         }
                     }
