@@ -47,14 +47,14 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             List<List<byte>> response = messageProcessor.ReadEventData(cancellation.Token, 4 + chars + 2); // 4 bytes command string + string + 1 byte state + 1 byte checksum
 
             List<ParameterGroup> groups = ServiceContext.ConnectedDevice.GetAllParameterGroups();
-            ParameterGroup? uParameterGroup = groups.FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Emitter && x.IsActive);
+            ParameterGroup? emitterParameterGroup = groups.FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Emitter && x.IsActive);
 
-            ParameterGroup? emitterValueParameterGroup = ServiceContext.ConnectedDevice.GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Detector && x.IsActive);
-            IBaseParameter? emitterCurrentParameter = uParameterGroup?.Parameters.FirstOrDefault(x => x.Id == ParameterNameLists.EmitterParameterIds.I);
+            ParameterGroup? detectorParameterGroup = ServiceContext.ConnectedDevice.GetAllParameterGroups().FirstOrDefault(x => x.ParameterGroupType == ParameterGroupType.Detector && x.IsActive);
+            IBaseParameter? emitterCurrentParameter = emitterParameterGroup?.Parameters.FirstOrDefault(x => x.Id == ParameterNameLists.EmitterParameterIds.I);
             NumericParameter? emitterCurrentValueParameter = (NumericParameter?)emitterCurrentParameter;
-            IBaseParameter? emitterVoltageParameter = uParameterGroup?.Parameters.FirstOrDefault(x => x.Id == ParameterNameLists.EmitterParameterIds.U);
+            IBaseParameter? emitterVoltageParameter = emitterParameterGroup?.Parameters.FirstOrDefault(x => x.Id == ParameterNameLists.EmitterParameterIds.U);
             NumericParameter? emitterVoltageValueParameter = (NumericParameter?)emitterVoltageParameter;
-            double uRefAdc = GetUrefADC(emitterValueParameterGroup);
+            double uRefAdc = GetUrefADC(detectorParameterGroup);
 
             List<OsciDataModel> osciData = new List<OsciDataModel>();
             List<OsciDataModel> osciErrors = new List<OsciDataModel>();
@@ -69,9 +69,9 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                 switch (type)
                 {
                     case AutoModeMessageType.Measurement:
-                        double irmsMax = GetMaxValueFromPeriod(AutoModeMessageType.U);
-                        double irmsMin = GetMaxValueFromPeriod(AutoModeMessageType.I);
-                        AddDetectorData(data, uRefAdc, osciData, emitterVoltageValueParameter?.Value ?? 0, emitterCurrentValueParameter?.Value ?? 0, irmsMax, irmsMin);
+                        double maxU = GetMaxValueFromPeriod(AutoModeMessageType.U);
+                        double maxI = GetMaxValueFromPeriod(AutoModeMessageType.I);
+                        AddDetectorData(data, uRefAdc, osciData, emitterVoltageValueParameter?.Value ?? 0, emitterCurrentValueParameter?.Value ?? 0, maxU, maxI);
                         break;
                     case AutoModeMessageType.U:
                         SetParameterValue(data, 4, 4, emitterVoltageValueParameter, true);
@@ -105,7 +105,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             }
                 
 
-            SetPowerParameters(uParameterGroup);
+            SetPowerParameters(emitterParameterGroup);
 
             if (ServiceContext.OsciErrors.Count != 0)
             {
