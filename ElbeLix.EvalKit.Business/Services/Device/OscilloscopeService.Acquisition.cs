@@ -192,11 +192,11 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                 {
                     await EnableAutoModeAsync();
                     ServiceContext.OsciIsRunning = true;
-                    var testThread = new Thread(() => { Task.Run(() => ReadBytesAsync()).Forget(); })
+                    var readThread = new Thread(() => { Task.Run(() => ReadBytesAsync()).Forget(); })
                     {
                         Priority = ThreadPriority.AboveNormal
                     };
-                    testThread.Start();
+                    readThread.Start();
                     _osciUpdateTimer.Interval = 16; //60Hz
                     _osciUpdateTimer.Elapsed += OsciUpdateElapsed;
                     _osciUpdateTimer.Start();

@@ -42,12 +42,12 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                 bool channel2IsActive = false;
                 bool channel3IsActive = false;
                 bool channel4IsActive = false;
-                byte[]? autoModeStartAdress = null;
+                byte[]? startAddressValue = null;
                 if (autoModeStartAddress is not null && autoModeLengthAddess is not null)
                 {
 
                     var autoModeLength = new byte[] { _autoModeLength };
-                    autoModeStartAdress = new byte[] { 0, 220 };
+                    startAddressValue = new byte[] { 0, 220 };
                     var detectorAddress = _deviceService.GetAllParameterGroups().Where(x => x.ParameterGroupType == ParameterGroupType.Detector && x.IsActive)?.FirstOrDefault()?.Address;
                     if (detectorAddress is null)
                     {
@@ -55,10 +55,10 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                     }
                     else
                     {
-                        autoModeStartAdress = AdressCombiner.Combine(detectorAddress, autoModeStartAdress);
-                        autoModeStartAdress = AdressCombiner.Combine(new byte[] { 128, 0 }, autoModeStartAdress);
-                        autoModeStartAdress = autoModeStartAdress.Reverse().ToArray();
-                        await telegram.ExecuteAsync(new WriteDataTelegram(autoModeStartAddress, autoModeStartAdress, 2));
+                        startAddressValue = AdressCombiner.Combine(detectorAddress, startAddressValue);
+                        startAddressValue = AdressCombiner.Combine(new byte[] { 128, 0 }, startAddressValue);
+                        startAddressValue = startAddressValue.Reverse().ToArray();
+                        await telegram.ExecuteAsync(new WriteDataTelegram(autoModeStartAddress, startAddressValue, 2));
                     }
 
                     await telegram.ExecuteAsync(new WriteDataTelegram(autoModeLengthAddess, autoModeLength, 1));
@@ -69,13 +69,13 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                     }
                     var startFrame = new List<byte>();
                     startFrame.Add(2);
-                    startFrame.AddRange(autoModeStartAdress.Reverse());
+                    startFrame.AddRange(startAddressValue.Reverse());
                     startFrame.AddRange(autoModeLength);
                     startFrames.Add(startFrame.ToArray());
                     _autoModeMessages[BitConverter.ToString(startFrame.ToArray())] = AutoModeMessageType.Measurement;
                     channel1IsActive = true;
                     autoModeLength = null;
-                    autoModeStartAdress = null;
+                    startAddressValue = null;
                 }
                 var autoModeStartAddress2 = ServiceContext.ConnectedDevice.Parameters.Where(x => x.Id == ParameterNameLists.CoreParameterIds.AutoModeStartAddress2).FirstOrDefault();
                 var autoModeLengthAddess2 = ServiceContext.ConnectedDevice.Parameters.Where(x => x.Id == ParameterNameLists.CoreParameterIds.AutoModeLength2).FirstOrDefault();
@@ -87,8 +87,8 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                     {
                         var pollRate2Parameter = ServiceContext.ConnectedDevice.Parameters.Where(x => x.Id == ParameterNameLists.CoreParameterIds.PollRate2).FirstOrDefault();
 
-                        autoModeStartAdress = AdressCombiner.Combine(new byte[] { 128, 0 }, u1.CombinedAddress);
-                        await telegram.ExecuteAsync(new WriteDataTelegram(autoModeStartAddress2.CombinedAddress, autoModeStartAdress.Reverse().ToArray(), autoModeStartAddress2.Length));
+                        startAddressValue = AdressCombiner.Combine(new byte[] { 128, 0 }, u1.CombinedAddress);
+                        await telegram.ExecuteAsync(new WriteDataTelegram(autoModeStartAddress2.CombinedAddress, startAddressValue.Reverse().ToArray(), autoModeStartAddress2.Length));
                         await telegram.ExecuteAsync(new WriteDataTelegram(autoModeLengthAddess2.CombinedAddress, new byte[] { (byte)u1.Length }, autoModeLengthAddess2.Length));
                         if (pollRate2Parameter is not null && pollRate2Parameter.CombinedAddress != null)
                         {
@@ -96,14 +96,14 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                         }
                         var startFrame = new List<byte>();
                         startFrame.Add(2);
-                        startFrame.AddRange(autoModeStartAdress);
+                        startFrame.AddRange(startAddressValue);
                         startFrame.Add((byte)u1.Length);
                         startFrames.Add(startFrame.ToArray());
                         _autoModeMessages[BitConverter.ToString(startFrame.ToArray())] = AutoModeMessageType.U;
 
                         channel2IsActive = true;
                         pollRate2Parameter = null;
-                        autoModeStartAdress = null;
+                        startAddressValue = null;
                     }
                     else
                     {
@@ -123,8 +123,8 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                     {
                         var pollRate3Parameter = ServiceContext.ConnectedDevice.Parameters.Where(x => x.Id == ParameterNameLists.CoreParameterIds.PollRate3).FirstOrDefault();
 
-                        autoModeStartAdress = AdressCombiner.Combine(new byte[] { 128, 0 }, i1.CombinedAddress);
-                        await telegram.ExecuteAsync(new WriteDataTelegram(autoModeStartAddress3.CombinedAddress, autoModeStartAdress.Reverse().ToArray(), autoModeStartAddress3.Length));
+                        startAddressValue = AdressCombiner.Combine(new byte[] { 128, 0 }, i1.CombinedAddress);
+                        await telegram.ExecuteAsync(new WriteDataTelegram(autoModeStartAddress3.CombinedAddress, startAddressValue.Reverse().ToArray(), autoModeStartAddress3.Length));
                         await telegram.ExecuteAsync(new WriteDataTelegram(autoModeLengthAddress3.CombinedAddress, new byte[] { (byte)i1.Length }, autoModeLengthAddress3.Length));
                         if (pollRate3Parameter is not null && pollRate3Parameter.CombinedAddress != null)
                         {
@@ -132,13 +132,13 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                         }
                         var startFrame = new List<byte>();
                         startFrame.Add(2);
-                        startFrame.AddRange(autoModeStartAdress);
+                        startFrame.AddRange(startAddressValue);
                         startFrame.Add((byte)i1.Length);
                         startFrames.Add(startFrame.ToArray());
                         _autoModeMessages[BitConverter.ToString(startFrame.ToArray())] = AutoModeMessageType.I;
                         channel3IsActive = true;
                         pollRate3Parameter = null;
-                        autoModeStartAdress = null;
+                        startAddressValue = null;
                     }
                     else
                     {
@@ -158,8 +158,8 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                     {
                         var pollRate4Parameter = ServiceContext.ConnectedDevice.Parameters.Where(x => x.Id == ParameterNameLists.CoreParameterIds.PollRate4).FirstOrDefault();
 
-                        autoModeStartAdress = AdressCombiner.Combine(new byte[] { 128, 0 }, adui.CombinedAddress);
-                        await telegram.ExecuteAsync(new WriteDataTelegram(autoModeStartAddress4.CombinedAddress, autoModeStartAdress.Reverse().ToArray(), autoModeStartAddress4.Length));
+                        startAddressValue = AdressCombiner.Combine(new byte[] { 128, 0 }, adui.CombinedAddress);
+                        await telegram.ExecuteAsync(new WriteDataTelegram(autoModeStartAddress4.CombinedAddress, startAddressValue.Reverse().ToArray(), autoModeStartAddress4.Length));
                         await telegram.ExecuteAsync(new WriteDataTelegram(autoModeLengthAddress4.CombinedAddress, new byte[adui.Length], autoModeLengthAddress4.Length));
                         if (pollRate4Parameter is not null && pollRate4Parameter.CombinedAddress != null)
                         {
@@ -167,13 +167,13 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                         }
                         var startFrame = new List<byte>();
                         startFrame.Add(2);
-                        startFrame.AddRange(autoModeStartAdress);
+                        startFrame.AddRange(startAddressValue);
                         startFrame.Add((byte)adui.Length);
                         startFrames.Add(startFrame.ToArray());
                         _autoModeMessages[BitConverter.ToString(startFrame.ToArray())] = AutoModeMessageType.Amplitude4;
                         channel4IsActive = true;
                         pollRate4Parameter = null;
-                        autoModeStartAdress = null;
+                        startAddressValue = null;
                     }
                     else
                     {
