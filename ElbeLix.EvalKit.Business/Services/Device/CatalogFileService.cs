@@ -45,8 +45,6 @@ public class CatalogFileService : ServiceBase, ICatalogFileService
         catalogData.Clear();
 
         XmlSerializer serializer = new XmlSerializer(typeof(T), new XmlRootAttribute("Catalog"));
-        var fileInfo =
-            new FileInfo(Environment.ProcessPath == null ? Environment.CurrentDirectory : Environment.ProcessPath);
 
         DirectoryInfo directory = new DirectoryInfo(Path.Combine(AppContext.BaseDirectory, directoryPath));
 

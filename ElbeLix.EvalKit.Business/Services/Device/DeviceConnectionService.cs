@@ -381,7 +381,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
             var ParamU = (NumericParameter)calculationParameter.RelatedParameters.First(x => x.Id == EmitterParameterIds.U);
             var ParamI = (NumericParameter)calculationParameter.RelatedParameters.First(x => x.Id == EmitterParameterIds.I);
 
-            var ParamR = (NumericParameter)calculationParameter;
+            var ParamR = calculationParameter;
 
 
             ParamR.SetValue(ParamI.Value != 0 ? ParamU.Value / ParamI.Value : null);
@@ -409,7 +409,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
 
 
 
-            var ParamP = (NumericParameter)calculationParameter;
+            var ParamP = calculationParameter;
 
 
             ParamP.SetValue(ParamU.Value * ParamI.Value);
@@ -426,7 +426,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                 return;
             }
 
-            var calculationParameter = (NumericParameter)((NumericParameter)sender);
+            var calculationParameter = (NumericParameter)sender;
 
             var ParamOffsetCalculated = calculationParameter.RelatedParameters.First(x => x.Id == ChannelParameterIds.ComputedOffset);
             var ParamDeviceId = calculationParameter.RelatedParameters.First(x => x.Id == CommonParameterIds.DeviceId);
@@ -500,7 +500,6 @@ namespace ElbeLix.EvalKit.Business.Services.Device
 
                 if (parameter.CombinedAddress != null && !parameter.IsReadOnly && parameter.Visible)
                 {
-                    var valueBytes = parameter.GetBytesFromValue();
                     try
                     {
                         await telegramService.ExecuteAsync(new WriteDataTelegram(parameter.CombinedAddress, parameter.GetBytesFromValue(), parameter.Length));

@@ -235,7 +235,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
 
         private double GetValueFromByteArray(byte[] data)
         {
-            return BitConverter.ToUInt16(data.ToArray(), 0);
+            return BitConverter.ToUInt16(data, 0);
         }
 
         public SuccessReturnModel SaveCSVData()

@@ -23,8 +23,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device.Models
             double a1 = -2 * Math.Cos(w0);
             double a2 = 1 - alpha;
 
-            var bpf = new BiQuadFilter(a0, a1, a2, b0_tmp, b1_tmp, b2_tmp);
-            return bpf;
+            return new BiQuadFilter(a0, a1, a2, b0_tmp, b1_tmp, b2_tmp);
         }
 
         public static BiQuadFilter GetHighpassFilter(double fg, double fsample)
@@ -40,8 +39,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device.Models
             double a1 = -2 * Math.Cos(w0);
             double a2 = 1 - alpha;
 
-            var bpf = new BiQuadFilter(a0, a1, a2, b0_tmp, b1_tmp, b2_tmp);
-            return bpf;
+            return new BiQuadFilter(a0, a1, a2, b0_tmp, b1_tmp, b2_tmp);
         }
 
         public static BiQuadFilter GetBandpassFilter(double fglow, double fghigh, double fsample)
