@@ -33,7 +33,7 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
             if (_autoModeLength >= 4)
             {
 
-                var telegram = ((ISerialDevice)ServiceContext.ConnectedDevice).Telegram;
+                var telegram = ServiceContext.ConnectedDevice.Telegram;
 
                 var autoModeStartAddress = ServiceContext.ConnectedDevice.Parameters.FirstOrDefault(x => x.Id == ParameterNameLists.CoreParameterIds.AutoModeStartAddress1)?.CombinedAddress;
                 var autoModeLengthAddess = ServiceContext.ConnectedDevice.Parameters.FirstOrDefault(x => x.Id == ParameterNameLists.CoreParameterIds.AutoModeLength1)?.CombinedAddress;
@@ -195,7 +195,7 @@ public partial class OscilloscopeService : ServiceBase, ElbeLix.EvalKit.Business
                 bool channel5IsActive = false;
 
                 var oldPollRate = PollRate;
-                _channelCount = (byte)((channel1IsActive ? 1 : 0) + (channel2IsActive ? 1 : 0) + (channel3IsActive ? 1 : 0) + (channel5IsActive ? 1 : 0));
+                _channelCount = (channel1IsActive ? 1 : 0) + (channel2IsActive ? 1 : 0) + (channel3IsActive ? 1 : 0) + (channel5IsActive ? 1 : 0);
 
                 var newPollRate = PollRate;
                 ServiceContext.TriggerPollRateChanged(this, new PollRateChangedEventArgs(oldPollRate, newPollRate));

@@ -159,7 +159,7 @@ namespace ElbeLix.EvalKit.Business.Services.Update
                         if (jsonData?.Filename != null)
                         {
                             FileInfo fileInfo = new FileInfo(Path.Combine(tempExtractPath, jsonData.Filename));
-                            var comPort = ((LanriRen.Serial.Devices.ISerialDevice)ServiceContext.ConnectedDevice).Name;
+                            var comPort = ServiceContext.ConnectedDevice.Name;
                             if (parameterGroup.ParameterGroupType == ParameterGroupType.Core)
                             {
                                 await _firmwareUpdateService.SetDeviceIntoDFUModeAsync();
