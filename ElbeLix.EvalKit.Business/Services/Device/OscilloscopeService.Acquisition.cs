@@ -436,8 +436,7 @@ namespace ElbeLix.EvalKit.Business.Services.Device
                 return new ObservableCollection<double>();
             }
 
-            var converted = new ObservableCollection<double>(data);
-            return converted;
+            return new ObservableCollection<double>(data);
         }
         #endregion Formula
     }

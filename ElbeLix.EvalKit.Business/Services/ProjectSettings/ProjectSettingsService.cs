@@ -693,11 +693,9 @@ namespace ElbeLix.EvalKit.Business.Services.ProjectSettings
             var deviceId = GetDeviceId(pg);
             newPg.DeviceId = deviceId;
 
-            var swVersion = GetSwVersion(pg);
-            newPg.SwVersion = swVersion;
+            newPg.SwVersion = GetSwVersion(pg);
 
-            var hwVersion = GetHwVersion(pg);
-            newPg.HwVersion = hwVersion;
+            newPg.HwVersion = GetHwVersion(pg);
 
             newPg.ChannelCount = pg.ParameterSubGroups?.Count(x => x.ParameterGroupType == ParameterGroupType.Channel) ?? 0;
             newPg.DetectorTypeType = DetectorTypeTools.GetByDeviceID(BitConverter.GetBytes(deviceId)) ?? default;
@@ -883,14 +881,12 @@ namespace ElbeLix.EvalKit.Business.Services.ProjectSettings
 
         private string GetSwVersion(ParameterGroup pg)
         {
-            var setting = ((StringParameter)pg.Parameters.Where(x => x.Id == CommonParameterIds.SoftwareVersion).FirstOrDefault())?.Value?.Replace("\0", "") ?? "";
-            return setting;
+            return ((StringParameter)pg.Parameters.Where(x => x.Id == CommonParameterIds.SoftwareVersion).FirstOrDefault())?.Value?.Replace("\0", "") ?? "";
         }
 
         private string GetHwVersion(ParameterGroup pg)
         {
-            var setting = ((StringParameter)pg.Parameters.Where(x => x.Id == CommonParameterIds.HardwareVersion).FirstOrDefault())?.Value?.Replace("\0", "") ?? "";
-            return setting;
+            return ((StringParameter)pg.Parameters.Where(x => x.Id == CommonParameterIds.HardwareVersion).FirstOrDefault())?.Value?.Replace("\0", "") ?? "";
         }
     }
 }
