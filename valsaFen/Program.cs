@@ -447,7 +447,7 @@ namespace valsaFen
             core.SetTimeout(1000);
             core.DisableAutomatic();
 
-            uint deviceIdFromEmitter;
+            uint deviceIdAfterSwitch;
             byte flashmodeCore = core.GetMode();
             
             int deviceIdCore = core.GetDeviceID();
@@ -459,8 +459,7 @@ namespace valsaFen
                 core.SetTimeout(1000);
 
                 //TESTE INTERFACE
-                var deviceIdSpi = spi.GetDeviceID();
-                var id = Convert.ToUInt32(deviceIdSpi);
+                var id = spi.GetDeviceID();
 
                 if(debug)
                 {
@@ -484,14 +483,14 @@ namespace valsaFen
 
                         Thread.Sleep(5000);
 
-                        deviceIdFromEmitter = spi_device.GetDeviceID();
+                        deviceIdAfterSwitch = spi_device.GetDeviceID();
 
                         if (debug)
                         {
-                            Console.WriteLine("DeviceID: {0}", deviceIdFromEmitter);
+                            Console.WriteLine("DeviceID: {0}", deviceIdAfterSwitch);
                         }
 
-                        if (deviceIdFromEmitter != EmitterBootId)
+                        if (deviceIdAfterSwitch != EmitterBootId)
                         {
                             result = false;
 
@@ -526,9 +525,9 @@ namespace valsaFen
                         spi_device.SetBootMode();
                         spi_device.DevType = DeviceType.Detector;
 
-                        deviceIdFromEmitter = spi_device.GetDeviceID();
+                        deviceIdAfterSwitch = spi_device.GetDeviceID();
 
-                        if (deviceIdFromEmitter != PyroBootId)
+                        if (deviceIdAfterSwitch != PyroBootId)
                         {
                             result = false;
                         }
@@ -554,9 +553,9 @@ namespace valsaFen
 
                         Thread.Sleep(5000);
 
-                        deviceIdFromEmitter = spi_device.GetDeviceID();
+                        deviceIdAfterSwitch = spi_device.GetDeviceID();
 
-                        if (deviceIdFromEmitter != ThermoBootId)
+                        if (deviceIdAfterSwitch != ThermoBootId)
                         {
                             result = false;
                         }
@@ -647,7 +646,7 @@ namespace valsaFen
                 {
                     packetFile = new PacketFile(filename);
 
-                    string jsonString = packetFile.Parse();
+                    string hexFileName = packetFile.Parse();
 
                     jsonFile = packetFile.JsonFile;
                     jsonData = packetFile.JsonData;
