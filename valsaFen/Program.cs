@@ -111,7 +111,7 @@ namespace valsaFen
                                 Console.WriteLine(err2.Message);
                             }
 
-                            program.error = 21;
+                            program.error = (int)Program_Error.START_APP;
                         }
                     }
                     else if (!serialport)
@@ -333,7 +333,7 @@ namespace valsaFen
                     }
                     catch (Exception ex)
                     {
-                        error = 3;
+                        error = (int)Program_Error.USED_PORT;
                         Debug.WriteLine(ex.StackTrace);
                         Console.WriteLine("Error: Port already in use");
                         result = false;
@@ -342,14 +342,14 @@ namespace valsaFen
                 }
                 else
                 {
-                    error = 2;
+                    error = (int)Program_Error.WRONG_PORTNAME;
                     Console.WriteLine("Error: No Port with this name");
                     result = false;
                 }
             }
             else
             {
-                error = 1;
+                error = (int)Program_Error.NO_PORTNAME;
                 Console.WriteLine("Error: Port is missing");
                 result = false;
             }
@@ -362,7 +362,7 @@ namespace valsaFen
                 {
                     if (spi_int < 1)
                     {
-                        error = 4;
+                        error = (int)Program_Error.WRONG_INTERFACE;
 
                         Console.WriteLine("Error: Interface is not a range 1-4");
 
@@ -370,7 +370,7 @@ namespace valsaFen
                     }
                     if (spi_int > 4)
                     {
-                        error = 4;
+                        error = (int)Program_Error.WRONG_INTERFACE;
 
                         Console.WriteLine("Error: Interface is not a range 1-4");
 
@@ -379,7 +379,7 @@ namespace valsaFen
                 }
                 else
                 {
-                    error = 4;
+                    error = (int)Program_Error.WRONG_INTERFACE;
 
                     Console.WriteLine("Error: Parameter is not a number");
 
@@ -388,7 +388,7 @@ namespace valsaFen
             }
             else
             {
-                error = 4;
+                error = (int)Program_Error.WRONG_INTERFACE;
 
                 Console.WriteLine("Error: Interface is missing");
 
@@ -409,14 +409,14 @@ namespace valsaFen
                     }
                     else
                     {
-                        error = 5;
+                        error = (int)Program_Error.WRONG_FILE;
                         Console.WriteLine("Error: unkown file extention");
                         result = false;
                     }
                 }
                 else
                 {
-                    error = 5;
+                    error = (int)Program_Error.WRONG_FILE;
 
                     Console.WriteLine("Error: File not exist");
 
@@ -425,7 +425,7 @@ namespace valsaFen
             }
             else
             {
-                error = 5;
+                error = (int)Program_Error.WRONG_FILE;
 
                 Console.WriteLine("Error: Hexfile is missing");
 
@@ -910,7 +910,7 @@ namespace valsaFen
                         }
                         else if (startmode == 0xfe)
                         {
-                            error = 22;
+                            error = (int)Program_Error.BOOT_FLAG;
                         }
                     }
                     else
@@ -970,7 +970,7 @@ namespace valsaFen
                         }
                         else if (startmode == 0xfe)
                         {
-                            error = 22;
+                            error = (int)Program_Error.BOOT_FLAG;
                         }
                     }
                     else
@@ -1031,7 +1031,7 @@ namespace valsaFen
                         }
                         else if (startmode == 0xfe)
                         {
-                            error = 22;
+                            error = (int)Program_Error.BOOT_FLAG;
                         }
                     }
                     else
