@@ -135,7 +135,7 @@ namespace valsaFen
                             ReadBytes(head);
                             telegram.AddData(head);
                         }
-                        else if (telegram.Register == 0x20)
+                        else if (telegram.Register == (ushort)Detector_Boot_Command.ERROR_FLAG)
                         {
                             int length = telegram.Length;
                             head = new byte[length];
@@ -187,7 +187,7 @@ namespace valsaFen
                             ReadBytes(head);
                             telegram.AddData(head);
                         }
-                        else if (telegram.Register == 0x20)
+                        else if (telegram.Register == (ushort)Detector_Boot_Command.ERROR_FLAG)
                         {
                             int length = telegram.Length;
                             head = new byte[length];
@@ -240,7 +240,7 @@ namespace valsaFen
                             ReadBytes(head);
                             telegram.AddData(head);
                         }
-                        else if (telegram.Register == 0x20)
+                        else if (telegram.Register == (ushort)Detector_Boot_Command.ERROR_FLAG)
                         {
                             int length = telegram.Length;
                             head = new byte[length];
@@ -305,7 +305,7 @@ namespace valsaFen
                 ushort check = telegram.Register;
                 if (check == reg)
                     return 0;
-                if (check == 0x20)
+                if (check == (ushort)Detector_Boot_Command.ERROR_FLAG)
                 {
                     return telegram.GetDataShort();
                 }
@@ -323,7 +323,7 @@ namespace valsaFen
                 ushort check = telegram.Register;
                 if (check == reg)
                     return 0;
-                if (check == 0x20)
+                if (check == (ushort)Detector_Boot_Command.ERROR_FLAG)
                 {
                     return telegram.GetDataShort();
                 }
