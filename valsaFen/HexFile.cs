@@ -82,7 +82,7 @@ namespace valsaFen
                     HexFileLine hfl = new HexFileLine(line);
                     lineNumber++;
                     hfl.ParseLine();
-                    if (hfl.Datatyp >= 2)
+                    if (hfl.Recordtyp >= Recordtype.EXTENDED_SEGMENT_ADDRESS)
                     {
                         LBAline = hfl;
                     }
