@@ -36,9 +36,9 @@ namespace valsaFen
             }
             return 0;
         }
-        public override int ErasePage(uint i)
+        public override int ErasePage(uint address)
         {
-            WriteUIntValue(Register(Emitter_Boot_Command.FLASH_ERASE_PAGE), i);
+            WriteUIntValue(Register(Emitter_Boot_Command.FLASH_ERASE_PAGE), address);
             return 0;
         }
         public override int ProgramFlash(HexFile hexFile)

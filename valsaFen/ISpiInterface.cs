@@ -27,7 +27,7 @@ namespace valsaFen
         int SetBootMode();
         void SetSerialNumber(uint serialNumber);
         int GetBootData();
-        int ErasePage(uint i);
+        int ErasePage(uint address);
         int ErasePageIndex(uint i);
 
         int ProgramFlash(HexFile hexFile);

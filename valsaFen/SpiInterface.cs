@@ -352,7 +352,7 @@ namespace valsaFen
         }
         public virtual int GetBootData() { return 0; }
         public virtual uint GetFlashChecksum() { return 0; }
-        public virtual int ErasePage(uint i) { return 0; }
+        public virtual int ErasePage(uint address) { return 0; }
         public virtual int ErasePageIndex(uint i) { return 0; }
         public virtual int ProgramFlash(HexFile hexfile) { return 0; }
         public virtual void SetSerialNumber(uint serialNumber) { }
