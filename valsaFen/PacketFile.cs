@@ -41,13 +41,13 @@ namespace valsaFen
                 {
                     System.Diagnostics.Debug.WriteLine("Pack-File: " + _packetFileName);
                     _packetFile = System.IO.Compression.ZipFile.OpenRead(_packetFileName);
-                    DirectoryInfo tdir = Directory.CreateDirectory(tempDir);              
+                    Directory.CreateDirectory(tempDir);              
                     foreach (ZipArchiveEntry entry in _packetFile.Entries)
                     {
                         if (entry.FullName.EndsWith(".json"))
                         {
                             string filename = tempDir + entry.Name;
-                            System.Diagnostics.Debug.WriteLine("JSON-File: " + filename.ToString());
+                            System.Diagnostics.Debug.WriteLine("JSON-File: " + filename);
                             entry.ExtractToFile(filename,true);
                             _jsonFileName = filename;
                             _jsonFile = new JsonFile(_jsonFileName);
@@ -55,7 +55,7 @@ namespace valsaFen
                         if (entry.FullName.EndsWith(".hex"))
                         {
                             string filename = tempDir + entry.Name;
-                            System.Diagnostics.Debug.WriteLine("Hex-File: " + filename.ToString());
+                            System.Diagnostics.Debug.WriteLine("Hex-File: " + filename);
                             entry.ExtractToFile(filename, true);
                             _hexFileName = filename;
                             _hexFile = new HexFile(filename);

@@ -168,7 +168,7 @@ namespace valsaFen
                         _checkSum = tail[0];
                         return;
                     }
-                    throw new FormatException(string.Format("AddTail End={0}", (int)tail[1]));
+                    throw new FormatException(string.Format("AddTail End={0}", tail[1]));
                 }
                 throw new ArgumentException(string.Format("AddTail Lenght={0}", tail.Length));
             }
@@ -238,13 +238,11 @@ namespace valsaFen
         {
             byte sum = (byte)((_register >> 8) + (_register & 0xFF));
             byte dsum = 0;
-            byte neu = 0;
             foreach (byte b in _data)
             {
                 dsum = (byte)(dsum + b);
             }
-            neu = (byte)((~(sum + _length + dsum)) + 1);
-            return neu;
+            return (byte)((~(sum + _length + dsum)) + 1);
         }
         internal int GetDataInt()
         {
