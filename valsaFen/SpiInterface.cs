@@ -135,7 +135,7 @@ namespace valsaFen
                             ReadBytes(head);
                             telegram.AddData(head);
                         }
-                        else if (telegram.Register == 0x20)
+                        else if (telegram.Register == (ushort)Detector_Boot_Command.ERROR_FLAG)
                         {
                             int length = telegram.Length;
                             head = new byte[length];
@@ -187,7 +187,7 @@ namespace valsaFen
                             ReadBytes(head);
                             telegram.AddData(head);
                         }
-                        else if (telegram.Register == 0x20)
+                        else if (telegram.Register == (ushort)Detector_Boot_Command.ERROR_FLAG)
                         {
                             int length = telegram.Length;
                             head = new byte[length];
@@ -240,7 +240,7 @@ namespace valsaFen
                             ReadBytes(head);
                             telegram.AddData(head);
                         }
-                        else if (telegram.Register == 0x20)
+                        else if (telegram.Register == (ushort)Detector_Boot_Command.ERROR_FLAG)
                         {
                             int length = telegram.Length;
                             head = new byte[length];
@@ -305,7 +305,7 @@ namespace valsaFen
                 ushort check = telegram.Register;
                 if (check == reg)
                     return 0;
-                if (check == 0x20)
+                if (check == (ushort)Detector_Boot_Command.ERROR_FLAG)
                 {
                     return telegram.GetDataShort();
                 }
@@ -323,7 +323,7 @@ namespace valsaFen
                 ushort check = telegram.Register;
                 if (check == reg)
                     return 0;
-                if (check == 0x20)
+                if (check == (ushort)Detector_Boot_Command.ERROR_FLAG)
                 {
                     return telegram.GetDataShort();
                 }
@@ -352,7 +352,7 @@ namespace valsaFen
         }
         public virtual int GetBootData() { return 0; }
         public virtual uint GetFlashChecksum() { return 0; }
-        public virtual int ErasePage(uint i) { return 0; }
+        public virtual int ErasePage(uint address) { return 0; }
         public virtual int ErasePageIndex(uint i) { return 0; }
         public virtual int ProgramFlash(HexFile hexfile) { return 0; }
         public virtual void SetSerialNumber(uint serialNumber) { }

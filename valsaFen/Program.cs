@@ -111,7 +111,7 @@ namespace valsaFen
                                 Console.WriteLine(err2.Message);
                             }
 
-                            program.error = 21;
+                            program.error = (int)Program_Error.START_APP;
                         }
                     }
                     else if (!serialport)
@@ -333,7 +333,7 @@ namespace valsaFen
                     }
                     catch (Exception ex)
                     {
-                        error = 3;
+                        error = (int)Program_Error.USED_PORT;
                         Debug.WriteLine(ex.StackTrace);
                         Console.WriteLine("Error: Port already in use");
                         result = false;
@@ -342,14 +342,14 @@ namespace valsaFen
                 }
                 else
                 {
-                    error = 2;
+                    error = (int)Program_Error.WRONG_PORTNAME;
                     Console.WriteLine("Error: No Port with this name");
                     result = false;
                 }
             }
             else
             {
-                error = 1;
+                error = (int)Program_Error.NO_PORTNAME;
                 Console.WriteLine("Error: Port is missing");
                 result = false;
             }
@@ -362,7 +362,7 @@ namespace valsaFen
                 {
                     if (spi_int < 1)
                     {
-                        error = 4;
+                        error = (int)Program_Error.WRONG_INTERFACE;
 
                         Console.WriteLine("Error: Interface is not a range 1-4");
 
@@ -370,7 +370,7 @@ namespace valsaFen
                     }
                     if (spi_int > 4)
                     {
-                        error = 4;
+                        error = (int)Program_Error.WRONG_INTERFACE;
 
                         Console.WriteLine("Error: Interface is not a range 1-4");
 
@@ -379,7 +379,7 @@ namespace valsaFen
                 }
                 else
                 {
-                    error = 4;
+                    error = (int)Program_Error.WRONG_INTERFACE;
 
                     Console.WriteLine("Error: Parameter is not a number");
 
@@ -388,7 +388,7 @@ namespace valsaFen
             }
             else
             {
-                error = 4;
+                error = (int)Program_Error.WRONG_INTERFACE;
 
                 Console.WriteLine("Error: Interface is missing");
 
@@ -409,14 +409,14 @@ namespace valsaFen
                     }
                     else
                     {
-                        error = 5;
+                        error = (int)Program_Error.WRONG_FILE;
                         Console.WriteLine("Error: unkown file extention");
                         result = false;
                     }
                 }
                 else
                 {
-                    error = 5;
+                    error = (int)Program_Error.WRONG_FILE;
 
                     Console.WriteLine("Error: File not exist");
 
@@ -425,7 +425,7 @@ namespace valsaFen
             }
             else
             {
-                error = 5;
+                error = (int)Program_Error.WRONG_FILE;
 
                 Console.WriteLine("Error: Hexfile is missing");
 
@@ -447,7 +447,7 @@ namespace valsaFen
             core.SetTimeout(1000);
             core.DisableAutomatic();
 
-            uint deviceIdFromEmitter;
+            uint deviceIdAfterSwitch;
             byte flashmodeCore = core.GetMode();
             
             int deviceIdCore = core.GetDeviceID();
@@ -459,8 +459,7 @@ namespace valsaFen
                 core.SetTimeout(1000);
 
                 //TESTE INTERFACE
-                var deviceIdSpi = spi.GetDeviceID();
-                var id = Convert.ToUInt32(deviceIdSpi);
+                var id = spi.GetDeviceID();
 
                 if(debug)
                 {
@@ -484,14 +483,14 @@ namespace valsaFen
 
                         Thread.Sleep(5000);
 
-                        deviceIdFromEmitter = spi_device.GetDeviceID();
+                        deviceIdAfterSwitch = spi_device.GetDeviceID();
 
                         if (debug)
                         {
-                            Console.WriteLine("DeviceID: {0}", deviceIdFromEmitter);
+                            Console.WriteLine("DeviceID: {0}", deviceIdAfterSwitch);
                         }
 
-                        if (deviceIdFromEmitter != EmitterBootId)
+                        if (deviceIdAfterSwitch != EmitterBootId)
                         {
                             result = false;
 
@@ -526,9 +525,9 @@ namespace valsaFen
                         spi_device.SetBootMode();
                         spi_device.DevType = DeviceType.Detector;
 
-                        deviceIdFromEmitter = spi_device.GetDeviceID();
+                        deviceIdAfterSwitch = spi_device.GetDeviceID();
 
-                        if (deviceIdFromEmitter != PyroBootId)
+                        if (deviceIdAfterSwitch != PyroBootId)
                         {
                             result = false;
                         }
@@ -554,9 +553,9 @@ namespace valsaFen
 
                         Thread.Sleep(5000);
 
-                        deviceIdFromEmitter = spi_device.GetDeviceID();
+                        deviceIdAfterSwitch = spi_device.GetDeviceID();
 
-                        if (deviceIdFromEmitter != ThermoBootId)
+                        if (deviceIdAfterSwitch != ThermoBootId)
                         {
                             result = false;
                         }
@@ -647,7 +646,7 @@ namespace valsaFen
                 {
                     packetFile = new PacketFile(filename);
 
-                    string jsonString = packetFile.Parse();
+                    string hexFileName = packetFile.Parse();
 
                     jsonFile = packetFile.JsonFile;
                     jsonData = packetFile.JsonData;
@@ -911,7 +910,7 @@ namespace valsaFen
                         }
                         else if (startmode == 0xfe)
                         {
-                            error = 22;
+                            error = (int)Program_Error.BOOT_FLAG;
                         }
                     }
                     else
@@ -971,7 +970,7 @@ namespace valsaFen
                         }
                         else if (startmode == 0xfe)
                         {
-                            error = 22;
+                            error = (int)Program_Error.BOOT_FLAG;
                         }
                     }
                     else
@@ -1032,7 +1031,7 @@ namespace valsaFen
                         }
                         else if (startmode == 0xfe)
                         {
-                            error = 22;
+                            error = (int)Program_Error.BOOT_FLAG;
                         }
                     }
                     else
