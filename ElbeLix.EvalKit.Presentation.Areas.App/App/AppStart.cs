@@ -18,7 +18,7 @@ namespace ElbeLix.EvalKit.App
     {
         public static void ConfigureServices(IServiceCollection services, IConfiguration configuration)
         {
-            // The cultures of the texts (003 TranslationLists), the first is the default.
+            // The cultures of the texts (TranslationLists), the first is the default.
             services.AddLocalization("en", "de");
             services.AddEvalKitDevices();
             services.AddBusiness(configuration);
