@@ -78,7 +78,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
             ISerialDeviceManager deviceManager, IProjectSettingsService projectSettingsService,
             IFirmwareUpdateService firmwareUpdateService, IUpdateService updateService,
             IDialogNavigator<LicenseDialogViewModel> licenseNavigationService,
-            IDialogNavigator<DeviceConnectDialogViewModel> dialogNavigationService,
+            IDialogNavigator<DeviceConnectDialogViewModel> deviceConnectDialogNavigator,
             IDialogNavigator<IncompatibleHardwareDialogViewModel> incompatibleHardwareDialogNavigator,
             IDialogNavigator<MessageDialogViewModel> messageDialogNavigator,
             IDialogNavigator<ConfirmationDialogViewModel> confirmationDialogNavigator,
@@ -93,7 +93,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
             _oscilloscopeService = oscilloscopeService;
             _firmwareUpdateService = firmwareUpdateService;
             _messageDialogNavigator = messageDialogNavigator;
-            _deviceConnectDialogNavigator = dialogNavigationService;
+            _deviceConnectDialogNavigator = deviceConnectDialogNavigator;
             _projectSettingsService = projectSettingsService;
             _confirmationDialogNavigator = confirmationDialogNavigator;
             _loadingDialogNavigator = loadingDialogNavigator;
@@ -110,7 +110,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
             StopOsciDataCommand = new AsyncRelayCommand(OnStopOsciDataAsync);
             SaveOsciDataCommand = new AsyncRelayCommand(OnSaveOsciDataAsync);
 
-            SaveProjectSettingsAsCommand = new AsyncRelayCommand(OnSaveOsciDataAsAsync);
+            SaveProjectSettingsAsCommand = new AsyncRelayCommand(OnSaveProjectSettingsAsAsync);
             SaveProjectSettingsCommand = new AsyncRelayCommand(OnSaveProjectSettingsAsync);
             LoadProjectSettingsCommand = new AsyncRelayCommand(OnLoadProjectSettingsAsync);
 
@@ -202,7 +202,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
         }
 
         /// <summary>
-        /// Called when [blref open new installer].
+        /// Called when [open new installer].
         /// </summary>
         private async void OnOpenNewInstaller(object sender, EventArgs args)
         {
@@ -333,10 +333,10 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
 
         private void OnOpenManual()
         {
-            string dll = Environment.ProcessPath != null ? new FileInfo(Environment.ProcessPath).DirectoryName ?? "" : Environment.CurrentDirectory;
-            if (File.Exists(dll + "\\doc\\Manual.pdf"))
+            string folderPath = Environment.ProcessPath != null ? new FileInfo(Environment.ProcessPath).DirectoryName ?? "" : Environment.CurrentDirectory;
+            if (File.Exists(folderPath + "\\doc\\Manual.pdf"))
             {
-                Process.Start(new ProcessStartInfo(dll + "\\doc\\Manual.pdf") { UseShellExecute = true })?.Dispose();
+                Process.Start(new ProcessStartInfo(folderPath + "\\doc\\Manual.pdf") { UseShellExecute = true })?.Dispose();
             }
         }
 
@@ -432,7 +432,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
             }
         }
 
-        private async Task OnSaveOsciDataAsAsync()
+        private async Task OnSaveProjectSettingsAsAsync()
         {
             CancellationToken cancellationToken = default;
 
