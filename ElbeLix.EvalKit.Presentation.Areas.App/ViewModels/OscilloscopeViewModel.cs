@@ -291,7 +291,7 @@ namespace ElbeLix.EvalKit.Presentation.Areas.App.ViewModels
         {
             var pollRate = _oscilloscopeService.PollRate;
             double sampleInterval = 1_000_000.0 / pollRate;
-            return TimeSpan.FromSeconds(ValueCount * ValuesPerDiv / (double)sampleInterval);
+            return TimeSpan.FromSeconds(ValueCount * ValuesPerDiv / sampleInterval);
         }
 
         public void SetTimespan(double secondsVisible)

@@ -130,8 +130,7 @@ public class StatusbarViewModel : ObservableObject
     {
         get
         {
-            var isCommunicative = _deviceService.GetConnectedDevice()?.IsCommunicative ?? false;
-            return isCommunicative;
+            return _deviceService.GetConnectedDevice()?.IsCommunicative ?? false;
         }
     }
 

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace ElbeLix.EvalKit.Presentation.Areas.App.Views.Dialogs
 {
     /// <summary>
-    /// Interaction logic for EnterFormulaDialog.xaml
+    /// Interaction logic for EnterFormulaDialogControl.xaml
     /// </summary>
     public partial class EnterFormulaDialogControl : UserControl
     {
