@@ -258,14 +258,14 @@ public abstract class LanriRenApplication : Application, IAppService
         var appObsers = Host.Services
             .GetRequiredService<IEnumerable<IAppObserver>>()
             .Distinct();
-        foreach (var dataContextObserver in appObsers)
+        foreach (var observer in appObsers)
         {
-            yield return dataContextObserver;
+            yield return observer;
         }
 
-        if (MainWindow?.DataContext is IAppObserver dataContextObserver2)
+        if (MainWindow?.DataContext is IAppObserver dataContextObserver)
         {
-            yield return dataContextObserver2;
+            yield return dataContextObserver;
         }
     }
 
