@@ -35,7 +35,6 @@ internal sealed class SingleAppInstance : IDisposable
 
         if (!ownsMutex)
         {
-            var currentProcess = Process.GetCurrentProcess();
             foreach (var process in GetExistingProcesses().OrderBy(p => p.StartTime))
             {
                 if (wasBroughtToFront is false)
