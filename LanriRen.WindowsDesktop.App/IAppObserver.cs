@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace LanriRen.WindowsDesktop.App;
 
 /// <summary>
-/// Used by <see cref="AppService"/> to notify of application lifecycle events.
+/// Used by <see cref="LanriRenApplication"/> to notify of application lifecycle events.
 /// </summary>
 public interface IAppObserver
 {
