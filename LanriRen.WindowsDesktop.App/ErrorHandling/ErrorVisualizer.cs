@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
@@ -61,8 +60,7 @@ public abstract class ErrorVisualizerBase : IErrorVisualizer, IDisposable
 
         if (exception is AggregateException aggregatedException)
         {
-            ReadOnlyCollection<Exception> exceptions = aggregatedException.InnerExceptions;
-            await CoreShowErrorsAsync(exceptions, cancellationToken);
+            await CoreShowErrorsAsync(aggregatedException.InnerExceptions, cancellationToken);
             return;
         }
 
