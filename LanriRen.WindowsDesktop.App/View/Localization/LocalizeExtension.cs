@@ -38,7 +38,7 @@ public sealed class LocalizeExtension :
     {
         if (sender is LocalizeExtension localize)
         {
-            if ((e.Value as StaticExtension) is StaticExtension extension)
+            if (e.Value is StaticExtension extension)
                 localize._keyExtension = extension;
         }
     }
