@@ -51,7 +51,7 @@ public sealed class LocalizeExtension :
 
         public object ConvertBack(
             object value,
-            Type targetTypes,
+            Type targetType,
             object parameter,
             CultureInfo culture)
             => throw new NotSupportedException();
