@@ -9,7 +9,6 @@ public sealed class ActiveDialogViewModelExtension : ActiveViewModelExtensionBas
     protected override (DependencyObject, string) GetProxy(FrameworkElement element)
     {
         ActiveDialogViewModelProxy instance = ActiveDialogViewModelProxy.GetInstance(element);
-        (DependencyObject, string) result = (instance, ActiveDialogViewModelProxy.ValueProperty.Name);
-        return result;
+        return (instance, ActiveDialogViewModelProxy.ValueProperty.Name);
     }
 }

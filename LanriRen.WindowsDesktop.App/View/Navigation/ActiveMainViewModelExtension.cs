@@ -9,7 +9,6 @@ public sealed class ActiveMainViewModelExtension : ActiveViewModelExtensionBase
     protected override (DependencyObject, string) GetProxy(FrameworkElement element)
     {
         ActiveMainViewModelProxy instance = ActiveMainViewModelProxy.GetInstance(element);
-        (DependencyObject, string) result = (instance, ActiveMainViewModelProxy.ValueProperty.Name);
-        return result;
+        return (instance, ActiveMainViewModelProxy.ValueProperty.Name);
     }
 }
