@@ -85,8 +85,7 @@ public sealed class DebugCommand :
 
     public override object ProvideValue(IServiceProvider serviceProvider)
     {
-        var targetObj = MarkupServiceProviderExtensions.GetProvideValueTarget(serviceProvider).TargetObject;
-        DependencyObject? target = targetObj as DependencyObject;
+        DependencyObject? target = MarkupServiceProviderExtensions.GetProvideValueTarget(serviceProvider).TargetObject as DependencyObject;
 
         var element = VisualTreeUtils.FindParent<FrameworkElement?>(target);
         if (element is not null)

@@ -34,8 +34,7 @@ public abstract class DebugConverterBase<TThis> :
 
     public override object ProvideValue(IServiceProvider serviceProvider)
     {
-        var targetObj = MarkupServiceProviderExtensions.GetProvideValueTarget(serviceProvider).TargetObject;
-        DependencyObject? target = targetObj as DependencyObject;
+        DependencyObject? target = MarkupServiceProviderExtensions.GetProvideValueTarget(serviceProvider).TargetObject as DependencyObject;
 
         var element = VisualTreeUtils.FindParent<FrameworkElement?>(target);
         if (element is not null)
