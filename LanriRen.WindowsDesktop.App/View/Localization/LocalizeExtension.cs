@@ -38,7 +38,7 @@ public sealed class LocalizeExtension :
     {
         if (sender is LocalizeExtension localize)
         {
-            if ((e.Value as StaticExtension) is StaticExtension extension)
+            if (e.Value is StaticExtension extension)
                 localize._keyExtension = extension;
         }
     }
@@ -51,7 +51,7 @@ public sealed class LocalizeExtension :
 
         public object ConvertBack(
             object value,
-            Type targetTypes,
+            Type targetType,
             object parameter,
             CultureInfo culture)
             => throw new NotSupportedException();
