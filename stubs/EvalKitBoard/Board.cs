@@ -14,7 +14,7 @@ namespace EvalKitBoard
             Enable = 0x2B, FirmwareVersion = 0xB0, AppStartAddress = 0xB8, AppEndAddress = 0xBC, PageSizeRegister = 0xC8,
             BlockSizeRegister = 0xCC, RamWriteBlock = 0xE4, FlashWritePage24 = 0xF4, FlashErasePage = 0xF8, FlashChecksum = 0xFC;
 
-        // Application registers, at the addresses of the parameter XML files of the EvalKit app (005).
+        // Application registers, at the addresses of the parameter XML files of the EvalKit app (ElbeLix.EvalKit.Serial).
         public const int SoftwareVersion = 0x04, SuppliedVoltage = 0x24, HardwareVersion = 0x2C, Power = 0x44, MaxPower = 0x48,
             Frequency = 0x4C, U = 0x50, I = 0x54, P = 0x58, R = 0x5C, Gains = 0x60, ChannelCount = 0xB0, Measurement = 0xDC;
 

@@ -61,7 +61,7 @@ namespace Serial.Tests
             await services.GetRequiredService<IEvalKitDeviceManager>().CloseDeviceAsync(board.PortName);
         }
 
-        /// <summary>Auto mode as the oscilloscope of the business layer (002) runs it: set up, a receiving loop and a 16 ms frame loop.</summary>
+        /// <summary>Auto mode as the oscilloscope of the business layer runs it: set up, a receiving loop and a 16 ms frame loop.</summary>
         internal sealed class AutoMode : IAsyncDisposable
         {
             readonly IEvalKitDevice device;

@@ -14,7 +14,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Serial.Tests
 {
-    /// <summary>The device layer as the app registers it, and the steps of the business layer (002) the tests take.</summary>
+    /// <summary>The device layer as the app registers it, and the steps of the business layer the tests take.</summary>
     static class EvalKit
     {
         static readonly LocalizationManager Localization = new(new[] { CultureInfo.GetCultureInfo("en"), CultureInfo.GetCultureInfo("de") }, CultureInfo.GetCultureInfo("en"));
